@@ -1,0 +1,253 @@
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.IO.Compression;
+
+namespace RENLAVO.Backup.Core;
+
+public sealed partial class BackupEngine
+{
+    private sealed partial class SampleListingReader
+    {
+        internal void ReadLine(string line)
+        {
+            listingBudget.Token.ThrowIfCancellationRequested();
+            using var document = JsonDocument.Parse(line);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("struct_type", out var type))
+                throw new InvalidDataException("Recovery sample metadata is invalid.");
+            if (type.GetString() == "snapshot")
+            {
+                if (header || !root.TryGetProperty("id", out var id) || id.GetString() != cow.snapshot.Id)
+                    throw new InvalidDataException("Recovery sample snapshot identity is invalid.");
+                header = true;
+                return;
+            }
+            if (type.GetString() != "node" || !header || !root.TryGetProperty("path", out var path)
+                || path.GetString() is not { } value || !root.TryGetProperty("type", out var kind))
+            {
+                throw new InvalidDataException("Recovery sample metadata is invalid.");
+            }
+            if (++cow.seen > MaintenanceSampleNodes)
+            {
+                capped = true;
+                listingBudget.Cancel();
+                throw new OperationCanceledException(listingBudget.Token);
+            }
+            if (value == folder || !SupportedRestorePath(value) || RestoreParent(value) != folder) return;
+            var text = kind.GetString();
+            if (text == "dir")
+            {
+                if (cow.pending.Count < MaintenanceSampleNodes && !cow.visited.Contains(value))
+                    cow.pending.Enqueue(value, cow.cor(value));
+                return;
+            }
+            if (text == "file" && root.TryGetProperty("size", out var size) && size.TryGetInt64(out var bytes)
+                && bytes > 0 && bytes <= MaintenanceSampleFileBytes)
+            {
+                cow.candidates.TryAdd(value, new SnapshotFile(value, "file", bytes));
+            }
+        }
+    }
+
+    private sealed class FolderListing
+    {
+        public BackupEngine engine;
+        public string snapshot;
+        public string folder;
+        public Func<SnapshotFile, bool> notFolder;
+        public async Task<List<SnapshotFile>> ListAsync(BackupJob job, string path, AppSettings settings, CancellationToken ct)
+        {
+            await engine.CheckSnapshot(job, path, settings, snapshot, ct);
+            if (!folder.StartsWith('/') || folder.Contains('\n')) throw new ArgumentException("Use the absolute snapshot path, beginning with /.");
+            var result = await engine.restic.RunAsync(job, path, settings, ["ls", snapshot, folder], ct);
+            ResticClient.RequireSuccess(result);
+            var files = new List<SnapshotFile>();
+            foreach (var line in result.Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                using var document = JsonDocument.Parse(line);
+                var root = document.RootElement;
+                if (root.TryGetProperty("struct_type", out var type) && type.GetString() == "node")
+                    files.Add(new SnapshotFile(root.GetProperty("path").GetString()!, root.GetProperty("type").GetString()!, ResticClient.Number(root, "size")));
+            }
+            return [.. files.Where(notFolder ??= IsNotFolder)];
+        }
+        internal bool IsNotFolder(SnapshotFile file) => file.Path.TrimEnd('/') != folder.TrimEnd('/');
+    }
+
+    private sealed class RepositoryCheck
+    {
+        public BackupEngine engine;
+        public string id;
+        public bool full;
+        public Action<BackupJob> markVerified;
+        public async Task<bool> RunAsync(BackupJob job, string path, AppSettings settings, CancellationToken ct)
+        {
+            engine.Status(id, "Verifying", full ? "Reading and verifying all stored data." : "Checking repository structure.");
+            try
+            {
+                await engine.CheckRepositoryHealthAsync(job, path, settings, full, ct, true);
+                engine.ChangeJob(id, markVerified ??= j =>
+                {
+                    j.LastVerified = DateTimeOffset.UtcNow;
+                    if (full) j.LastFullCheck = DateTimeOffset.UtcNow;
+                    j.Status = j.LastSuccess is null ? "Ready" : "Protected";
+                    j.Detail = full ? "All stored data verified." : "Repository structure verified.";
+                });
+                engine.store.Record(id, job.Name, "Verification", "Success", full
+                    ? "All repository data read and verified."
+                    : "Repository structure verified; this does not read all file data.");
+                return true;
+            }
+            catch (Exception error)
+            {
+                await engine.ReportFailure(job, ct.IsCancellationRequested ? "Cancelled" : "Error", error.Message, CancellationToken.None);
+                throw;
+            }
+        }
+        internal void MarkVerified(BackupJob j)
+        {
+            j.LastVerified = DateTimeOffset.UtcNow;
+            if (full) j.LastFullCheck = DateTimeOffset.UtcNow;
+            j.Status = j.LastSuccess is null ? "Ready" : "Protected";
+            j.Detail = full ? "All stored data verified." : "Repository structure verified.";
+        }
+    }
+
+    private sealed class RestoreSafetyScan
+    {
+        public CancellationToken token;
+        public object gate;
+        public bool safe;
+        public bool header;
+        public Snapshot snapshot;
+        public RestoreScope[] scopes;
+        public HashSet<string> ancestors;
+        public SnapshotFile[] present;
+        internal bool IsMissing(string ancestor) => !present.Any(root => SnapshotContains(ancestor, root.Path));
+    }
+
+    private sealed class ScopeMatch
+    {
+        public string current;
+        internal bool CoversCurrent(RestoreScope scope) => SnapshotContains(scope.Path, current);
+        internal bool InsideCurrent(RestoreScope scope) => SnapshotContains(current, scope.Path);
+    }
+
+    private sealed class TreeCollector
+    {
+        public RestoreCatalogWriter writer;
+        public Action<string, ReadOnlyMemory<byte>, CancellationToken> addTree;
+        internal void AddTree(string id, ReadOnlyMemory<byte> bytes, CancellationToken ct)
+        {
+            if (!writer.HasTree(id)) writer.PutTree(id, FileVersionCatalog.ParseTree(bytes, ct));
+        }
+    }
+
+    private sealed class AccountRootUpdate
+    {
+        public string root;
+        internal void Apply(BackupJob j) => j.RestoreAccountRoot = root;
+    }
+
+    private sealed class JobPickFilter
+    {
+        public string id;
+        internal bool Matches(RestorePick p) => p.JobId == id && p.Type is not null;
+    }
+
+    private sealed class RestoreRun
+    {
+        public BackupEngine engine;
+        public BackupJob job;
+        public string repository;
+        public AppSettings settings;
+        public CancellationToken ct;
+        public bool wholeSnapshot;
+        public Func<SnapshotFile, string> targetOf;
+        public async Task RunAsync(IReadOnlyList<string> args) => ResticClient.RequireSuccess(
+            await engine.restic.RunAsync(job, repository, settings, args, ct, ReportProgress));
+        internal void ReportProgress(string line) => engine.OnProgress(job.Id, "Restoring", line);
+        internal string TargetOf(SnapshotFile n) => wholeSnapshot ? n.Path : RestoreParent(n.Path);
+    }
+
+    private sealed class JobFilter
+    {
+        public string jobId;
+        public Func<BackupJob, bool> matches;
+        internal bool Matches(BackupJob j) => j.PendingCreation is null && (jobId is null || j.Id == jobId);
+    }
+
+    private sealed partial class MaintenanceRun
+    {
+        public BackupJob current;
+        public BackupJob job;
+        public HashSet<string> protectedSnapshots;
+        public bool fullyVerified;
+        public BackupEngine engine;
+        public string path;
+        public AppSettings settings;
+        public CancellationToken token;
+        public List<Snapshot> snapshots;
+        public long used;
+        public string message;
+        public Snapshot[] expired;
+        public int removedForSpace;
+        public Func<Snapshot, bool> isLatest;
+        public Action<BackupJob> markProtected;
+        internal bool IsLatest(Snapshot s) => current.LastSnapshotId.Length >= 8 && s.Id.StartsWith(current.LastSnapshotId, StringComparison.Ordinal);
+        internal IEnumerable<Snapshot> ExpiredIn(IGrouping<string, Snapshot> g) => VersionRetention.Expired(g, job.Retention, DateTimeOffset.UtcNow);
+        internal bool IsUnprotected(Snapshot s) => !protectedSnapshots.Contains(s.Id);
+        internal async Task VerifyLatestCatalogAsync()
+        {
+            await engine.CheckSnapshot(job, path, settings, current.LastSnapshotId, token).ConfigureAwait(false);
+            var snapshot = current.LastSnapshotId;
+            var catalog = FileVersionCatalog.Open(engine.CatalogPath(current.Id), false);
+            try
+            {
+                var verified = catalog is not null && engine.VerifyCatalogSample(job, path, settings, catalog, snapshot, false, token);
+                if (!verified)
+                {
+                    await engine.WriteCatalogAsync(engine.CatalogPath(current.Id), current.Id, path, settings, snapshot, token, false).ConfigureAwait(false);
+                    catalog?.Dispose();
+                    catalog = FileVersionCatalog.Open(engine.CatalogPath(current.Id), false);
+                    if (catalog is null || !engine.VerifyCatalogSample(job, path, settings, catalog, snapshot, false, token))
+                        throw new IOException("The Change History could not be verified for this version.");
+                }
+            }
+            finally { catalog?.Dispose(); }
+        }
+        internal async Task ForgetAsync(IReadOnlyList<Snapshot> selected)
+        {
+            if (selected.Count == 0) return;
+            await VerifyLatestCatalogAsync();
+            if (selected.Any(s => protectedSnapshots.Contains(s.Id))) throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
+            engine.Status(job.Id, "Maintaining", "Removing older backup versions and reclaiming their unused storage.");
+            foreach (var batch in selected.Chunk(100))
+            {
+                var latest = await engine.Snapshots(job, path, settings, token, false);
+                var owned = latest.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+                if (!protectedSnapshots.IsSubsetOf(owned) || batch.Any(s => !owned.Contains(s.Id))) throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
+                ResticClient.RequireSuccess(await engine.restic.RunAsync(job, path, settings, ["forget", .. batch.Select(s => s.Id)], token));
+            }
+            var reclaimAll = job.Retention.Mode is not "legacy" || job.SecondaryFrequency.Enabled || job.MaximumStorageBytes != 0;
+            IReadOnlyList<string> pruneArgs = reclaimAll
+                ? ["prune", "--max-unused", "0"]
+                : ["prune", "--max-unused", "5%", "--max-repack-size", "256M"];
+            ResticClient.RequireSuccess(await engine.restic.RunAsync(job, path, settings, pruneArgs, token));
+            snapshots.RemoveAll(s => selected.Any(e => e.Id == s.Id));
+        }
+        internal bool IsProtected(Snapshot s) => protectedSnapshots.Contains(s.Id);
+        internal void SetStoredBytes(BackupJob j) => j.StoredBytes = used;
+        internal bool IsRemovable(Snapshot s) => !protectedSnapshots.Contains(s.Id);
+        internal void RecordStoredBytes(BackupJob j) => j.StoredBytes = used;
+        internal void UpdateStoredBytes(BackupJob j) => j.StoredBytes = used;
+        internal void MarkProtected(BackupJob j)
+        {
+            j.StoredBytes = used; j.Status = "Protected"; j.StorageWarning = message;
+            if (expired.Length + removedForSpace > 0) j.LastMaintenance = DateTimeOffset.UtcNow;
+            j.Detail = "Backup complete; saved versions verified.";
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace RENLAVO.Backup.Core;
+
+public sealed record BiosRestartPreflight(bool PowerReady, BiosProtectionState Encryption);

@@ -1,0 +1,525 @@
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Runtime.ExceptionServices;
+using System.Text.Json;
+
+namespace RENLAVO.Backup.Core;
+
+public sealed partial class BackupEngine : IDisposable
+{
+    private sealed partial class gm
+    {
+        internal async Task EnsureFullVerificationAsync()
+        {
+            if (fullyVerified)
+            {
+                return;
+            }
+            crj.Status(job.Id, "Verifying", "Verifying all backup data before removing older versions.");
+            await crj.CheckRepositoryHealthAsync(job, path, settings, true, token, true);
+            fullyVerified = true;
+            crj.RecordFullDataVerification(job.Id);
+        }
+    }
+
+    private sealed class gn
+    {
+        public HashSet<string> removeIds;
+
+        public gm crx;
+
+        internal bool cry(Snapshot s)
+        {
+            return removeIds.Contains(s.Id) && !crx.protectedSnapshots.Contains(s.Id);
+        }
+    }
+
+    private sealed class go
+    {
+        public IReadOnlyList<Snapshot> selected;
+
+        internal bool crz(Snapshot s)
+        {
+            return selected.Any(r => r.Id == s.Id);
+        }
+    }
+
+    private sealed class gp
+    {
+        public HashSet<string> owned;
+
+        internal bool csa(Snapshot s)
+        {
+            return !owned.Contains(s.Id);
+        }
+    }
+
+    private sealed class hc
+    {
+        public BackupEngine csx;
+
+        public HashSet<string> attempted;
+
+        public HashSet<string> initialized;
+    }
+
+    private sealed class hd
+    {
+        public DateTimeOffset now;
+
+        public AppState state;
+
+        public HashSet<string> enabledClouds;
+
+        public hc csy;
+
+        public Func<BackupJob, bool> csz;
+
+        public Func<BackupJob, bool> cta;
+
+        internal bool ctb(BackupJob j)
+        {
+            return j.HasObsoleteDriveWait(now);
+        }
+
+        internal void ctc(AppState s)
+        {
+            foreach (BackupJob j in s.Jobs.Where(csz ?? (csz = ctd)))
+            {
+                j.ClearObsoleteDriveWait();
+            }
+        }
+
+        internal bool ctd(BackupJob j)
+        {
+            return j.HasObsoleteDriveWait(now);
+        }
+
+        internal bool cte(BackupJob j)
+        {
+            if (j.PendingCreation == null && !csy.attempted.Contains(j.Id) && csy.csx.ShutdownAllows(j.Id)
+                && BackupEngine.SchedulerRequiresStorage(j, now, state.Settings.Paused, csy.csx.ShutdownQueued(j.Id), csy.csx.ShutdownManual(j.Id))
+                && (!j.IsCloud || (csy.csx.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
+                && (!j.RetryAfter.HasValue || j.RetryAfter <= now))
+            {
+                return true;
+            }
+            return false;
+        }
+
+        internal bool ctf(BackupJob j)
+        {
+            if (j.PendingCreation != null && !csy.initialized.Contains(j.Id) && j.Enabled && !j.Paused
+                && (!j.IsCloud || (csy.csx.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
+                && (!j.RetryAfter.HasValue || j.RetryAfter <= now))
+            {
+                return true;
+            }
+            return false;
+        }
+    }
+
+    private sealed class he
+    {
+        public string id;
+
+        public bool scheduled;
+
+        public BackupEngine ctg;
+
+        public Func<BackupJob, bool> cth;
+
+        public Func<BackupJob, bool> cti;
+
+        internal (string Original, string Resolved) ctk(BoundPath source)
+        {
+            return (source.OriginalPath, ctg.volumes.Resolve(source));
+        }
+    }
+
+    private sealed class hf
+    {
+        public BackupJob job;
+
+        public bool sizeExceeded;
+
+        public CancellationTokenSource linked;
+
+        public CancellationToken ct;
+
+        public he ctm;
+
+        internal void ctn(string line)
+        {
+            ctm.ctg.OnProgress(job.Id, "Backing up", line);
+            if (job.MaximumSnapshotBytes <= 0)
+            {
+                return;
+            }
+            try
+            {
+                using JsonDocument document = JsonDocument.Parse(line);
+                if (ResticClient.Number(document.RootElement, "bytes_done") > job.MaximumSnapshotBytes)
+                {
+                    sizeExceeded = true;
+                    linked.Cancel();
+                }
+            }
+            catch (JsonException)
+            {
+            }
+        }
+    }
+
+    private sealed class hg
+    {
+        public bool shutdownQueued;
+
+        public bool shutdownManual;
+
+        public bool shutdownAllows;
+
+        public bool allowed;
+
+        public string[] internalDirectories;
+
+        public string[] sources;
+
+        public BackupCheckpoint checkpoint;
+
+        public bool? triggerAvailable;
+
+        public DateTimeOffset now;
+
+        public bool fullCheck;
+
+        public bool fullSourceScan;
+
+        public JobTiming timing;
+
+        public hf cto;
+
+        internal void ctp(AppState s)
+        {
+            BackupJob j = s.Jobs.Single(j => j.Id == cto.ctm.id);
+            if (cto.ctm.scheduled)
+            {
+                if (!SchedulerRequiresStorage(j, DateTimeOffset.UtcNow, s.Settings.Paused, shutdownQueued, shutdownManual)
+                    || (j.RetryAfter.HasValue && j.RetryAfter.Value > DateTimeOffset.UtcNow) || !shutdownAllows)
+                {
+                    allowed = false;
+                    return;
+                }
+            }
+            j.Paused = false;
+            j.RunRequested = false;
+        }
+
+        internal bool ctq(string source)
+        {
+            return !internalDirectories.Any(directory => PathSafety.Contains(directory, source));
+        }
+
+        internal bool ctr(string directory)
+        {
+            return sources.Any(source => PathSafety.Contains(source, directory));
+        }
+
+        internal bool cts(Snapshot s)
+        {
+            return s.Scope == checkpoint.Scope || s.Scope == "all";
+        }
+
+        internal bool ctt(Snapshot s)
+        {
+            return s.Id.StartsWith(checkpoint.SnapshotId, StringComparison.Ordinal);
+        }
+
+        internal void ctu(BackupJob j)
+        {
+            if (!checkpoint.Verified)
+            {
+                if (checkpoint.Scope != "large")
+                {
+                    if (j.Schedule?.Mode == "DriveAvailable")
+                    {
+                        j.TriggerDrivePending = false;
+                        j.TriggerDriveWasAvailable = triggerAvailable;
+                    }
+                    j.LastPrimarySuccess = now;
+                    j.NextRunUtc = j.Schedule?.NextAfter(now);
+                }
+                if (fullCheck)
+                {
+                    j.LastFullCheck = now;
+                }
+                if (fullSourceScan)
+                {
+                    if (checkpoint.Scope == "all")
+                    {
+                        j.LastSourceScan = now;
+                    }
+                    if (checkpoint.Scope != "large")
+                    {
+                        j.LastPrimarySourceScan = now;
+                    }
+                    if (checkpoint.Scope != "primary")
+                    {
+                        j.LastLargeSourceScan = now;
+                    }
+                }
+            }
+            j.LastVerified = now;
+            j.StorageWarning = "";
+            if (!checkpoint.EmptySelection)
+            {
+                j.LastSnapshotId = checkpoint.SnapshotId;
+                j.LogicalBytes = checkpoint.Bytes;
+                j.AddedBytes = checkpoint.AddedBytes;
+                j.FileCount = checkpoint.Files;
+            }
+            j.RetryAfter = null;
+            j.LastAlert = null;
+            j.Detail = fullCheck ? "All stored data verified." : "Repository structure verified.";
+        }
+
+        internal void ctv(AppState s)
+        {
+            BackupJob j = s.Jobs.Single(j => j.Id == cto.ctm.id);
+            cto.ct.ThrowIfCancellationRequested();
+            if (j.Paused || cto.ctm.ctg.discardCheckpoint) { throw new OperationCanceledException(cto.ct); }
+            if (j.Status != "Protected") { j.Detail = checkpoint.EmptySelection ? "No files match this scheduled size group. Other saved files are kept." : fullCheck ? "Backup complete; all repository data read and verified." : "Backup complete; repository structure verified."; }
+            j.LastSuccess = DateTimeOffset.UtcNow;
+            timing = timing with { CompletedUtc = j.LastSuccess, Succeeded = true, RepositoryId = j.RepositoryId, SnapshotId = checkpoint.SnapshotId };
+            if (j.SecondaryFrequency.Enabled)
+            {
+                if (checkpoint.Scope is "all" or "large")
+                {
+                    j.LastLargeSuccess = j.LastSuccess;
+                    j.PrimaryRunsSinceLarge = 0;
+                }
+                else
+                {
+                    j.PrimaryRunsSinceLarge = Math.Min(j.PrimaryRunsSinceLarge + 1, 36500);
+                }
+            }
+            j.Checkpoint = null;
+            j.Paused = false;
+            j.Status = "Protected";
+            j.Timings.Add(timing);
+            if (j.Timings.Count > 24)
+            {
+                j.Timings.RemoveRange(0, j.Timings.Count - 24);
+            }
+        }
+    }
+
+    private sealed class hj
+    {
+        public string status;
+
+        public bool paused;
+
+        public hf cty;
+
+        internal void ctz(BackupJob j)
+        {
+            j.Status = status;
+            j.Detail = paused ? "Paused. Resume continues this job using its saved progress." : "Operation interrupted. Saved backup data will be reused on resume.";
+            if (cty.ctm.ctg.discardCheckpoint)
+            {
+                j.Checkpoint = null;
+            }
+            j.RetryAfter = cty.ctm.ctg.discardCheckpoint ? DateTimeOffset.UtcNow.AddMinutes(30) : null;
+        }
+    }
+
+    private sealed class hm
+    {
+        public string title;
+
+        public string outcome;
+
+        public string detail;
+
+        internal bool cud(AppState state)
+        {
+            return state.Maintenance.Journal.LastOrDefault(entry => entry.Source == MaintenanceSetupSource && entry.Title == title)?.Outcome == outcome;
+        }
+
+        internal void cuf(AppState state)
+        {
+            if (cud(state))
+            {
+                return;
+            }
+            MaintenanceJournalKind outcome = this.outcome switch
+            {
+                "Installed" => MaintenanceJournalKind.Completed,
+                "Failed" => MaintenanceJournalKind.Failed,
+                "Declined" => MaintenanceJournalKind.Cancelled,
+                _ => MaintenanceJournalKind.Preparation
+            };
+            MaintenanceJournal.Add(state.Maintenance, outcome, this.outcome, title, detail, "First-launch infrastructure only. Update permissions, backup jobs, schedules and recovery credentials are unchanged.", MaintenanceSetupSource, null, "", Guid.NewGuid().ToString("N"), "");
+        }
+    }
+
+    private sealed class hn
+    {
+        public CancellationToken token;
+
+        public BackupEngine cug;
+
+        public IMaintenanceUpdateAdapter[] adapters;
+    }
+
+    private sealed class ho
+    {
+        public List<MaintenanceUpdateVerification> proofs;
+
+        internal void cui(AppState state)
+        {
+            MaintenanceUpdateQueueState queue = state.Maintenance.UpdateQueue;
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            int resolved = 0;
+            foreach (MaintenanceUpdateVerification proof in proofs)
+            {
+                MaintenanceUpdateItem current = queue.Items.SingleOrDefault(item => item.Candidate.Id == proof.CandidateId);
+                if (current == null || (current.Candidate.Domain != MaintenanceUpdateDomain.Graphics && current.Candidate.Domain != MaintenanceUpdateDomain.Firmware)
+                    || MaintenanceUpdates.Terminal(current.Phase) || MaintenanceUpdates.NeedsVerification(current)
+                    || current.Phase == MaintenanceUpdatePhase.Preparing || current.Candidate.Domain != proof.Domain
+                    || current.Candidate.ProductKey != proof.ProductKey
+                    || current.Candidate.TargetVersion != proof.TargetVersion
+                    || proof.ObservedUtc < current.Candidate.ObservedUtc
+                    || proof.ObservedUtc > now.AddMinutes(5)
+                    || current.VerifiedUtc > proof.ObservedUtc)
+                {
+                    continue;
+                }
+                if (MaintenanceUpdates.ApplyVerification(queue, proof, now))
+                {
+                    resolved++;
+                }
+                if (proof.InventoryComplete && proof.ProductPresent && proof.InstalledVersion.Length > 0)
+                {
+                    current.VerifiedInstalledVersion = proof.InstalledVersion;
+                    current.VerifiedUtc = proof.ObservedUtc;
+                }
+            }
+            MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, "Completed",
+                "Installed driver and firmware versions checked",
+                $"Fresh local version checks resolved {resolved} pending update(s).",
+                "Current installed versions were compared with saved targets. Unconfirmed versions retain their pending findings.",
+                "Local device inventory");
+        }
+    }
+
+    private sealed class hp
+    {
+        public IMaintenanceUpdateAdapter adapter;
+
+        internal bool cuj(MaintenanceUpdateItem item)
+        {
+            return (item.Candidate.Domain == MaintenanceUpdateDomain.Graphics || item.Candidate.Domain == MaintenanceUpdateDomain.Firmware)
+                && adapter.Domains.Contains(item.Candidate.Domain) && !MaintenanceUpdates.Terminal(item.Phase)
+                && !MaintenanceUpdates.NeedsVerification(item) && item.Phase != MaintenanceUpdatePhase.Preparing;
+        }
+    }
+
+    private sealed class hr
+    {
+        public Exception error;
+
+        internal void cul(AppState state)
+        {
+            MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, "Deferred", "Installed device version check deferred", "The local version check did not complete. Saved update findings were retained.", error.GetType().Name, "Local device inventory");
+        }
+    }
+
+    private async Task DiscoverInstalledVersionsAsync(MaintenanceUpdateDomain domain, CancellationToken token, IMaintenanceUpdateAdapter adapter)
+    {
+        bc discovery = new bc();
+        discovery.domain = domain;
+        using CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(token);
+        source.CancelAfter(TimeSpan.FromMinutes(5));
+        using CancellationTokenSource wait = new CancellationTokenSource();
+        Task watcher = null;
+        bool acquired = false;
+        try
+        {
+            try
+            {
+                bd scan = new bd();
+                scan.cep = discovery;
+                lock (catalogLeaseGate)
+                {
+                    if (foregroundWaiting || maintenanceCancellation != null
+                        || machineUpdatePreparation != null || UpdatePending || ShutdownPending || !operation.Wait(0, token))
+                    {
+                        return;
+                    }
+                    machineUpdatePreparation = source;
+                    machineUpdatePreparingDomain = scan.cep.domain;
+                    machineUpdatePreparationNeedsConsent = false;
+                    acquired = true;
+                }
+                AppState state = store.Read();
+                if (EligibleBackupWaiting(state) || RefreshMaintenanceWorkloadStatus().ShouldYield)
+                {
+                    return;
+                }
+                store.UpdateMaintenance(scan.cep.cem);
+                watcher = WatchMachineUpdatePreparationAsync(scan.cep.domain, source, wait.Token, false);
+                using (MaintenanceResourceScope.Enter())
+                {
+                    scan.report = await adapter.DiscoverAsync(
+                        scan.cep.domain,
+                        state.Maintenance.UpdateQueue.Items.Where(scan.cep.cen).ToArray(),
+                        source.Token);
+                }
+                source.Token.ThrowIfCancellationRequested();
+                if (scan.report.Domain != scan.cep.domain)
+                {
+                    throw new InvalidDataException("The update adapter reported a different category.");
+                }
+                store.UpdateMaintenance(scan.ceq);
+                MaintenanceChanged();
+            }
+            catch (OperationCanceledException) when (source.IsCancellationRequested)
+            {
+            }
+            catch (Exception error) when (error is not OutOfMemoryException and not StackOverflowException)
+            {
+                store.UpdateMaintenance(discovery.ceo);
+                MaintenanceChanged();
+            }
+        }
+        finally
+        {
+            wait.Cancel();
+            if (watcher != null)
+            {
+                try
+                {
+                    await watcher;
+                }
+                catch (OperationCanceledException) when (wait.IsCancellationRequested)
+                {
+                }
+            }
+            lock (catalogLeaseGate)
+            {
+                if (ReferenceEquals(machineUpdatePreparation, source))
+                {
+                    machineUpdatePreparation = null;
+                    machineUpdatePreparingDomain = null;
+                    machineUpdatePreparationNeedsConsent = false;
+                }
+                if (acquired)
+                {
+                    operation.Release();
+                }
+            }
+        }
+    }
+}

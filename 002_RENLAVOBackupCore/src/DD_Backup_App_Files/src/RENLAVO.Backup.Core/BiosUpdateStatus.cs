@@ -1,0 +1,11 @@
+namespace RENLAVO.Backup.Core;
+
+/// <summary>Lifecycle state of a BIOS update.</summary>
+public enum BiosUpdateStatus
+{
+    UsbPrepared,
+    AwaitingRestart,
+    Installed,
+    NotInstalled,
+    Cancelled
+}

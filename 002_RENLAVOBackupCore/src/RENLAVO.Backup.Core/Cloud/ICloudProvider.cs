@@ -1,0 +1,3 @@
+namespace RENLAVO.Backup.Core;
+
+public sealed record CloudQuota(long? Total, long? Used, long? Free);

@@ -1,0 +1,3 @@
+namespace RENLAVO.Backup.PackageMaintenance;
+
+public enum ReviewedPackageInstaller { WindowsMsi, InnoSetup, VisualStudioServicing, GitHubDesktopUpdater }

@@ -1,0 +1,4 @@
+namespace RENLAVO.Backup.Core;
+
+
+public sealed record LocalAlert(string Title, string Message);

@@ -1,0 +1,21 @@
+using Microsoft.Win32;
+namespace RENLAVO.Backup.Core;
+public enum BiosProtectionState
+{
+	Off,
+	On,
+	Unknown
+}
+internal enum BiosRestartResult
+{
+	Accepted,
+	UnsupportedFirmwareSetup = 40,
+	Power = 41,
+	Board = 42,
+	EncryptionUnknown = 43,
+	RecoveryKeyRequired = 44,
+	SuspensionFailed = 45,
+	RecoveryFailed = 46,
+	Rejected = 47,
+	Busy = 48
+}

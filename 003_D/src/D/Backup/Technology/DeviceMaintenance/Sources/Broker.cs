@@ -1,0 +1,17 @@
+using System.Text.Json;
+using RENLAVO.Backup.Core;
+using Diagnostics = System.Diagnostics.Process;
+namespace RENLAVO.Backup.DeviceMaintenance;
+public enum DeviceBrokerOperation
+{
+	Prepare,
+	Commit,
+	Status,
+	CancelPreparation,
+	Probe
+}
+public enum DeviceBrokerKind
+{
+	WindowsDevice,
+	Package
+}

@@ -1,0 +1,6 @@
+namespace RENLAVO.Backup.App;
+
+public sealed class CloudQuestionDialog : FormDialog
+{
+    public string? Answer { get; private set; }
+}
