@@ -40,7 +40,7 @@ public sealed partial class BackupEngine
             if (text == "dir")
             {
                 if (cow.pending.Count < MaintenanceSampleNodes && !cow.visited.Contains(value))
-                    cow.pending.Enqueue(value, cow.cor(value));
+                    cow.pending.Enqueue(value, cow.PathKey(value));
                 return;
             }
             if (text == "file" && root.TryGetProperty("size", out var size) && size.TryGetInt64(out var bytes)
@@ -177,77 +177,5 @@ public sealed partial class BackupEngine
         public string jobId;
         public Func<BackupJob, bool> matches;
         internal bool Matches(BackupJob j) => j.PendingCreation is null && (jobId is null || j.Id == jobId);
-    }
-
-    private sealed partial class MaintenanceRun
-    {
-        public BackupJob current;
-        public BackupJob job;
-        public HashSet<string> protectedSnapshots;
-        public bool fullyVerified;
-        public BackupEngine engine;
-        public string path;
-        public AppSettings settings;
-        public CancellationToken token;
-        public List<Snapshot> snapshots;
-        public long used;
-        public string message;
-        public Snapshot[] expired;
-        public int removedForSpace;
-        public Func<Snapshot, bool> isLatest;
-        public Action<BackupJob> markProtected;
-        internal bool IsLatest(Snapshot s) => current.LastSnapshotId.Length >= 8 && s.Id.StartsWith(current.LastSnapshotId, StringComparison.Ordinal);
-        internal IEnumerable<Snapshot> ExpiredIn(IGrouping<string, Snapshot> g) => VersionRetention.Expired(g, job.Retention, DateTimeOffset.UtcNow);
-        internal bool IsUnprotected(Snapshot s) => !protectedSnapshots.Contains(s.Id);
-        internal async Task VerifyLatestCatalogAsync()
-        {
-            await engine.CheckSnapshot(job, path, settings, current.LastSnapshotId, token).ConfigureAwait(false);
-            var snapshot = current.LastSnapshotId;
-            var catalog = FileVersionCatalog.Open(engine.CatalogPath(current.Id), false);
-            try
-            {
-                var verified = catalog is not null && engine.VerifyCatalogSample(job, path, settings, catalog, snapshot, false, token);
-                if (!verified)
-                {
-                    await engine.WriteCatalogAsync(engine.CatalogPath(current.Id), current.Id, path, settings, snapshot, token, false).ConfigureAwait(false);
-                    catalog?.Dispose();
-                    catalog = FileVersionCatalog.Open(engine.CatalogPath(current.Id), false);
-                    if (catalog is null || !engine.VerifyCatalogSample(job, path, settings, catalog, snapshot, false, token))
-                        throw new IOException("The Change History could not be verified for this version.");
-                }
-            }
-            finally { catalog?.Dispose(); }
-        }
-        internal async Task ForgetAsync(IReadOnlyList<Snapshot> selected)
-        {
-            if (selected.Count == 0) return;
-            await VerifyLatestCatalogAsync();
-            if (selected.Any(s => protectedSnapshots.Contains(s.Id))) throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
-            engine.Status(job.Id, "Maintaining", "Removing older backup versions and reclaiming their unused storage.");
-            foreach (var batch in selected.Chunk(100))
-            {
-                var latest = await engine.Snapshots(job, path, settings, token, false);
-                var owned = latest.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
-                if (!protectedSnapshots.IsSubsetOf(owned) || batch.Any(s => !owned.Contains(s.Id))) throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
-                ResticClient.RequireSuccess(await engine.restic.RunAsync(job, path, settings, ["forget", .. batch.Select(s => s.Id)], token));
-            }
-            var reclaimAll = job.Retention.Mode is not "legacy" || job.SecondaryFrequency.Enabled || job.MaximumStorageBytes != 0;
-            IReadOnlyList<string> pruneArgs = reclaimAll
-                ? ["prune", "--max-unused", "0"]
-                : ["prune", "--max-unused", "5%", "--max-repack-size", "256M"];
-            ResticClient.RequireSuccess(await engine.restic.RunAsync(job, path, settings, pruneArgs, token));
-            snapshots.RemoveAll(s => selected.Any(e => e.Id == s.Id));
-        }
-        internal bool IsProtected(Snapshot s) => protectedSnapshots.Contains(s.Id);
-        internal void SetStoredBytes(BackupJob j) => j.StoredBytes = used;
-        internal bool IsRemovable(Snapshot s) => !protectedSnapshots.Contains(s.Id);
-        internal void RecordStoredBytes(BackupJob j) => j.StoredBytes = used;
-        internal void UpdateStoredBytes(BackupJob j) => j.StoredBytes = used;
-        internal void MarkProtected(BackupJob j)
-        {
-            j.StoredBytes = used; j.Status = "Protected"; j.StorageWarning = message;
-            if (expired.Length + removedForSpace > 0) j.LastMaintenance = DateTimeOffset.UtcNow;
-            j.Detail = "Backup complete; saved versions verified.";
-        }
     }
 }

@@ -9,6 +9,9 @@ public sealed partial class BackupEngine : IDisposable
 {
     private sealed partial class gm
     {
+        public BackupEngine crj; public BackupJob job; public string path; public AppSettings settings; public CancellationToken token;
+        public bool fullyVerified; public HashSet<string> protectedSnapshots;
+
         internal async Task EnsureFullVerificationAsync()
         {
             if (fullyVerified)
@@ -334,6 +337,135 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
+    public async Task RunBackupAsync(string id, CancellationToken token = default, bool scheduled = false)
+    {
+        if (!await EnterForegroundAsync(token)) return;
+        var run = new hg { cto = new hf { ctm = new he { id = id, scheduled = scheduled, ctg = this } }, allowed = true,
+            shutdownQueued = ShutdownQueued(id), shutdownManual = ShutdownManual(id), shutdownAllows = ShutdownAllows(id) };
+        using var linked = run.cto.linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+        run.cto.ct = linked.Token;
+        IDisposable? connection = null;
+        Task? clock = null;
+        try
+        {
+            var manual = !scheduled || Job(id).RunRequested;
+            store.Update(run.ctp);
+            if (!run.allowed) return;
+            ApplyNextRunSources(id);
+            connection = UseJobCloudConnection(id, out run.cto.job);
+            var job = run.cto.job;
+            var settings = store.Read().Settings;
+            run.now = DateTimeOffset.UtcNow;
+            run.triggerAvailable = job.Schedule?.Mode == "DriveAvailable" ? TriggerIsAvailable(job.Schedule) : null;
+            var due = job.LastFullCheck is null || run.now - job.LastFullCheck > TimeSpan.FromDays(AutomaticResources.VerificationIntervalDays(settings, job));
+            var secondary = job.SecondaryFrequency;
+            var checkpoint = run.checkpoint = job.Checkpoint ?? new BackupCheckpoint
+            {
+                FullCheck = due, FullSourceScan = due,
+                Scope = !secondary.Enabled || (secondary.InclusionMode == "Weekdays" ? secondary.Weekdays.Contains((int)DateTime.Now.DayOfWeek)
+                    : job.PrimaryRunsSinceLarge + 1 >= secondary.EveryNthRun) ? "all" : "primary",
+            };
+            (run.fullCheck, run.fullSourceScan) = (checkpoint.FullCheck, checkpoint.FullSourceScan);
+            lock (progressGate) { activeJobId = id; activeCheckpoint = checkpoint; activeProgress = new JobRunProgress(job, checkpoint); discardCheckpoint = false; }
+            lock (shutdownGate) { activeBackupAttempt = true; activeBackupManual = manual; }
+            activeCancellation = linked;
+            clock = ProgressClock(linked.Token);
+            Status(id, "Preparing", "Checking the backup repository.");
+            var path = await ValidateRepository(job, settings, linked.Token);
+            if (checkpoint.SnapshotId.Length == 0 && !checkpoint.EmptySelection)
+            {
+                var mounts = job.Sources.Select(run.cto.ctm.ctk).ToArray();
+                run.internalDirectories = job.IsCloud ? [store.DirectoryPath] : [store.DirectoryPath, path];
+                run.sources = [.. mounts.Select(m => m.Resolved).Where(run.ctq)];
+                var parent = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.cts);
+                var work = Path.Combine(store.DirectoryPath, "selection-work");
+                PathSafety.NoReparseAncestors(work);
+                Directory.CreateDirectory(work);
+                var excludes = Path.Combine(work, "backup-" + checkpoint.RunId + ".txt");
+                await File.WriteAllLinesAsync(excludes, FolderSelection.RemapTreePatterns(job.Excludes, mounts)
+                    .Concat(run.internalDirectories.Where(run.ctr).Select(BackupCatalogExclusion)), linked.Token);
+                var limit = new[] { job.MaximumFileBytes, checkpoint.Scope == "primary" ? secondary.ThresholdBytes : 0 }.Where(b => b > 0).DefaultIfEmpty().Min();
+                Status(id, "Backing up", "Saving new and changed files.");
+                try
+                {
+                    ResticClient.RequireSuccess(await restic.RunAsync(job, path, settings, ["backup", "--tag", job.Tag,
+                        "--tag", BackupSelection.ScopeTagPrefix + checkpoint.Scope, "--exclude-file", excludes,
+                        .. limit > 0 ? new[] { "--exclude-larger-than", limit.ToString(System.Globalization.CultureInfo.InvariantCulture) } : [],
+                        .. parent is null ? [] : new[] { "--parent", parent.Id }, .. checkpoint.FullSourceScan ? new[] { "--force" } : [],
+                        .. job.UseVss && OperatingSystem.IsWindows() ? new[] { "--use-fs-snapshot" } : [], .. run.sources], linked.Token, line =>
+                    {
+                        run.cto.ctn(line);
+                        if (!line.Contains("\"summary\"", StringComparison.Ordinal)) return;
+                        using var summary = JsonDocument.Parse(line);
+                        lock (progressGate)
+                        {
+                            checkpoint.SnapshotId = summary.RootElement.GetProperty("snapshot_id").GetString() ?? "";
+                            checkpoint.Files = ResticClient.Number(summary.RootElement, "total_files_processed");
+                            checkpoint.Bytes = ResticClient.Number(summary.RootElement, "total_bytes_processed");
+                            checkpoint.AddedBytes = ResticClient.Number(summary.RootElement, "data_added");
+                        }
+                    }));
+                }
+                catch (OperationCanceledException) when (run.cto.sizeExceeded)
+                {
+                    throw new IOException("This backup is larger than its snapshot size limit. No incomplete version was counted.");
+                }
+                finally { File.Delete(excludes); }
+                if (checkpoint.SnapshotId.Length == 0) throw new IOException("The backup engine did not report the saved version.");
+                SaveCheckpoint();
+            }
+            if (!checkpoint.Verified)
+            {
+                Status(id, "Verifying", checkpoint.FullCheck ? "Reading and verifying all stored data." : "Checking repository structure.");
+                await CheckRepositoryHealthAsync(job, path, settings, checkpoint.FullCheck, linked.Token, true);
+                var saved = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.ctt)
+                    ?? throw new IOException("The new backup version could not be found. It was not counted as successful.");
+                run.now = DateTimeOffset.UtcNow;
+                ChangeJob(id, j => { run.ctu(j); j.LastVerifiedSnapshotId = saved.Id; });
+                lock (progressGate) { checkpoint.Verified = true; checkpoint.FullDataVerified = checkpoint.FullCheck; }
+                SaveCheckpoint();
+            }
+            Status(id, "Maintaining", "Applying the version retention policy.");
+            if (job.Retention.Mode is "files" or "automatic") await MaintainFileVersions(Job(id), path, settings, checkpoint.FullDataVerified, linked.Token);
+            else await MaintainVersions(Job(id), path, settings, checkpoint.FullDataVerified, linked.Token);
+            lock (progressGate) { run.timing = activeProgress!.Complete(); activeCheckpoint = null; }
+            store.Update(run.ctv);
+            store.Record(id, job.Name, "Backup", "Success", Job(id).Detail);
+            ShutdownAttemptFinished(id, BackupAttemptOutcome.Success);
+            RestoreCatalogRefreshRequested?.Invoke();
+        }
+        catch (OperationCanceledException)
+        {
+            var paused = Job(id).Paused;
+            if (!discardCheckpoint) SaveCheckpoint();
+            ChangeJob(id, new hj { cty = run.cto, paused = paused, status = paused ? "Paused" : discardCheckpoint ? "Cancelled" : "Interrupted" }.ctz);
+            ShutdownAttemptFinished(id, BackupAttemptOutcome.Cancelled);
+        }
+        catch (Exception ex)
+        {
+            await ReportFailure(Job(id), ex is MissingDriveException ? "Waiting for drive" : "Error", ex.Message, CancellationToken.None);
+            ShutdownAttemptFinished(id, BackupAttemptOutcome.Failed);
+        }
+        finally
+        {
+            linked.Cancel();
+            if (clock is not null) await clock;
+            lock (progressGate) { activeJobId = null; activeCheckpoint = null; activeProgress = null; discardCheckpoint = false; }
+            lock (shutdownGate) activeBackupAttempt = activeBackupManual = false;
+            activeCancellation = null;
+            connection?.Dispose();
+            operation.Release();
+            Changed?.Invoke();
+        }
+    }
+
+    public void Dispose()
+    {
+        CancelShutdown();
+        Cancel();
+        foreach (var gate in new[] { operation, catalogPass, maintenancePass, maintenanceAssessment, machineUpdatePass, biosWorkflow, biosProofGate }) gate.Dispose();
+    }
+
     private sealed class hm
     {
         public string title;
@@ -385,7 +517,7 @@ public sealed partial class BackupEngine : IDisposable
             foreach (MaintenanceUpdateVerification proof in proofs)
             {
                 MaintenanceUpdateItem current = queue.Items.SingleOrDefault(item => item.Candidate.Id == proof.CandidateId);
-                if (current == null || (current.Candidate.Domain != MaintenanceUpdateDomain.Graphics && current.Candidate.Domain != MaintenanceUpdateDomain.Firmware)
+                if (current == null || (current.Candidate.Domain != MaintenanceUpdateDomain.Drivers && current.Candidate.Domain != MaintenanceUpdateDomain.Firmware)
                     || MaintenanceUpdates.Terminal(current.Phase) || MaintenanceUpdates.NeedsVerification(current)
                     || current.Phase == MaintenanceUpdatePhase.Preparing || current.Candidate.Domain != proof.Domain
                     || current.Candidate.ProductKey != proof.ProductKey
@@ -420,7 +552,7 @@ public sealed partial class BackupEngine : IDisposable
 
         internal bool cuj(MaintenanceUpdateItem item)
         {
-            return (item.Candidate.Domain == MaintenanceUpdateDomain.Graphics || item.Candidate.Domain == MaintenanceUpdateDomain.Firmware)
+            return (item.Candidate.Domain == MaintenanceUpdateDomain.Drivers || item.Candidate.Domain == MaintenanceUpdateDomain.Firmware)
                 && adapter.Domains.Contains(item.Candidate.Domain) && !MaintenanceUpdates.Terminal(item.Phase)
                 && !MaintenanceUpdates.NeedsVerification(item) && item.Phase != MaintenanceUpdatePhase.Preparing;
         }

@@ -52,6 +52,23 @@ public sealed partial class BackupEngine
         }).OrderByDescending(x => x.Time).ToList();
     }
 
+    async Task<string> ReadRepositoryId(BackupJob job, string path, AppSettings settings, CancellationToken token)
+    {
+        var result = await restic.RunAsync(job, path, settings, ["cat", "config"], token); ResticClient.RequireSuccess(result);
+        using var document = JsonDocument.Parse(result.Output);
+        var id = document.RootElement.GetProperty("id").GetString() ?? "";
+        return Regex.IsMatch(id, "\\A[a-f0-9]{64}\\z", RegexOptions.CultureInvariant) ? id : throw new InvalidDataException("The repository identity is invalid.");
+    }
+
+    async Task<string> ValidateRepository(BackupJob job, AppSettings settings, CancellationToken token)
+    {
+        var path = job.IsCloud ? CloudService.Repository(job) : volumes.Resolve(job.Destination);
+        if (!job.IsCloud) PathSafety.NoReparseAncestors(path);
+        if (await ReadRepositoryId(job, path, settings, token) != job.RepositoryId)
+            throw new IOException("This location contains a different repository.");
+        return path;
+    }
+
     public Task<List<Snapshot>> ListSnapshotsAsync(string id, CancellationToken token) => RepositoryOperation(id, (j,p,s,ct)=>Snapshots(j,p,s,ct), token);
     async Task<Snapshot> CheckSnapshot(BackupJob job, string path, AppSettings settings, string snapshot, CancellationToken token)
     {
@@ -147,7 +164,7 @@ public sealed partial class BackupEngine
                 {
                     var scope = index.Item;
                     if (type == "dir" && path is not null && path == scope.RelativePath)
-                        scopes[index.Index] = scope with { Root = new SnapshotFile(name, type, path) };
+                        scopes[index.Index] = scope with { Root = new SnapshotFile(path, type, 0) };
                     else if (scope.RelativeContains(path, type))
                     {
                         scope.MarkRestorableDescendant(path);
@@ -173,7 +190,7 @@ public sealed partial class BackupEngine
         try
         {
             activeCancellation = linked;
-            using var _ = UseCloudConnection(cloudConnectionId); Changed?.Invoke();
+            using var use = UseCloudConnection(cloudConnectionId); Changed?.Invoke();
             var job = new BackupJob { Name = name, ProtectedPassword = SecretProtection.Protect(password), Enabled = false, Status = "Recovery only", Detail = "Existing repository connected for browsing and verified restore." };
             if (cloudConnectionId.Length > 0)
             {
@@ -214,7 +231,6 @@ public sealed partial class BackupEngine
         }
     }
 
-    public RestoreCatalog RestoreCatalog { get; }
     public event Action? RestoreCatalogChanged;
     public event Action? RestoreCatalogRefreshRequested;
 
@@ -236,6 +252,59 @@ public sealed partial class BackupEngine
     static CloudConnection? FindConnectedAccount(AppState state, BackupJob job) => state.CloudConnections
         .FirstOrDefault(account => account.Id == job.CloudConnectionId && account.Enabled &&
             !string.IsNullOrEmpty(account.ProtectedConfigPassword));
+
+    public async Task<CloudQuota> ReadCloudQuotaAsync(string id, CancellationToken token)
+    {
+        if (cloud is null) throw new IOException("Cloud storage is not configured.");
+        using var _ = UseCloudConnection(id);
+        return await cloud.GetQuotaAsync(id, token);
+    }
+
+    /// <summary>Removes the saved sign-in only; backup jobs and cloud files are kept for a later reconnection.</summary>
+    public void DisconnectCloudConnection(string id)
+    {
+        lock (cloudConnectionGate)
+        {
+            CheckConnectionManagementAvailable();
+            if (cloudConnectionUsers.ContainsKey(id))
+                throw new InvalidOperationException("Job pending. This connection is in use; wait for its operation to finish.");
+            if (cloud is null) throw new IOException("Cloud storage is not configured.");
+            var config = cloud.ConfigPath(id);
+            PathSafety.NoReparseAncestors(config);
+            File.Delete(config);
+            store.Update(s =>
+            {
+                var connection = s.CloudConnections.Single(c => c.Id == id);
+                connection.Enabled = false; connection.ProtectedConfigPassword = ""; connection.Status = "Not connected";
+            });
+        }
+        Changed?.Invoke();
+    }
+
+    async Task<(RestoreObservation Observed, bool Changed)> RefreshRestoreCatalog(BackupJob job, string? path, CloudConnection? connection, CancellationToken token)
+    {
+        var settings = store.Read().Settings;
+        path ??= CloudService.Repository(job);
+        if (!job.IsCloud && LocalDirectoryAbsent(path)) return (OfflineDrive, false);
+        try { if (await ReadRepositoryId(job, path, settings, token) != job.RepositoryId) return (InvalidRepository, false); }
+        catch (ResticException) { return (Unreadable, false); }
+        var snapshots = await Snapshots(job, path, settings, token, true);
+        var changed = SetRestorePresence(job, snapshots.Count == 0);
+        try
+        {
+            using var writer = RestoreCatalog.BeginRefresh(job, snapshots, token);
+            foreach (var roots in writer.MissingRoots.Chunk(128))
+            {
+                using var stream = new TreeCatalogStream(new TreeCollector { writer = writer }.AddTree, roots, token);
+                ResticClient.RequireSuccess(await restic.RunAsync(job, path, settings, ["cat", "dd-tree-stream", string.Join(',', roots)], token, stream.ReadLine));
+                stream.Complete();
+            }
+            changed |= writer.HasChanges;
+            writer.Commit();
+        }
+        catch (Exception ex) when (ex is ResticException or InvalidDataException) { return (CatalogWarning, changed); }
+        return (new(RestoreRepositoryHealth.Available, snapshots.Count == 0 ? "No backup versions are stored yet." : "Ready to restore.", snapshots.Count > 0), changed);
+    }
 
     void PublishRestoreStatus(string id, RestoreObservation observed, bool changed = false)
     {

@@ -325,7 +325,7 @@ public sealed partial class BackupEngine
     {
         var choices = await biosPlatform.ListUsbChoicesAsync(token);
         if (!choices.Any(c =>
-                c.DeviceIdentity is { SourceDisk: false, SystemDisk: false, SizeBytes: <= UInt64.MaxValue / 2 }
+                c.DeviceIdentity is not null
             ))
             return choices;
         var protectedVolumes = store
@@ -346,7 +346,6 @@ public sealed partial class BackupEngine
         return choices.Select(c =>
             c.DeviceIdentity is not null
             && c.EligibleDrive is not null
-            && c.EligibleDrive.LetterSelections.Count == 0
             && !protectedVolumes.Contains(c.EligibleDrive.VolumeId)
                 ? c
                 : c with { EligibleDrive = null }

@@ -14,7 +14,7 @@ public sealed class ReviewedPackageRecipe
     public IReadOnlyList<string> ExtraArguments { get; }
     public Guid? MsiUpgradeCode { get; }
     public bool UserInnoAllowed { get; }
-    public bool NativeUpdater => Installer is ReviewedPackageInstaller.Mullvad or ReviewedPackageInstaller.GitHubDesktopUpdater;
+    public bool NativeUpdater => Installer is ReviewedPackageInstaller.VisualStudioServicing or ReviewedPackageInstaller.GitHubDesktopUpdater;
     public bool UserScopeAllowed => UserInnoAllowed || Installer == ReviewedPackageInstaller.GitHubDesktopUpdater;
     public string ReviewSource { get; }
 
@@ -33,5 +33,5 @@ public sealed class ReviewedPackageRecipe
     }
 
     public bool AcceptsPublisher(string publisher) => Publishers.Contains(publisher, StringComparer.Ordinal);
-    public string Extension => Installer == ReviewedPackageInstaller.Msi ? ".msi" : ".exe";
+    public string Extension => Installer == ReviewedPackageInstaller.WindowsMsi ? ".msi" : ".exe";
 }

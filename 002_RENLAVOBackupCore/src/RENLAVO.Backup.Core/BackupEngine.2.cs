@@ -72,6 +72,14 @@ public sealed partial class BackupEngine
         var full = catalog.Single(s => s.Snapshot.Id == newest.Id).Files;
         var protectedCopies = groups.GroupBy(g => (g.Path, g.Type)).Select(version => version.OrderBy(g => g.DiscoveredAt).Last()).Select(VersionKey)
             .ToHashSet(StringComparer.Ordinal);
+        var scope = new bv { cgw = this, job = job, repository = repository, settings = settings, token = token, catalog = catalog, groups = groups, newest = newest, protectedCopies = protectedCopies };
+        async Task RemoveGroups(IReadOnlyCollection<FileVersionGroup> selected)
+        {
+            scope.fullyVerified = fullyVerified;
+            await scope.RemoveVersionsAsync(selected);
+            (fullyVerified, removed) = (scope.fullyVerified, scope.removed);
+        }
+        Task DeleteUnreferencedData() => new CleanupScope { engine = this, job = job, repository = repository, settings = settings, token = token, catalog = catalog, newest = newest }.CleanupBoundaryAsync();
 
         if (job.Retention.Mode == "files" && job.Retention.Enabled)
         {
@@ -121,6 +129,87 @@ public sealed partial class BackupEngine
     }
 
     public string? ActiveJobId => activeJobId;
+    static readonly TimeSpan ResourceMaintenance = TimeSpan.FromDays(1);
+    private BackupJob Job(string id) => store.Read().Jobs.Single(j => j.Id == id);
+
+    private void ChangeJob(string id, Action<BackupJob> change)
+    {
+        store.Update(s => change(s.Jobs.Single(j => j.Id == id)));
+        Changed?.Invoke();
+    }
+
+    private void Status(string id, string status, string detail)
+    {
+        ChangeJob(id, j => { j.Status = status; j.Detail = detail; });
+        ProgressPhase(id, status);
+    }
+
+    // Restic's JSON status lines feed the active run's progress; other lines are ignored.
+    private void OnProgress(string id, string phase, string line)
+    {
+        try
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(line);
+            var root = document.RootElement;
+            if (!root.TryGetProperty("message_type", out var type) || type.GetString() != "status") return;
+            lock (progressGate)
+                if (id == activeJobId && activeCheckpoint?.Phase == phase)
+                    activeProgress?.Read(root.TryGetProperty("percent_done", out var done) ? done.GetDouble() : null,
+                        ResticClient.Number(root, "files_done"), ResticClient.Number(root, "bytes_done"),
+                        ResticClient.Number(root, "total_files"), ResticClient.Number(root, "total_bytes"));
+        }
+        catch (System.Text.Json.JsonException) { }
+    }
+
+    private async Task ReportFailure(BackupJob job, string status, string message, CancellationToken token)
+    {
+        var current = Job(job.Id);
+        var now = DateTimeOffset.UtcNow;
+        ChangeJob(job.Id, j =>
+        {
+            j.Status = status; j.Detail = message; j.LastAlert ??= now;
+            if (status != "Waiting for drive") j.RetryAfter = now.AddMinutes(30);
+        });
+        if (current.Status != status || current.Detail != message) store.Record(job.Id, job.Name, "Backup", status, message);
+        if (current.LastAlert is not null) return;
+        Alert?.Invoke(new LocalAlert("RENLAVO Backup · " + job.Name, message));
+        try { await publisher.SendAsync(store.Read().Settings.Viber, "RENLAVO Backup · " + job.Name + ": " + message, token); }
+        catch (Exception error) when (error is HttpRequestException or IOException or InvalidOperationException) { }
+    }
+
+    public void ReportSystemError(Exception error)
+    {
+        store.Record("", "RENLAVO Backup", "System", "Error", error.Message);
+        var now = DateTimeOffset.UtcNow;
+        if (now - lastSystemAlert < TimeSpan.FromHours(1)) return;
+        lastSystemAlert = now;
+        Alert?.Invoke(new LocalAlert("RENLAVO Backup", error.Message));
+    }
+
+    public void UpdateSettings(AppSettings settings)
+    {
+        store.Update(s => s.Settings = settings);
+        Changed?.Invoke();
+    }
+
+    public void SetEnabled(string id, bool enabled)
+    {
+        CheckNotDeleting(Job(id));
+        ChangeJob(id, j => j.Enabled = enabled);
+    }
+
+    /// <summary>A run cut off by a crash or power loss keeps its checkpoint and is resumed by the scheduler.</summary>
+    public void RecoverInterruptedState()
+    {
+        store.Update(s =>
+        {
+            foreach (var j in s.Jobs.Where(j => j.Status is "Preparing repository" or "Preparing" or "Checking limits" or "Backing up" or "Verifying" or "Maintaining"))
+            {
+                j.Status = j.Paused ? "Paused" : j.PendingCreation is not null ? "Queued" : "Interrupted";
+                j.Detail = j.PendingCreation is not null ? "Repository creation is saved and will resume." : "Operation interrupted. Saved backup data will be reused on resume.";
+            }
+        });
+    }
     public void SetJobIcon(string id, string? icon) => ChangeJob(id, j =>
     {
         var automatic = DestinationIcons.Automatic(j);
@@ -343,6 +432,12 @@ public sealed partial class BackupEngine
             SecondaryFrequency = SecondaryFrequency.Normalize(secondary ?? new(), schedule, minutes)
         };
         return job;
+    }
+
+    private static void ValidateSelection(int minutes, long maximumFileBytes, long maximumSnapshotBytes)
+    {
+        if (minutes is < 1 or > 525_600) throw new ArgumentException("Enter a backup interval of 1–525600 whole minutes.");
+        if (maximumFileBytes < 0 || maximumSnapshotBytes < 0) throw new ArgumentException("Use 0 for unlimited, or a positive size limit.");
     }
 
     // Same resolved machine volume: overlap when (including the empty/root share) one relative path contains the

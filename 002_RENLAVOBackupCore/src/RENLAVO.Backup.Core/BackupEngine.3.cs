@@ -58,6 +58,44 @@ public sealed partial class BackupEngine
         return false;
     }
 
+    private static long InspectMaintenanceSampleFiles(string directory, MaintenanceRequest request)
+    {
+        if (File.ReadAllText(Path.Combine(directory, MaintenanceOwnerFile)).Trim() != request.OwnershipToken)
+            throw new InvalidDataException("The maintenance workspace is not owned by this recovery drill.");
+        var entries = new DirectoryInfo(directory).EnumerateFileSystemInfos("*",
+            new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }).Take(MaintenanceCleanupFileLimit + 1).ToArray();
+        var bytes = entries.OfType<FileInfo>().Sum(f => f.Length);
+        if (entries.Length > MaintenanceCleanupFileLimit || bytes > MaintenanceCleanupByteLimit ||
+            entries.Any(e => e.Attributes.HasFlag(FileAttributes.ReparsePoint)))
+            throw new InvalidDataException("The maintenance workspace contains unknown, linked or oversized content.");
+        return bytes;
+    }
+
+    private MaintenanceEvidence CleanMaintenanceWorkspaces()
+    {
+        var root = Path.Combine(store.DirectoryPath, "maintenance-work");
+        var terminal = store.Read().Maintenance.Requests.Where(r => r.Kind == MaintenanceActionKind.TestRestore && !PendingMaintenance(r)
+            && r.State is not (MaintenanceRequestState.Queued or MaintenanceRequestState.Running)).OrderByDescending(r => r.Sequence).ToArray();
+        int removed = 0, start = terminal.Length == 0 ? 0 : maintenanceCleanupCursor % terminal.Length;
+        long bytes = 0;
+        for (var offset = 0; offset < Math.Min(MaintenanceCleanupScanLimit, terminal.Length) && removed < MaintenanceCleanupWorkspaceLimit; offset++)
+        {
+            var request = terminal[(start + offset) % terminal.Length];
+            maintenanceCleanupCursor = start + offset + 1;
+            var directory = Path.Combine(root, request.Id);
+            try
+            {
+                PathSafety.NoReparseAncestors(directory);
+                bytes += InspectMaintenanceSampleFiles(directory, request);
+                Directory.Delete(directory, true);
+                removed++;
+            }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Security.SecurityException) { }
+        }
+        return new() { Kind = MaintenanceActionKind.CleanTemporaryFiles, FileCount = removed, Bytes = bytes,
+            Scope = $"Removed {removed} owned recovery-drill workspaces ({bytes:N0} bytes). Unknown files, reparse paths and other folders were refused." };
+    }
+
     internal IReadOnlyList<MaintenanceFinding> AssessMaintenanceCapacity(AppState state, DateTimeOffset now)
     {
         var findings = new List<MaintenanceFinding>();
@@ -108,7 +146,7 @@ public sealed partial class BackupEngine
                 var available = info.AvailableFreeSpace;
                 var total = info.TotalSize;
                 var jobs = volume.Select(v => v.Job).ToArray();
-                var reserve = jobs.Max(j => CapacityProjector.WorkingSetReserve(total, j.SpaceReserve));
+                var reserve = jobs.Max(j => AutomaticResources.FreeSpaceReserve(state.Settings, j, total));
                 var added = 0L;
                 foreach (var job in jobs.Where(j => j.CompletedRuns > 0))
                     added = job.AddedBytes > long.MaxValue - added ? long.MaxValue : added + Math.Max(0L, job.AddedBytes);
@@ -183,6 +221,36 @@ public sealed partial class BackupEngine
                 review.SourceUri, review.SourceObservedUtc, "", "", suggestionId);
         });
         MaintenanceChanged();
+    }
+
+    public void RecordMaintenanceGuidanceOpenResult(string suggestionId, bool opened)
+    {
+        var suggestion = MaintenanceDiscovery.Current(store.Read().Maintenance.Suggestions).SingleOrDefault(s => s.Id == suggestionId)
+            ?? throw new ArgumentException("Select a saved system suggestion.");
+        RecordGuidanceOpenResult(suggestion.SourceUri, opened, suggestion.ObservedUtc, suggestionId);
+    }
+
+    public void RecordMaintenanceSystemGuidanceOpenResult(string code, bool opened) =>
+        RecordGuidanceOpenResult(code == "system" ? "ms-settings:windowsupdate" : code, opened);
+
+    public void RecordMaintenanceBiosProcedureOpenResult(bool opened) =>
+        RecordGuidanceOpenResult("Official ASUS BIOS update procedure", opened);
+
+    private void RecordGuidanceOpenResult(string source, bool opened, DateTimeOffset? observedUtc = null, string suggestionId = "")
+    {
+        store.UpdateMaintenance(s => MaintenanceJournal.Add(s.Maintenance, MaintenanceJournalKind.Preparation,
+            opened ? "Opened" : "Open failed", "Official maintenance guidance",
+            opened ? "Windows accepted the official guidance link. No update was installed and no restart was requested."
+                   : "Windows could not open the official guidance link.",
+            "Review handoff only; installation and restart remain manual.", source, observedUtc, "", "", suggestionId));
+        MaintenanceChanged();
+    }
+
+    private void InvalidateVendorReview(AppState state, DateTimeOffset now)
+    {
+        state.Maintenance.Suggestions.VendorAdapterRevision = maintenanceSuggestions?.VendorAdapterRevision ?? 0;
+        state.Maintenance.Suggestions.VendorInvalidatedUtc = now;
+        state.Maintenance.Suggestions.NextVendorAttemptUtc = now;
     }
 
     private bool SuggestionDiscoveryDue(AppState state, DateTimeOffset now)
@@ -319,6 +387,16 @@ public sealed partial class BackupEngine
         maintenanceSuggestions = suggestions;
         if (suggestions is not null && suggestions.VendorAdapterRevision > store.Read().Maintenance.Suggestions.VendorAdapterRevision)
             store.UpdateMaintenance(s => InvalidateVendorReview(s, DateTimeOffset.UtcNow));
+    }
+
+    public void RecordMaintenanceTestSession()
+    {
+        if (!MaintenanceTestMode.Unthrottled || Interlocked.Exchange(ref recordedMaintenanceTestSession, 1) != 0) return;
+        store.UpdateMaintenance(s => MaintenanceJournal.Add(s.Maintenance, MaintenanceJournalKind.Policy, "Enabled",
+            "Unthrottled maintenance test session", "This session was started with " + MaintenanceTestMode.UnthrottledFlag +
+            ". Workload throttling is bypassed until RENLAVO Backup restarts.",
+            "Test session only. Update permissions, backup jobs and schedules were not changed.", "Maintenance test mode"));
+        MaintenanceChanged();
     }
 
     public MaintenanceWorkloadStatus GetMaintenanceWorkloadStatus()

@@ -140,7 +140,7 @@ public sealed partial class BackupEngine
                          j.PendingCreation is null && !string.IsNullOrEmpty(j.RepositoryId) &&
                          !ContainsWorkspace(j.Destination)))
                 {
-                    foreach (var kind in state.Maintenance.Policy.AutomaticMaintenanceOrder
+                    foreach (var kind in Enum.GetValues<MaintenanceActionKind>()
                                  .Where(k => RepositoryMaintenance(k) &&
                                              PolicyApproves(state.Maintenance.Policy, k, job)))
                     {
@@ -274,6 +274,95 @@ public sealed partial class BackupEngine
                 catch (Exception ex) { ReportSystemError(ex); }
             }, CancellationToken.None);
         }
+    }
+
+    private async Task RunMaintenanceAsync(CancellationToken token)
+    {
+        if (!await maintenancePass.WaitAsync(0, token)) return;
+        try
+        {
+            var queue = new MaintenanceQueue { engine = this, attempted = [] };
+            while (!token.IsCancellationRequested)
+            {
+                var state = store.Read();
+                var selection = new MaintenanceSelection { state = state, queue = queue, selected = state.Maintenance.Requests
+                    .Where(queue.queuedFilter ??= queue.IsQueuedUnattempted).OrderBy(r => r.Sequence).FirstOrDefault()! };
+                if (selection.selected is null) return;
+                queue.attempted.Add(selection.selected.Id);
+                var wait = MaintenanceWait(state, selection.selected);
+                if (wait.Length > 0 && !selection.IsCovered(selection.selected))
+                {
+                    if (selection.selected.WaitingReason != wait) ChangeMaintenance(selection.selected.Id, new WaitingReasonUpdate { wait = wait }.Apply);
+                    continue;
+                }
+                using var yielding = CancellationTokenSource.CreateLinkedTokenSource(token);
+                lock (catalogLeaseGate)
+                {
+                    if (foregroundWaiting || UpdatePending || ShutdownPending || maintenanceCancellation is not null) return;
+                    maintenanceCancellation = yielding;
+                    activeMaintenanceId = selection.selected.Id;
+                }
+                var run = new MaintenanceRequestRun { current = selection.selected, selection = selection };
+                using var limit = CancellationTokenSource.CreateLinkedTokenSource(yielding.Token);
+                using var watching = new CancellationTokenSource();
+                Task? watch = null;
+                try
+                {
+                    store.UpdateMaintenance(run.Start);
+                    if (!run.started) continue;
+                    MaintenanceChanged();
+                    limit.CancelAfter(TimeSpan.FromHours(1));
+                    watch = WatchMaintenanceWorkloadAsync(yielding, watching.Token);
+                    run.evidence = await RunMaintenanceActionAsync(selection.selected, limit.Token);
+                    store.UpdateMaintenance(run.Finish);
+                }
+                catch (OperationCanceledException) when (yielding.IsCancellationRequested)
+                {
+                    store.UpdateMaintenance(new MaintenanceInterruption { workload = GetMaintenanceWorkloadStatus(), selection = selection }.Requeue);
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
+                {
+                    store.UpdateMaintenance(new MaintenanceFailure { ex = ex, selection = selection }.Record);
+                }
+                finally
+                {
+                    watching.Cancel();
+                    if (watch is not null) try { await watch; } catch (OperationCanceledException) { }
+                    lock (catalogLeaseGate) { maintenanceCancellation = null; activeMaintenanceId = null; }
+                    MaintenanceChanged();
+                }
+            }
+        }
+        finally { maintenancePass.Release(); }
+    }
+
+    private async Task<MaintenanceEvidence> RunMaintenanceActionAsync(MaintenanceRequest request, CancellationToken token)
+    {
+        switch (request.Kind)
+        {
+            case MaintenanceActionKind.Assess:
+                await AssessMaintenanceCoreAsync(token, true, true);
+                return new() { Kind = request.Kind, Scope = "Saved maintenance facts, cached diagnostics and permitted read-only PC inspection were assessed." };
+            case MaintenanceActionKind.DiscoverVendorUpdates or MaintenanceActionKind.DiscoverApplicationUpdates:
+                return await DiscoverMaintenanceSuggestionsAsync(request, token);
+            case MaintenanceActionKind.CleanTemporaryFiles:
+                return CleanMaintenanceWorkspaces();
+            case MaintenanceActionKind.RepairStartup:
+                (maintenanceStartup ?? throw new InvalidOperationException("Startup repair is unavailable in this application context.")).Repair(store.Read().Settings);
+                return new() { Kind = request.Kind, Scope = "The current-user RENLAVO Backup startup entry was repaired within the saved startup preferences." };
+            default:
+                throw new InvalidOperationException("This maintenance action is unavailable in this application version.");
+        }
+    }
+
+    private bool ContainsWorkspace(BoundPath destination)
+    {
+        try
+        {
+            var path = volumes.Resolve(destination);
+            return PathSafety.Contains(path, store.DirectoryPath) || PathSafety.Contains(store.DirectoryPath, path);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException) { return false; }
     }
 
     private string MaintenanceWait(AppState state, MaintenanceRequest request)

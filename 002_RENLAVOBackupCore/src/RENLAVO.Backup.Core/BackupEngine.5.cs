@@ -84,8 +84,8 @@ public sealed partial class BackupEngine
     private async Task<string> RestorePicksAsync(
         RestorePick[] picks, string target, CancellationToken token)
     {
-        var job = Job(picks[0].Id);
-        if (picks.Any(pick => pick.Id != job.Id))
+        var job = Job(picks[0].JobId);
+        if (picks.Any(pick => pick.JobId != job.Id))
         {
             throw new ArgumentException("Restore versions from the same job together.");
         }
@@ -112,63 +112,21 @@ public sealed partial class BackupEngine
         using (restoreLock)
         {
             using var backupLock = AcquireForRestore(job.Id);
+            using var cloudUse = UseJobCloudConnection(job.Id, out _);
             var settings = store.ReadSettings();
-            if (job.IsCloud)
-            {
-                lock (cloudConnectionGate)
-                {
-                    var startPoint = ScalingPlan.Base(settings);
-                    ProcessExecutionLease? lease = null;
-                    if (startPoint.IncreasedConnections)
-                    {
-                        lease = ProcessActivityGate.Acquire($"Global\\{ProcessNames.ProcessGate}-Concurrency",
-                            reader => reader.Count(), settings.NetworkConcurrency, "cloud connections");
-                    }
-                    try
-                    {
-                        var connections = lease?.SharedCount ?? 1;
-                        ScalingPlan.AssertExecutable(settings, connections);
-                    }
-                    finally
-                    {
-                        lease?.Dispose();
-                    }
-                }
-            }
             var repository = job.IsCloud
                 ? ResticClient.CloudRepository(job, settings)
-                : PathSafety.ExistingDirectory(job.Repository, "backup storage");
+                : PathSafety.ExistingDirectory(volumes.Resolve(job.Destination), "backup storage");
             if (job.SecretRevision != store.CurrentStoreRevision(job.Id))
             {
                 throw new InvalidDataException("Encryption changed before restore began. Rejoin this job folder before restoring.");
             }
-            var catalog = PendingSecretPayload.DecodeCatalog(settings.PreviousCatalog, job);
-            var snapshot = catalog.Snapshot(picks[0].SnapshotId);
-            if (SnapshotCatalog.IsPreciseRecoveryPoint(job, snapshot.Tags))
-            {
-                return await PointInTimeRecovery.RestoreAsync(
-                    store, restic, store.DefaultProtection, job, snapshot, picks,
-                    target, token);
-            }
-            var exact = SafeIo.FindTemporarySibling(destination, "restore");
-            if (exact != null)
-            {
-                try
-                {
-                    IntegrityManifest.Verify(exact);
-                    PublishPreparedRestore(destination, exact);
-                    return destination;
-                }
-                catch
-                {
-                }
-            }
+            var snapshot = await CheckSnapshot(job, repository, settings, picks[0].SnapshotId, token);
             if (picks.Length == 1 &&
                 picks[0].Path == "/" &&
                 picks[0].Type == null &&
                 picks[0].Size == null)
             {
-                using var restoreIntent = ProcessActivityGate.Acquire("Global\\DDVSSBackup.RestoreIntent", settings.NotificationsEnabled);
                 await restic.RestoreAsync(job, repository, settings, snapshot.Id, destination, token);
                 return destination;
             }
@@ -178,6 +136,25 @@ public sealed partial class BackupEngine
                 destination, false, token);
             return destination;
         }
+    }
+    // The restore owns the repository: the catalog yields, and backups wait until the restore has finished.
+    private IDisposable AcquireForRestore(string id)
+    {
+        CheckNotDeleting(Job(id));
+        YieldCatalog();
+        if (UpdatePending || ShutdownPending || !operation.Wait(TimeSpan.FromSeconds(30)))
+            throw new InvalidOperationException("Wait for the active backup operation to finish.");
+        return new UpdateLease(operation);
+    }
+    private static void PublishPreparedRestore(string destination, string prepared)
+    {
+        foreach (var entry in Directory.EnumerateFileSystemEntries(prepared))
+        {
+            var target = Path.Combine(destination, Path.GetFileName(entry));
+            if (Directory.Exists(entry)) Directory.Move(entry, target);
+            else File.Move(entry, target);
+        }
+        Directory.Delete(prepared);
     }
     private static string RestoreParent(string path) =>
         path[..Math.Max(1, path.LastIndexOf('/'))];
@@ -352,19 +329,25 @@ public sealed partial class BackupEngine
         }
         var state = store.Read();
         var loaded = state.Jobs
-            .Where(j => !j.IsCloud && j.Secret != null &&
+            .Where(j => !j.IsCloud && j.ProtectedPassword.Length > 0 &&
                 (jobId == null || j.Id == jobId))
             .ToArray();
-        var settings = store.ReadSettings();
-        var catalog = new List<VersionSearchCatalog>(loaded.Length);
+        var versions = new List<FileVersion>();
+        var unavailable = new List<SearchIssue>();
         foreach (var job in loaded)
         {
-            catalog.Add(new VersionSearchCatalog(
-                job,
-                PendingSecretPayload.DecodeCatalog(settings.PreviousCatalog, job)));
+            try
+            {
+                versions.AddRange(await RepositoryOperation(job.Id, async (j, path, settings, ct) =>
+                    FindCatalogVersions(await ReadFileCatalog(j, path, settings,
+                        await Snapshots(j, path, settings, ct), ct), j, filename, ct).ToList(), token));
+            }
+            catch (Exception ex) when (IsCatalogFailure(ex))
+            {
+                unavailable.Add(new SearchIssue(job.Name, ex.Message));
+            }
         }
-        return await Task.Run(() => VersionSearch.Search(catalog,
-            VersionCatalogPlanner.GroupOccurrences), token);
+        return new VersionSearchResult(versions, unavailable);
     }
     private static IEnumerable<FileVersion> FindCatalogVersions(
         IReadOnlyList<SnapshotFiles> catalog, BackupJob job, string filename,

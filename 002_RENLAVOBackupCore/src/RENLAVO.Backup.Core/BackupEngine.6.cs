@@ -12,7 +12,7 @@ public sealed partial class BackupEngine
     private sealed partial record RestoreObservation(
         RestoreRepositoryHealth Health,
         string Message,
-        bool CanRestore);
+        bool CanRestore = false);
 
     private sealed record CatalogCheck(
         string ConnectionId,

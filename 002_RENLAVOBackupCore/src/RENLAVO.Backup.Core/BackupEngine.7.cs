@@ -7,6 +7,9 @@ public sealed partial class BackupEngine
 {
     private sealed partial class bv
     {
+        public BackupEngine cgw; public BackupJob job; public string repository; public AppSettings settings; public CancellationToken token;
+        public bool fullyVerified; public long removed; public Snapshot newest; public List<SnapshotFiles> catalog; public List<FileVersionGroup> groups; public HashSet<string> protectedCopies;
+
         internal async Task RemoveVersionsAsync(IReadOnlyCollection<FileVersionGroup> selected)
         {
             var versions = new cb();
@@ -63,7 +66,7 @@ public sealed partial class BackupEngine
             cursor.cil = scope;
             for (cursor.planIndex = 0; cursor.planIndex < cursor.cil.cij.plans.Length; cursor.planIndex++)
             {
-                var step = new ce();
+                var step = new PlanMatch();
                 step.plan = cursor.cil.cij.plans[cursor.planIndex];
                 token.ThrowIfCancellationRequested();
                 cgw.Status(job.Id, "Maintaining", $"Updating saved file history ({cursor.planIndex + 1} of {cursor.cil.cij.plans.Length}).");
@@ -77,7 +80,7 @@ public sealed partial class BackupEngine
                 try
                 {
                     await File.WriteAllLinesAsync(pathsFile, step.plan.Keep.Keys, new System.Text.UTF8Encoding(false, true), token);
-                    ResticClient.RequireSuccess(await cgw.restic.RunAsync(job, repository, settings, ["rewrite", "--dd-include-paths-file", pathsFile, step.plan.Snapshot.Snapshot.Id], token, cursor.cim));
+                    ResticClient.RequireSuccess(await cgw.restic.RunAsync(job, repository, settings, ["rewrite", "--dd-include-paths-file", pathsFile, step.plan.Snapshot.Snapshot.Id], token, cursor.ReadRewriteStatus));
                 }
                 finally
                 {
@@ -88,7 +91,7 @@ public sealed partial class BackupEngine
                 }
 
                 List<Snapshot> after = await cgw.Snapshots(job, repository, settings, token, false);
-                if (!after.Any(step.cio))
+                if (!after.Any(step.IsPlanSnapshot))
                 {
                     throw new IOException("A backup changed unexpectedly during version cleanup. Originals were not removed by RENLAVO Backup.");
                 }
@@ -102,13 +105,13 @@ public sealed partial class BackupEngine
                 }
                 else if (created.Length == 0)
                 {
-                    var lineage = new cf();
-                    lineage.cir = step;
-                    lineage.lineage = lineage.cir.plan.Snapshot.Snapshot.Id;
-                    foreach (Snapshot candidate in after.Where(lineage.cit))
+                    var lineage = new RewrittenLineageMatch();
+                    lineage.planMatch = step;
+                    lineage.lineage = lineage.planMatch.plan.Snapshot.Snapshot.Id;
+                    foreach (Snapshot candidate in after.Where(lineage.IsRewrittenCopy))
                     {
                         SnapshotFiles files = (await cgw.ReadFileCatalog(job, repository, settings, [candidate], token)).Single();
-                        if (files.Files.Count == lineage.cir.plan.Keep.Count && files.Files.All(lineage.cir.cip))
+                        if (files.Files.Count == lineage.planMatch.plan.Keep.Count && files.Files.All(lineage.planMatch.IsUnchanged))
                         {
                             replacement = files;
                             break;
@@ -121,7 +124,7 @@ public sealed partial class BackupEngine
                     throw new IOException("A replacement backup could not be identified. Original versions are kept.");
                 }
 
-                if (replacement.Files.Count != step.plan.Keep.Count || replacement.Files.Any(step.ciq))
+                if (replacement.Files.Count != step.plan.Keep.Count || replacement.Files.Any(step.IsChanged))
                 {
                     throw new IOException("Replacement file verification failed. Original versions are kept.");
                 }
@@ -153,10 +156,10 @@ public sealed partial class BackupEngine
 
             foreach (string[] chunk in originals.Chunk(100))
             {
-                var check = new cg();
+                var check = new CurrentSnapshotFilter();
                 List<Snapshot> present = await cgw.Snapshots(job, repository, settings, token, false);
                 check.current = present.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
-                if (!check.current.Contains(newest.Id) || remaining.Any(check.ciu) || chunk.Any(check.civ))
+                if (!check.current.Contains(newest.Id) || remaining.Any(check.IsStaleSnapshot) || chunk.Any(check.IsStaleId))
                 {
                     throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
                 }
@@ -274,7 +277,7 @@ public sealed partial class BackupEngine
 
         internal (SnapshotFiles Snapshot, Dictionary<string, StoredFile> Keep) cie(SnapshotFiles c)
         {
-            return (c, c.Files.Values.Where(cia ?? (cia = cif)).ToDictionary(ao.bqe ?? (ao.bqe = ao.bob.bxy), StringComparer.Ordinal));
+            return (c, c.Files.Values.Where(cia ?? (cia = cif)).ToDictionary(f => f.Path, StringComparer.Ordinal));
         }
 
         internal bool cif(StoredFile f)

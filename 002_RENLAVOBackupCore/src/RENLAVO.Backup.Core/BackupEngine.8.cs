@@ -5,6 +5,52 @@ namespace RENLAVO.Backup.Core;
 
 public sealed partial class BackupEngine
 {
+    public Task TickAsync(CancellationToken token) => RunDueJobsAsync(token);
+
+    public static bool NeedsSourceRead(BackupJob job) => job.Checkpoint is not { } checkpoint || checkpoint.SnapshotId.Length == 0 && !checkpoint.EmptySelection;
+
+    private static bool SchedulerRequiresStorage(BackupJob job, DateTimeOffset now, bool schedulePaused, bool shutdownQueued, bool shutdownManual) =>
+        !job.Paused && (shutdownQueued && (shutdownManual || job.Enabled) || job.NeedsStorageNow(now, schedulePaused));
+
+    private bool TriggerIsAvailable(BackupSchedule schedule)
+    {
+        try { return schedule.TriggerDrive is { } drive && Directory.Exists(volumes.Resolve(drive)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
+    }
+
+    // Connecting the trigger drive (an unavailable-to-available change) makes a "When drive is available" job pending.
+    private void ObserveTriggerDrives(AppState state)
+    {
+        Dictionary<string, bool> observed = [];
+        foreach (BackupJob job in state.Jobs.Where(j => j.Schedule?.Mode == "DriveAvailable"))
+        {
+            bool available = TriggerIsAvailable(job.Schedule);
+            if (job.TriggerDriveWasAvailable != available) observed[job.Id] = available;
+        }
+        if (observed.Count == 0) return;
+        store.Update(s =>
+        {
+            foreach (BackupJob job in s.Jobs.Where(j => observed.ContainsKey(j.Id)))
+            {
+                if (observed[job.Id]) job.TriggerDrivePending = true;
+                job.TriggerDriveWasAvailable = observed[job.Id];
+            }
+        });
+        Changed?.Invoke();
+    }
+
+    private async Task DailySummary(CancellationToken token)
+    {
+        AppState state = store.Read();
+        ViberSettings viber = state.Settings.Viber;
+        DateTime today = DateTime.Now;
+        if (!viber.Enabled || !viber.DailySummary || today.Hour < viber.SummaryHour || DateTime.TryParseExact(viber.LastSummaryDate, "yyyy-MM-dd",
+                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime last) && (today.Date - last).TotalDays < viber.IntervalDays) return;
+        store.Update(s => { s.Settings.Viber.LastSummaryDate = today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); s.Settings.Viber.LastDeliveryAttempt = DateTimeOffset.UtcNow; });
+        await publisher.SendAsync(viber, "RENLAVO Backup\n" + string.Join("\n", state.Jobs.Select(j =>
+            j.Name + ": " + j.Status + (j.LastSuccess is { } success ? ", last backup " + success.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) : ""))), token);
+    }
+
     private async Task RunDueJobsAsync(CancellationToken token)
     {
         if (store.HasActiveMaintenanceInstaller)

@@ -125,11 +125,12 @@ public sealed partial class BackupEngine
                 state = store.Read();
             }
             token.ThrowIfCancellationRequested(); DateTimeOffset now = DateTimeOffset.UtcNow;
+            var assessment = new MaintenanceAssessment { engine = this, state = state, now = now };
             bool inventoryChanged = MaintenanceJournal.RefreshIntegrity(state);
             bool healthChanged = MaintenanceJournal.RefreshHealth(state);
             List<MaintenanceFinding> findings = [];
             void Add(string id, string title, string status, string detail, string scope, string nextStep, MaintenanceSeverity severity, MaintenanceActionKind? action = null, string jobId = "") =>
-                findings.Add(new() { Id = id, JobId = string.IsNullOrEmpty(jobId) ? null : jobId, Title = title, Status = status, Detail = detail, Scope = scope, NextStep = nextStep, Severity = severity, SuggestedAction = action, ObservedUtc = now });
+                findings.Add(new() { Id = id, JobId = jobId, Title = title, Status = status, Detail = detail, Scope = scope, NextStep = nextStep, Severity = severity, SuggestedAction = action, ObservedUtc = now });
             if (!optionalAllowed && state.Maintenance.Findings.FirstOrDefault(f => f.Id == "startup:registration") is { } cachedStartupFinding) findings.Add(cachedStartupFinding);
             else if (optionalAllowed && maintenanceStartup is { } startupProvider)
             {
@@ -168,7 +169,7 @@ public sealed partial class BackupEngine
             if (CurrentIntegrityFinding(state) is { } currentIntegrity) findings.Add(currentIntegrity);
             // Integrity incidents are historical evidence and intentionally remain recorded forever, even after a
             // newer qualifying full verification supersedes the current warning above.
-            MaintenanceRequest[] requestOutcomes = [.. state.Maintenance.Requests.Where(r => r.CreatedUtc >= now.AddDays(-7) && r.Status is MaintenanceRequestStatus.Failed or MaintenanceRequestStatus.Blocked or MaintenanceRequestStatus.Interrupted).OrderByDescending(r => r.CompletedUtc ?? r.CreatedUtc).Take(20)];
+            MaintenanceRequest[] requestOutcomes = [.. state.Maintenance.Requests.Where(r => r.CreatedUtc >= now.AddDays(-7) && r.State == MaintenanceRequestState.Failed).OrderByDescending(r => r.CompletedUtc ?? r.CreatedUtc).Take(20)];
             if (requestOutcomes.Length > 0)
                 Add("maintenance:failures", "Recent maintenance failures", "Needs attention",
                     $"{requestOutcomes.Length} failed maintenance requests in the last seven days (maximum 20); latest completed at {(requestOutcomes[0].CompletedUtc ?? requestOutcomes[0].CreatedUtc):O}.",
@@ -182,12 +183,12 @@ public sealed partial class BackupEngine
                     "Run approved cleanup after completed or cancelled drills.", MaintenanceSeverity.Info, MaintenanceActionKind.CleanTemporaryFiles);
             token.ThrowIfCancellationRequested();
             if (UpdatePending || ShutdownStatus is not null) return;
-            findings = [.. findings.Select(OverlayAuthoritative)];
+            findings = [.. findings.Select(assessment.KeepObserved)];
 
             bool diagnosticsChanged = !JsonSerializer.SerializeToUtf8Bytes(diagnostics, StateStore.JsonOptions).AsSpan().SequenceEqual(JsonSerializer.SerializeToUtf8Bytes(state.Maintenance.Diagnostics, StateStore.JsonOptions));
             // Quiet startup, settings and due-time refreshes may evaluate cached evidence only. Making findings enter
             // the policy queue there would turn passive status into unapproved repository/PC write preparation.
-            bool newAutomatic = optionalAllowed && findings.Any(AutomaticCandidate);
+            bool newAutomatic = optionalAllowed && findings.Any(assessment.IsAutomatic);
             bool vendorReviewChanged = optionalAllowed && maintenanceSuggestions is not null && (
                 maintenanceSuggestions.VendorAdapterRevision > state.Maintenance.Suggestions.VendorAdapterRevision ||
                 MaintenanceVendorIdentity.Changed(state.Maintenance.Diagnostics, diagnostics));
@@ -195,19 +196,9 @@ public sealed partial class BackupEngine
             if (!findings.SequenceEqual(state.Maintenance.Findings) || diagnosticsChanged ||
                 newAutomatic || inventoryChanged || healthChanged || suggestionDiscoveryDue || vendorReviewChanged)
             {
-                store.UpdateMaintenance(s =>
-                {
-                    s.Maintenance.Findings = findings;
-                    s.Maintenance.Diagnostics = diagnostics;
-                    s.Maintenance.UpdatedUtc = now;
-                    if (suggestionDiscoveryDue) s.Maintenance.Suggestions.NextDiscoveryUtc = now.AddDays(SuggestionDiscoveryDays);
-                    if (vendorReviewChanged)
-                    {
-                        s.Maintenance.Suggestions.VendorAdapterRevision = maintenanceSuggestions!.VendorAdapterRevision;
-                        s.Maintenance.Suggestions.VendorObservation = s.Maintenance.IntegrityIncidents.Select(MaintenanceAdvisor.Fingerprint).OrderBy(x => x, StringComparer.Ordinal).Concat(s.Maintenance.Diagnostics.Issues.Select(MaintenanceAdvisor.Fingerprint).OrderBy(x => x, StringComparer.Ordinal)).ToArray();
-                    }
-                    MaintenanceJournal.Prune(s.Maintenance);
-                });
+                (assessment.findings, assessment.diagnostics, assessment.diagnosticsChanged) = (findings, diagnostics, diagnosticsChanged);
+                (assessment.optionalAllowed, assessment.vendorReviewChanged) = (optionalAllowed, vendorReviewChanged);
+                store.UpdateMaintenance(assessment.Save);
                 MaintenanceChanged();
             }
             state.Maintenance.Findings = findings; state.Maintenance.Diagnostics = diagnostics;
@@ -228,7 +219,7 @@ public sealed partial class BackupEngine
     private void EnqueueAutomaticMaintenance(AppState state)
     {
         if (UpdatePending || !state.Maintenance.Policy.AutomaticChecksEnabled) return;
-        foreach (MaintenanceFinding finding in state.Maintenance.Findings.Where(FindingIsActionable))
+        foreach (MaintenanceFinding finding in state.Maintenance.Findings.Where(static f => f.SuggestedAction != null))
         {
             MaintenanceActionKind action = finding.SuggestedAction!.Value;
             BackupJob job = state.Jobs.FirstOrDefault(j => j.Id == finding.JobId);

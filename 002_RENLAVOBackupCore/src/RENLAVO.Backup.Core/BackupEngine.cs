@@ -63,6 +63,8 @@ public sealed partial class BackupEngine
             (nativeErrorCode is null ? "" :
                 " Windows error code: " + nativeErrorCode.Value
                     .ToString(CultureInfo.InvariantCulture) + ".");
+        bool HasMaintenanceSetupOutcomeRecord(AppState state) => state.Maintenance.Journal.LastOrDefault(entry =>
+            entry.Title == "Administrator infrastructure setup " + normalizedVersion)?.Outcome == outcome;
         lock (maintenanceSetupJournalGate)
         {
             if (HasMaintenanceSetupOutcomeRecord(store.Read())) return false;
@@ -87,15 +89,20 @@ public sealed partial class BackupEngine
             if (adapters.Length == 0) return Task.CompletedTask;
             return installedVersionRefresh = Task.Run(async () =>
             {
-                DateTimeOffset started = DateTimeOffset.UtcNow;
-                var observations = new List<InstalledUpdateVersionObservation>();
+                static bool Pending(MaintenanceUpdateItem item) => !MaintenanceUpdates.Terminal(item.Phase) &&
+                    !MaintenanceUpdates.NeedsVerification(item) && item.Phase != MaintenanceUpdatePhase.Preparing;
+                var observations = new List<MaintenanceUpdateVerification>();
                 foreach (var adapter in adapters)
                 {
                     token.ThrowIfCancellationRequested();
-                    observations.AddRange(await adapter.DiscoverInstalledVersionsAsync(token).ConfigureAwait(false));
+                    observations.AddRange(await adapter.RecheckInstalledAsync(store.Read().Maintenance.UpdateQueue.Items
+                        .Where(i => adapter.Domains.Contains(i.Candidate.Domain) && Pending(i)).ToArray(), token).ConfigureAwait(false));
                 }
                 store.UpdateMaintenance(state =>
-                    MaintenanceUpdates.CommitInstalledVersions(state.Maintenance.UpdateQueue, observations, started));
+                {
+                    foreach (var proof in observations.Where(p => state.Maintenance.UpdateQueue.Items.Any(i => i.Candidate.Id == p.CandidateId && Pending(i))))
+                        MaintenanceUpdates.ApplyVerification(state.Maintenance.UpdateQueue, proof, DateTimeOffset.UtcNow);
+                });
             }, CancellationToken.None);
         }
     }
@@ -339,7 +346,7 @@ public sealed partial class BackupEngine
                 opened ? "Opened" : "Open failed", "Requested maintenance update resolution",
                 "The user explicitly requested this update's resolution workflow. No standing installation permission was granted or changed.",
                 "No application termination, firmware flashing or Windows restart is authorized by opening guidance.",
-                source, candidate.ObservedUtc, candidateId: candidate.Id);
+                source, candidate.ObservedUtc, suggestionId: candidate.Id);
             if (opened)
             {
                 if (workflow == MaintenanceUpdateResolution.AdministratorSetup)

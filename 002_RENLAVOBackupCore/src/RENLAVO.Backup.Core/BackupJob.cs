@@ -61,6 +61,13 @@ public sealed record BackupJob
     public string Status{get;set;}="Ready";
     public string Detail{get;set;}="First backup is due";
     public string LastSnapshotId{get;set;}="";
+    public string LastVerifiedSnapshotId{get;set;}="";
+    public long VersionCount{get;set;}
+    public DateTimeOffset? NextMaintenance{get;set;}
+    public bool NeedsAttention{get;set;}
+    public bool HasCompleteFileCatalog{get;set;}
+    [JsonIgnore]public int CompletedRuns=>Timings.Count(t=>t.Succeeded!=false);
+    [JsonIgnore]public string SecretRevision=>ProtectedPassword;
     public long LogicalBytes{get;set;}
     public long AddedBytes{get;set;}
     public long FileCount{get;set;}
@@ -73,7 +80,7 @@ public sealed record BackupJob
         "DriveAvailable"=>(SecondaryFrequency.Enabled?LastPrimarySuccess:LastSuccess)is{}previous?previous.AddDays(Schedule.MinimumDays):DateTimeOffset.MinValue,
         _=>NextRunUtc??((SecondaryFrequency.Enabled?LastPrimarySuccess:LastSuccess)is{}last?last.AddMinutes(IntervalMinutes??IntervalHours*60):DateTimeOffset.MinValue)
     };
-    [JsonIgnore]public DateTimeOffset DueAt=>PrimaryDueAt;
+    [JsonIgnore]public DateTimeOffset DueAt{get=>PrimaryDueAt;set=>NextRunUtc=value;}
     public bool NeedsStorageNow(DateTimeOffset now,bool schedulePaused=false)=>!Paused&&(RunRequested||Enabled&&!schedulePaused&&(Checkpoint is not null||DueAt<=now));
     internal bool HasObsoleteDriveWait(DateTimeOffset now)=>Status=="Waiting for drive"&&!Paused&&Checkpoint is null&&!RunRequested&&DueAt>now;
     internal void ClearObsoleteDriveWait()

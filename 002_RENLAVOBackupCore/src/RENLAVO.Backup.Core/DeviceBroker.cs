@@ -1,4 +1,4 @@
 namespace RENLAVO.Backup.DeviceMaintenance;
 
-public enum DeviceBrokerKind { WindowsDevice, Package }
+public enum DeviceBrokerKind { None, WindowsDevice, Package }
 public enum DeviceBrokerOperation { Prepare, Commit, Status, CancelPreparation, Probe }

@@ -43,6 +43,7 @@ public static class DeviceBrokerProtocol
 {
     public const string RequestFormat = "dd-backup-maintenance-request-1";
     public const string ResponseFormat = "dd-backup-maintenance-response-1";
+    public const string SetupFailureFormat = "dd-backup-maintenance-setup-failure-1";
     public const string TaskFolder = @"\Drzewiecki Design";
     public const string TaskName = "RENLAVO Backup Maintenance";
     public const string RegistryPath = @"SOFTWARE\Ixrerex Design\RENLAVO Backup Maintenance";
@@ -175,6 +176,25 @@ public static class DeviceBrokerProtocol
             || r.ExecutorVersion is { Length: > 64 }
             || (request.Operation != DeviceBrokerOperation.Probe && r.ExecutorVersion is not null))
             throw new InvalidDataException("The maintenance response identity is invalid.");
+    }
+    // One pipe message: a little-endian 32-bit length, then that many bytes of UTF-8 JSON.
+    public static async Task WriteMessageAsync<T>(Stream pipe, T message, CancellationToken token)
+    {
+        byte[] body = JsonSerializer.SerializeToUtf8Bytes(message, Json);
+        if (body.Length > MaximumMessageBytes) throw new InvalidDataException("The maintenance message exceeded its bounded size.");
+        await pipe.WriteAsync(BitConverter.GetBytes(body.Length), token);
+        await pipe.WriteAsync(body, token);
+        await pipe.FlushAsync(token);
+    }
+    public static async Task<T> ReadMessageAsync<T>(Stream pipe, CancellationToken token)
+    {
+        byte[] header = new byte[4];
+        await pipe.ReadExactlyAsync(header, token);
+        int length = BitConverter.ToInt32(header);
+        if (length is <= 0 or > MaximumMessageBytes) throw new InvalidDataException("The maintenance message exceeded its bounded size.");
+        byte[] body = new byte[length];
+        await pipe.ReadExactlyAsync(body, token);
+        return JsonSerializer.Deserialize<T>(body, Json) ?? throw new InvalidDataException("The maintenance message is empty.");
     }
     public static string JobPath(string root, string transaction)
     {

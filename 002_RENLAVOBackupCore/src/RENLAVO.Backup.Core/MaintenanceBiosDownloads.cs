@@ -7,6 +7,16 @@ using System.Text.RegularExpressions;
 
 namespace RENLAVO.Backup.Core;
 
+/// <summary>One verified ASUS BIOS archive from the board's official support page.</summary>
+public sealed record MaintenanceBiosPackage
+{
+    public string Board { get; init; } = "";
+    public string Version { get; init; } = "";
+    public string SourceUri { get; init; } = "";
+    public string DownloadUri { get; init; } = "";
+    public string Sha256 { get; init; } = "";
+}
+
 /// <summary>Immutable verified BIOS package and cache-owned workflow record.</summary>
 public sealed record MaintenanceBiosDownload
 {
@@ -198,7 +208,7 @@ public sealed class MaintenanceBiosDownloads : IDisposable
                                                            package.Version + ".zip");
     }
 
-    private static async Task<bool> Matches(string path, string expected, CancellationToken token)
+    internal static async Task<bool> Matches(string path, string expected, CancellationToken token)
     {
         PathSafety.NoReparseAncestors(path);
         if (!File.Exists(path)) return false;

@@ -6,23 +6,24 @@ using RENLAVO.Backup.PackageMaintenance;
 
 namespace RENLAVO.Backup.Core;
 
-public enum MaintenanceRequestState { Queued, Running, Succeeded, Failed, Cancelled }
-public enum MaintenanceActionKind { Assess, CheckRepository, FullVerification, TestRestore, CleanTemporaryFiles, RepairStartup, DiscoverWindowsUpdates, DiscoverVendorUpdates, DiscoverApplicationUpdates }
-public enum MaintenanceBiosDownloadStatus { Pending, Downloading, Ready, Deferred, Failed }
+public enum MaintenanceRequestState { Queued, Running, Succeeded, Failed, Cancelled, Attention, Completed, Deferred, Manual, Pending, Requested, Scheduled, Starting }
+public enum MaintenanceActionKind { Assess, CheckRepository, FullVerification, TestRestore, CleanTemporaryFiles, RepairStartup, DiscoverWindowsUpdates, DiscoverVendorUpdates, DiscoverApplicationUpdates, Credentials, DetachedVerify, MetadataVerification, CleanExpiredState, RepairSavedStatus, VerifyLocalFull, VerifyRepository }
+public enum MaintenanceBiosDownloadStatus { Pending, Downloading, Ready, Deferred, Failed, Cancelled }
 public enum MaintenanceHealthColor { Gray, Green, Amber, Red }
-public enum MaintenanceInstallerState { Unknown, NotStarted, Running, Succeeded, Failed, RestartRequired }
-public enum MaintenanceJournalKind { Assessment, Queue, Started, Deferred, Completed, Failed, Cancelled, Policy, Approval, Discovery, Preparation, Health, Incident }
+public enum MaintenanceInstallerState { Unknown, NotStarted, Running, Succeeded, Failed, RestartRequired, RollbackRequired, RollbackSucceeded }
+public enum MaintenanceJournalKind { Assessment, Queue, Started, Deferred, Completed, Failed, Cancelled, Policy, Approval, Discovery, Preparation, Health, Incident, Activity, Decision, Waiting, Integrity, Settings, Maintenance }
 public enum MaintenanceMetricTrend { Unknown, Similar, Faster, Slower }
-public enum MaintenanceSeverity { Info, Warning, Error }
+public enum MaintenanceSeverity { Info, Warning, Error, None }
 public enum MaintenanceSuggestionType { WindowsSoftwareUpdate, WindowsDriverUpdate, WindowsFirmwareUpdate, BiosFirmware, StorageFirmware, PendingRestart, ApplicationUpdate }
-public enum MaintenanceUpdateCapability { Unsupported, Interactive, RequiresAdministrator, Silent }
+public enum MaintenanceUpdateCapability { Unsupported, Interactive, RequiresAdministrator, Silent, PluginRequired, UserActionRequired }
 public enum MaintenanceUpdateDomain { Applications, Drivers, Firmware }
-public enum MaintenanceUpdateImportance { Unknown, Optional, Recommended, Important, Critical, Security }
-public enum MaintenanceUpdatePhase { Queued, Preparing, Committed, AwaitingVerification, AwaitingRestart, Blocked, Failed, Succeeded, NotApplicable, Superseded }
-public enum MaintenanceUpdateResolution { None, AdministratorSetup, CloseApplication, Restart, VendorGuide }
-public enum RestoreRepositoryHealth { Available, Warning, Error, Unavailable }
+public enum MaintenanceUpdateImportance { Unknown, Optional, Recommended, Cumulative, Important, Critical, Security }
+public enum MaintenanceUpdatePhase { Queued, Preparing, Committed, AwaitingVerification, AwaitingRestart, Blocked, Failed, Succeeded, NotApplicable, Superseded, AutomationUnsupported, Installing, RetryScheduled }
+public enum MaintenanceUpdateResolution { None, AdministratorSetup, CloseApplication, Restart, VendorGuide, OpenSource, RestartWhenReady, Unavailable, Url }
+public enum RestoreRepositoryHealth { Available, Warning, Attention, Error, Unavailable, Offline }
 public interface IChannelPublisher { Task SendAsync(ViberSettings settings, string message, CancellationToken token); }
 public interface IResticRunner { Task<ProcessResult> RunAsync(ResticRequest request, Action<string> progress, CancellationToken token); }
+public sealed record MaintenanceContentRecovery(string Destination, long RecoveredBytes);
 public interface IMaintenanceContentRunner { Task<MaintenanceContentRecovery> RecoverContentAsync(ResticRequest request, string destination, long expectedBytes, CancellationToken token); }
 public interface IMaintenanceApplicationInventory { MaintenanceApplicationInventoryReport Read(CancellationToken token); }
 public interface IMaintenanceApplicationUpdateReader { Task<MaintenanceSuggestionDomainReport> ReadAsync(CancellationToken token); }

@@ -43,6 +43,11 @@ internal static class MaintenanceJournal
             RequestId = requestId,
             SuggestionId = suggestionId
         });
+        Prune(state);
+    }
+
+    internal static void Prune(MaintenanceState state)
+    {
         if (state.Journal.Count > MaximumEntries)
             state.Journal.RemoveRange(0, state.Journal.Count - MaximumEntries);
         while (state.Journal.Count > 1
@@ -80,7 +85,7 @@ internal static class MaintenanceJournal
         foreach (var request in current.Requests)
         {
             previous.TryGetValue(request.Id, out var prior);
-            var kind = prior == null ? MaintenanceJournalKind.Queue
+            MaintenanceJournalKind? kind = prior == null ? MaintenanceJournalKind.Queue
                 : request.State != prior.State ? request.State switch
                 {
                     MaintenanceRequestState.Running => MaintenanceJournalKind.Started,

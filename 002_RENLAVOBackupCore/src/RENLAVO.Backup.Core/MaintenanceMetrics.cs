@@ -76,7 +76,7 @@ return new MaintenanceJobMetrics
 	PreviousDuration = previousSeconds is { } p ? TimeSpan.FromSeconds(p) : null,
 	PreviousProcessedBytesPerSecond = previousRate,
 	RateChangePercent = change,
-	Trend = change is null ? MaintenanceMetricTrend.Unknown : Math.Abs(change.Value) < 5 ? MaintenanceMetricTrend.Stable : change > 0 ? MaintenanceMetricTrend.Faster : MaintenanceMetricTrend.Slower,
+	Trend = change is null ? MaintenanceMetricTrend.Unknown : Math.Abs(change.Value) < 5 ? MaintenanceMetricTrend.Similar : change > 0 ? MaintenanceMetricTrend.Faster : MaintenanceMetricTrend.Slower,
 	Status = current ? "Latest successful backup" : proven ? "Recorded successful backup" : "Recorded run",
 	Detail = proven ? job.IsCloud ? "Logical bytes processed per active run time; this is not measured cloud upload bandwidth." : "Logical bytes processed per active run time; this is not a physical drive benchmark." : "Historical timing has no recorded completion provenance and is not linked to the latest successful backup."
 };
@@ -102,7 +102,7 @@ else if (setupBlocked) { color = MaintenanceHealthColor.Amber; status = "Adminis
 else if (failures > 0) { color = MaintenanceHealthColor.Amber; status = "Application upkeep needs attention"; detail = "A recent RENLAVO Backup startup, cleanup or saved-status action failed. System suggestion and backup-job failures are counted separately."; }
 else if (updateAvailable) { color = MaintenanceHealthColor.Amber; status = "RENLAVO Backup update available"; detail = "The existing application updater reports a newer version. This projection performs no update request or download."; }
 else if (startup is null || startup.Status == "Unknown" || state.Maintenance.LastAssessmentUtc is null) { color = MaintenanceHealthColor.Gray; status = "Application assessment incomplete"; detail = "Saved application startup or maintenance coverage is not yet confirmed."; }
-else if (startup.SuggestedAction == MaintenanceActionKind.RepairStartup || startup.Severity != MaintenanceFindingSeverity.Info)
+else if (startup.SuggestedAction == MaintenanceActionKind.RepairStartup || startup.Severity != MaintenanceSeverity.Info)
 {
 	color = MaintenanceHealthColor.Amber;
 	status = "Startup preferences need attention";

@@ -80,7 +80,7 @@ $report | ConvertTo-Json -Depth 5 -Compress
         ]);
         return ChildProcess.RunAsync(
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe"),
-            scriptArguments,
+            scriptArguments.ToArray(),
             null,
             terminate);
     }

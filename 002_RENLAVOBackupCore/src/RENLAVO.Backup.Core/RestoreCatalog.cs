@@ -242,5 +242,11 @@ public sealed class RestoreCatalog(string profileDirectory)
         }
     }
 }
+public sealed record RestoreCatalogEntry(string JobId, string JobName, string Path, string Type, long Size,
+    string SnapshotId, DateTimeOffset Captured)
+{
+    public string Name => Path == "/" ? "/" : System.IO.Path.GetFileName(Path);
+}
+public sealed record RestoreCatalogInfo(DateTimeOffset Updated, int SnapshotCount, string LatestSnapshotId);
 public sealed record RestoreRepositoryInfo(BackupJob Job, RestoreRepositoryHealth Health, string? Message, bool CanRestore);
 internal sealed class CatalogCorruptionException(string message) : IOException(message);

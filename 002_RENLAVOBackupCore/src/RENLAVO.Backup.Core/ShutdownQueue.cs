@@ -1,5 +1,7 @@
 namespace RENLAVO.Backup.Core;
 
+public sealed record ShutdownQueueStatus(int Total, int Remaining, int Failed, int Cancelled);
+
 public sealed class ShutdownQueue
 {
     public static readonly TimeSpan RetryDelay = TimeSpan.FromMinutes(1);

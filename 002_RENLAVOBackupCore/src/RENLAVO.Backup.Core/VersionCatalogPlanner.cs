@@ -1,5 +1,12 @@
 namespace RENLAVO.Backup.Core;
 
+public sealed record FileVersionGroup(string Path, string Fingerprint, long Size, string Type,
+    DateTimeOffset LastCaptured, IReadOnlyList<Snapshot> Occurrences)
+{
+    public DateTimeOffset DiscoveredAt => Occurrences[^1].Time;
+    public bool Suspect => Occurrences.Any(s => s.Suspect);
+}
+
 public static class VersionCatalogPlanner
 {
     private static int CompareSnapshots(Snapshot first, Snapshot second)

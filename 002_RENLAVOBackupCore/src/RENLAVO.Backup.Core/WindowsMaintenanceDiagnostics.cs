@@ -39,10 +39,8 @@ public sealed class WindowsMaintenanceDiagnostics(IMaintenanceDiagnosticRunner? 
                 }
             }
             if (report.CollectionCompleted && report.SystemInventoryVersion >= 2) {
-                var enriched = report with { };
-                var os = report.OperatingSystem with { };
-                enriched.OperatingSystem = os;
-                os.Release = await releases.ReadAsync(report.OperatingSystem, linked.Token);
+                var os = report.OperatingSystem with { Release = await releases.ReadAsync(report.OperatingSystem, linked.Token) };
+                var enriched = report with { OperatingSystem = os };
                 report = enriched;
             }
             token.ThrowIfCancellationRequested();

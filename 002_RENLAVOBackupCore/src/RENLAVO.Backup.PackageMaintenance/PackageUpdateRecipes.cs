@@ -29,7 +29,7 @@ public static class PackageUpdateRecipes
     private static ReviewedPackageRecipe Msi(string id, string[] publishers, string[] processes,
         string source = MsiDocumentation, string? upgradeCode = null)
     {
-        return new ReviewedPackageRecipe(id, ReviewedPackageInstaller.WindowsMsi, publishers, processes, source, UpgradeCode: upgradeCode);
+        return new ReviewedPackageRecipe(id, ReviewedPackageInstaller.WindowsMsi, publishers, processes, source, upgradeCode: upgradeCode);
     }
 
     private static ReviewedPackageRecipe Temurin(string id)

@@ -49,7 +49,7 @@ public sealed partial class BackupEngine
       {
         if (!state.Maintenance.UpdateQueue.NextDiscoveryUtc.TryGetValue(check.Key, out var due) || due <= now)
         {
-          await DiscoverMachineUpdatesAsync(check.Key, check.Value, token);
+          await DiscoverInstalledVersionsAsync(check.Key, token, check.Value);
           return;
         }
       }
@@ -67,7 +67,7 @@ public sealed partial class BackupEngine
           && (i.RetryAfterUtc is null || i.RetryAfterUtc <= now))
         .OrderByDescending(static i => i.Candidate.Importance).ThenBy(static i => i.CreatedUtc).FirstOrDefault();
       if (selected is not null && machineUpdateAdapters.TryGetValue(selected.Candidate.Domain, out var installer))
-        await InstallMachineUpdateAsync(installer, selected, token);
+        await DownloadMaintenanceUpdateAsync(selected, installer, token);
     }
     finally { machineUpdatePass.Release(); }
   }
@@ -80,15 +80,7 @@ public sealed partial class BackupEngine
     {
       var proof = await adapter.VerifyAsync(selected, deadline.Token);
       deadline.Token.ThrowIfCancellationRequested();
-      store.UpdateMaintenance(s =>
-      {
-        var wasForeground = s.Maintenance.UpdateQueue.ForegroundPaused;
-        MaintenanceUpdates.ApplyVerification(s.Maintenance.UpdateQueue, selected.Candidate.Id, proof, LocalNow());
-        if ((s.Maintenance.UpdateQueue.ForegroundPaused && !wasForeground) || (wasForeground && !s.Maintenance.UpdateQueue.ForegroundPaused
-          && !s.Maintenance.UpdateQueue.Items.Any(i => i.SatisfiedRestartPendingUtc is not null || (i.InstallerMayBeActive && i.RetryAfterUtc is null)
-            && s.Maintenance.UpdateQueue.Automatic.GetValueOrDefault(i.Candidate.Domain) && MaintenanceUpdates.IsAutomaticInstallCandidate(i))))
-          MaintenanceUpdates.ResumeMaintenance(MaintenanceUpdatePaused, static (_, _) => { });
-      });
+      store.UpdateMaintenance(s => MaintenanceUpdates.ApplyVerification(s.Maintenance.UpdateQueue, proof, DateTimeOffset.UtcNow));
       MaintenanceChanged();
     }
     catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -96,14 +88,44 @@ public sealed partial class BackupEngine
     {
       var message = exception is OperationCanceledException
         ? "Verification timed out; retrying after the current transaction closes"
-        : exception.Message.RemoveControlCharacters().Utf8Cap(256);
-      store.UpdateMaintenance(s => MaintenanceUpdates.ApplyResult(s.Maintenance.UpdateQueue, s.Maintenance.Policy.AllowMobileData,
-        new MaintenanceUpdateResult(selected.Candidate.Id, MaintenanceUpdatePhase.RetryScheduled,
-          string.IsNullOrWhiteSpace(message) ? MaintenanceUpdates.FailureText : message), LocalNow()));
+        : Err(exception);
+      store.UpdateMaintenance(s =>
+      {
+        if (s.Maintenance.UpdateQueue.Items.SingleOrDefault(i => i.Candidate.Id == selected.Candidate.Id) is not { } item) return;
+        item.Detail = message;
+        item.RetryAfterUtc = DateTimeOffset.UtcNow.AddMinutes(15);
+      });
       MaintenanceChanged();
     }
   }
 
+
+  sealed class bc
+  {
+    public MaintenanceUpdateDomain domain;
+    internal void cem(AppState state) => state.Maintenance.UpdateQueue.NextDiscoveryUtc[domain] = DateTimeOffset.UtcNow.AddMinutes(15);
+    internal bool cen(MaintenanceUpdateItem item) => item.Candidate.Domain == domain;
+    internal void ceo(AppState state)
+    {
+      MaintenanceUpdates.DiscoveryFailed(state.Maintenance.UpdateQueue, domain, DateTimeOffset.UtcNow);
+      MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, "Deferred", "Maintenance update discovery deferred",
+        "The update catalogue could not be reviewed. Saved update findings were retained and the next attempt backs off.",
+        "No update was downloaded or installed.", domain.ToString());
+    }
+  }
+
+  sealed class bd
+  {
+    public bc cep;
+    public MaintenanceUpdateDiscoveryReport report;
+    internal void ceq(AppState state)
+    {
+      MaintenanceUpdates.Reconcile(state.Maintenance.UpdateQueue, report, DateTimeOffset.UtcNow);
+      MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, report.Completed ? "Completed" : "Partial or unavailable",
+        "Maintenance update catalogue reviewed", report.Completed ? "The trusted update adapter completed its catalogue review." :
+        "Discovery was incomplete. Earlier findings were preserved and the next attempt backs off.", report.Scope, cep.domain.ToString(), report.CollectedUtc);
+    }
+  }
 
   async Task WatchMachineUpdatePreparationAsync(MaintenanceUpdateDomain domain, CancellationTokenSource preparation, CancellationToken token, bool requireConsent)
   {

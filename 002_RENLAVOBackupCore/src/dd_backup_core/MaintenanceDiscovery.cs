@@ -27,7 +27,7 @@ internal static class MaintenanceDiscovery
         source is "ms-settings:windowsupdate" || MaintenanceSuggestionSources.IsTrustedSource(source);
 
     internal static bool IsDiscovery(MaintenanceActionKind kind) =>
-        kind is MaintenanceActionKind.DiscoverWindowsUpdates or MaintenanceActionKind.DiscoverVendorSuggestions
+        kind is MaintenanceActionKind.DiscoverWindowsUpdates or MaintenanceActionKind.DiscoverVendorUpdates
             or MaintenanceActionKind.DiscoverApplicationUpdates;
 
     internal static DateTimeOffset? Next(MaintenanceSuggestionState state, bool windows) =>
@@ -178,7 +178,7 @@ internal static class MaintenanceDiscovery
             existing is null ? "Prepared" : "Refreshed", existing is null ? "System suggestion review prepared" :
             "System suggestion review source refreshed", preparation.Detail,
             "Review link and maintenance-window planning only. No packages were downloaded, settings changed, updates installed or restart requested.",
-            suggestion.SourceUri, suggestion.ObservedUtc, relatedId: suggestion.Id);
+            suggestion.SourceUri, suggestion.ObservedUtc, suggestionId: suggestion.Id);
         return preparation;
     }
 

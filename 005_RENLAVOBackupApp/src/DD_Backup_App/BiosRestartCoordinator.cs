@@ -39,7 +39,7 @@ internal static class BiosRestartCoordinator
         var accepted = false;
         try
         {
-            await engine.MarkBiosRestartPendingAsync(attemptId);
+            await engine.StartBiosUpdateAsync(attemptId, CancellationToken.None);
             armed = true;
             using (var key = Registry.CurrentUser.CreateSubKey(RunOnce))
             {

@@ -6,7 +6,7 @@ namespace RENLAVO.Backup.Core;
 
 public sealed record AppState
 {
-    public int SchemaVersion { get; set; } = BackupStore.SchemaVersion;
+    public int SchemaVersion { get; set; } = StateStore.SchemaVersion;
     public MaintenanceState Maintenance { get; set; } = new();
     public long NextCreationSequence { get; set; } = 1;
     public AppSettings Settings { get; set; } = new();
@@ -40,7 +40,16 @@ public sealed record Snapshot(
     string TreeId = "",
     bool Rewritten = false,
     string OriginalId = "",
-    string Scope = "all");
+    string Scope = "all")
+{
+    public bool Verified { get; init; }
+    public bool Suspect { get; init; }
+    public bool Unverifiable { get; init; }
+}
+
+public sealed record StoredFile(string Path, string Fingerprint, long Size, string Type);
+
+public sealed record SnapshotFiles(Snapshot Snapshot, IReadOnlyDictionary<string, StoredFile> Files);
 
 public sealed record SnapshotFile(string Path, string Type, long Size)
 {

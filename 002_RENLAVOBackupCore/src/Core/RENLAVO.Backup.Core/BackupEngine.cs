@@ -101,8 +101,8 @@ public sealed partial class BackupEngine
                 .SelectMany(g => g
                     .OrderByDescending(s => s.Time)
                     .Where(s => s.Time.ToLocalTime().Date <
-                        DateTime.Today.AddDays(-job.Retention.Days))
-                    .Skip(job.Retention.Versions))
+                        DateTime.Today.AddDays(-job.Retention.KeepDays))
+                    .Skip(job.Retention.KeepLast))
                 .Where(s => !protectedSnapshots.Contains(s.Id))
                 .ToArray()
             : [];
@@ -180,14 +180,14 @@ public sealed partial class BackupEngine
                         j =>
                         {
                             if (!j.NeedsAttention &&
-                                !(j.UsedStorageBytes > 0 &&
+                                !(j.StoredBytes > 0 &&
                                   j.MaximumStorageBytes > 0 &&
-                                  j.UsedStorageBytes <=
+                                  j.StoredBytes <=
                                       j.MaximumStorageBytes)) {
                                 j.NeedsAttention = removedForSpace == 0 &&
                                     used > job.MaximumStorageBytes;
                             }
-                            j.UsedStorageBytes = used;
+                            j.StoredBytes = used;
                         });
                     if (used <= job.MaximumStorageBytes) {
                         break;
@@ -215,7 +215,7 @@ public sealed partial class BackupEngine
             job.Id,
             j =>
             {
-                j.UsedStorageBytes = used;
+                j.StoredBytes = used;
                 if (fullyVerified) {
                     j.HasCompleteFileCatalog = true;
                 }
@@ -234,6 +234,22 @@ public sealed partial class BackupEngine
         if (removedForSpace > 0) {
             store.Record(job.Id, job.Name, "Storage", "Warning", message);
         }
+    }
+
+    private async Task RemoveSnapshots(BackupJob job, string path, AppSettings settings, IReadOnlyList<Snapshot> selected, CancellationToken token)
+    {
+        if (selected.Count == 0) return;
+        Status(job.Id, "Maintaining", "Removing older backup versions and reclaiming their unused storage.");
+        foreach (var batch in selected.Chunk(100))
+        {
+            var owned = (await Snapshots(job, path, settings, token, false)).Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
+            if (!owned.Contains(Job(job.Id).LastVerifiedSnapshotId) || batch.Any(s => !owned.Contains(s.Id)))
+                throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
+            ResticClient.RequireSuccess(await restic.RunAsync(job, path, settings, ["forget", .. batch.Select(s => s.Id)], token));
+        }
+        var reclaimAll = job.Retention.Mode is not "legacy" || job.SecondaryFrequency.Enabled || job.MaximumStorageBytes != 0;
+        ResticClient.RequireSuccess(await restic.RunAsync(job, path, settings, reclaimAll
+            ? ["prune", "--max-unused", "0"] : ["prune", "--max-unused", "5%", "--max-repack-size", "256M"], token));
     }
 
     public static readonly string[] JobIcons = DestinationIcons.All;
@@ -353,11 +369,13 @@ public sealed partial class BackupEngine
         }
     }
 
-    private sealed class RestoreScope(string path)
+    private sealed record RestoreScope(string Path)
     {
-        public string Path { get; } = path;
         public SnapshotFile? Root { get; set; }
         public bool HasDescendants { get; set; }
+        public string? RelativePath => Path;
+        public bool RelativeContains(string? path, string type) => path is not null && path != Path && SnapshotContains(Path, path);
+        public void MarkRestorableDescendant(string? path) => HasDescendants = true;
     }
 
     internal static (
@@ -389,11 +407,6 @@ public sealed partial class BackupEngine
 
         return (files, directories);
     }
-
-    private sealed partial record RestoreObservation(
-        RestoreRepositoryHealth Health,
-        string Message,
-        bool CanRestore);
 
     private static readonly RestoreObservation Waiting =
         new(RestoreRepositoryHealth.Warning, "Checking backup availability.", false);

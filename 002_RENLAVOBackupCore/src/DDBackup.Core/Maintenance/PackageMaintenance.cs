@@ -7,6 +7,47 @@ using System.Text.RegularExpressions;
 
 namespace RENLAVO.Backup.PackageMaintenance;
 
+public sealed record PackageInventoryRequest
+{
+    public string Format { get; init; } = "dd-backup-package-inventory-request-1";
+    public List<PackageInventoryTarget> Known { get; init; } = [];
+}
+
+public sealed record PackageInventoryTarget
+{
+    public string CandidateId { get; init; } = "";
+    public string PackageId { get; init; } = "";
+    public string TargetVersion { get; init; } = "";
+}
+
+public sealed record PackageInventoryProof
+{
+    public string CandidateId { get; init; } = "";
+    public string PackageId { get; init; } = "";
+    public string TargetVersion { get; init; } = "";
+    public bool InventoryComplete { get; init; }
+    public bool ProductPresent { get; init; }
+    public string InstalledVersion { get; init; } = "";
+    public bool TargetSatisfied { get; init; }
+}
+
+public sealed record PackageUpdateDescriptor
+{
+    public string PackageId { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Publisher { get; init; } = "";
+    public string InstalledVersion { get; init; } = "";
+    public string TargetVersion { get; init; } = "";
+    public string SourceUri { get; init; } = "";
+    public string InstalledScope { get; init; } = "";
+    public string InstallerType { get; init; } = "";
+    public string InstallerElevationRequirement { get; init; } = "";
+    public bool KnownSilentRecipe { get; init; }
+    public string BlockedReason { get; init; } = "";
+    public string Importance { get; init; } = "Unknown";
+    public string ImportanceEvidence { get; init; } = "";
+}
+
 public sealed record PackageInventoryReport
 {
     public string Format { get; init; } = "dd-backup-package-inventory-1";

@@ -155,9 +155,9 @@ public sealed partial class BackupEngine
         }
         if (File.ReadAllText(recovery) != ownership)
             throw new IOException("Repository setup ownership could not be verified. No destination was changed.");
-        var (files, directories) = ScanRepositoryTree(seed);
+        var (files, directories) = EnumerateBackup(seed);
         var allowed = files.Keys.SelectMany(p => new[] { p, p + ".dd-setup.tmp" }).Append(".dd-backup-setup").ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var (destinationFiles, destinationDirectories) = ScanRepositoryTree(destination);
+        var (destinationFiles, destinationDirectories) = EnumerateBackup(destination);
         if (destinationFiles.Keys.Any(p => !allowed.Contains(p)) || destinationDirectories.Any(p => !directories.Contains(p)))
             throw new IOException("The reserved setup destination contains unexpected data. No backup was started.");
         foreach (var directory in directories)

@@ -253,7 +253,7 @@ public sealed class WindowsBiosUpdatePlatform : IBiosUpdatePlatform
 		using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
 		deadline.CancelAfter(TimeSpan.FromSeconds(30));
 		var result = await ChildProcess.RunAsync(powershell, ["-NoLogo", "-NoProfile", "-NonInteractive",
-			"-Command", utf8], cancellationToken: deadline.Token);
+			"-Command", utf8], token: deadline.Token);
 		if (result.ExitCode != 0)
 			throw new IOException("Windows could not read the motherboard or USB drive information.");
 		return System.Text.Json.JsonSerializer.Deserialize<T>(result.Output, StateStore.JsonOptions)

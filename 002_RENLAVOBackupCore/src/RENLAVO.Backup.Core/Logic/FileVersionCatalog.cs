@@ -124,6 +124,34 @@ public sealed partial class FileVersionCatalog(Func<string, CancellationToken, T
         return value.GetString()!;
     }
 
+    // One restic tree blob: {"nodes":[{"name","type","size","content"|"subtree"|"linktarget"}]}.
+    private static IReadOnlyList<RestoreCatalogNode> ParseDocument(JsonElement root, CancellationToken token)
+    {
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("nodes", out JsonElement nodes)) { throw Invalid(); }
+        if (nodes.ValueKind == JsonValueKind.Null) { return []; }
+        if (nodes.ValueKind != JsonValueKind.Array) { throw Invalid(); }
+        var result = new List<RestoreCatalogNode>();
+        foreach (JsonElement item in nodes.EnumerateArray())
+        {
+            token.ThrowIfCancellationRequested();
+            if (item.ValueKind != JsonValueKind.Object) { throw Invalid(); }
+            string name = Text(item, "name"), type = Text(item, "type");
+            if (name is "" or "." or ".." || name.Contains('/')) { throw Invalid(); }
+            long size = 0;
+            if (item.TryGetProperty("size", out JsonElement sizeValue) &&
+                (sizeValue.ValueKind != JsonValueKind.Number || !sizeValue.TryGetInt64(out size) || size < 0)) { throw Invalid(); }
+            string? subtree = type == "dir" ? Text(item, "subtree") : null;
+            if (subtree is not null && !IsId(subtree)) { throw Invalid(); }
+            string identity = subtree
+                ?? (item.TryGetProperty("content", out JsonElement content) && content.ValueKind == JsonValueKind.Array
+                    ? string.Join(",", content.EnumerateArray().Select(id => id.ValueKind == JsonValueKind.String ? id.GetString() : throw Invalid()))
+                    : item.TryGetProperty("linktarget", out JsonElement link) && link.ValueKind == JsonValueKind.String ? link.GetString()! : "");
+            result.Add(new RestoreCatalogNode(name, type, type == "file" ? size : 0,
+                Fingerprint(type + "\n" + size + "\n" + identity), subtree));
+        }
+        return result.AsReadOnly();
+    }
+
     private static string Fingerprint(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 
     /// <summary>Converts one absolute UTF-8 path to a GNU tar literal memberspec.</summary>

@@ -54,41 +54,6 @@ public sealed record MaintenanceAutomationAvailability(
     int SetupCount,
     int ManualCount);
 
-public sealed record MaintenanceUpdateCandidate
-{
-    [JsonConverter(typeof(JsonStringEnumConverter))]
-    public MaintenancePackageSource Source { get; init; } = MaintenancePackageSource.WindowsUpdate;
-
-    public string PackageId { get; init; } = "";
-    public string Name { get; init; } = "";
-    public string InstalledVersion { get; init; } = "";
-    public string AvailableVersion { get; init; } = "";
-    public string Architecture { get; init; } = "";
-    public string PublisherOrRepository { get; init; } = "";
-
-    [JsonConverter(typeof(JsonStringEnumConverter))]
-    public MaintenanceCommandMode CommandMode { get; init; } = MaintenanceCommandMode.Unsupported;
-
-    [JsonConverter(typeof(JsonStringEnumConverter))]
-    public MaintenanceRecommendation Recommendation { get; init; } = MaintenanceRecommendation.Unknown;
-
-    [JsonConverter(typeof(JsonStringEnumConverter))]
-    public MaintenanceRebootRequirement Reboot { get; init; } = MaintenanceRebootRequirement.Unknown;
-
-    public string Reason { get; init; } = "";
-    public string CopyText { get; init; } = "";
-}
-
-public sealed record MaintenanceDiagnosticIssue
-{
-    public int? Code { get; init; }
-    public string Code16 { get; init; } = "";
-    public string ProblemText { get; init; } = "";
-    public string PnpId { get; init; } = "";
-    public bool Actionable { get; init; }
-    public string UpdateGuidance { get; init; } = "";
-}
-
 public sealed record MaintenanceTextItem(string Title, string Detail);
 
 public sealed record MaintenanceVendorDeviceReport

@@ -1,7 +1,5 @@
 namespace RENLAVO.Backup.Core;
 
-sealed record MaintenanceDeviceWorkflow(string Reason, string Label, string Uri, string Steps);
-
 static class MaintenanceDeviceWorkflows
 {
     internal const string SamsungGuide = "https://semiconductor.samsung.com/consumer-storage/magician/";

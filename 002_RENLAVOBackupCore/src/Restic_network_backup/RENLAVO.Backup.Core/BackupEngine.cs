@@ -4,7 +4,10 @@ public sealed partial class BackupEngine
 {
     private sealed partial class CleanupScope
     {
-        async Task CleanupBoundaryAsync()
+        public BackupEngine engine; public BackupJob job; public string repository; public AppSettings settings; public CancellationToken token;
+        public List<SnapshotFiles> catalog; public Snapshot newest;
+
+        internal async Task CleanupBoundaryAsync()
         {
             var references = catalog.SelectMany(c => c.Files.Values.Select(VersionKey)).GroupBy(k => k, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
             var redundant = new List<SnapshotFiles>();

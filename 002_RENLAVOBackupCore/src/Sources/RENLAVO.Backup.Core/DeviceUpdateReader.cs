@@ -88,7 +88,7 @@ public sealed class MaintenanceDeviceUpdateReader : IMaintenanceDeviceUpdateRead
     private async Task<DeviceUpdateScan> Read(string[] args, CancellationToken token)
     {
         var process = await ChildProcess.RunAsync(executable, args, timeout: null, token: token,
-            maximumOutputBytes: 3 * 1024 * 1024);
+            outputCapacity: 3 * 1024 * 1024);
         if (process.ExitCode != 0) throw new IOException("The bounded Windows device inventory could not complete.");
         var result = JsonSerializer.Deserialize<DeviceUpdateScan>(process.Output, DeviceBrokerProtocol.Json)
             ?? throw new InvalidDataException("Missing device inventory.");

@@ -31,7 +31,7 @@ public sealed partial class BackupEngine
 
     private sealed class PlanMatch
     {
-        public (SnapshotFiles, Dictionary<string, StoredFile>) plan;
+        public (SnapshotFiles Snapshot, Dictionary<string, StoredFile> Keep) plan;
         public Func<KeyValuePair<string, StoredFile>, bool> unchangedFilter;
         internal bool IsPlanSnapshot(Snapshot s)
         {
@@ -345,7 +345,7 @@ public sealed partial class BackupEngine
         }
     }
 
-    private sealed class MaintenanceRun
+    private sealed class MaintenanceRequestRun
     {
         public MaintenanceRequest current;
         public bool started;
@@ -527,12 +527,12 @@ public sealed partial class BackupEngine
         }
     }
 
-    private sealed partial class fc
+    private sealed partial class SampleListingReader
     {
         public string folder;
         public CancellationTokenSource listingBudget;
         public bool header;
         public bool capped;
-        public BackupEngine.RecoverySample sample;
+        public BackupEngine.RecoverySample cow;
     }
 }

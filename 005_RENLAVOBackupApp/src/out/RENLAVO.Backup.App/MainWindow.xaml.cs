@@ -140,15 +140,15 @@ public partial class MainWindow
             var submissionId = editor.SubmissionId;
             if (draft.CloudConnectionId.Length > 0)
                 await Task.Run(() => engine.QueueCloudJobAsync(draft.Name, draft.Sources, draft.CloudConnectionId, draft.Destination, draft.Password,
-                    draft.IntervalMinutes, draft.MaximumFileBytes, draft.MaximumSnapshotBytes, draft.UseVss, draft.Excludes,
+                    draft.IntervalMinutes, draft.MaximumFileBytes, draft.MaximumSnapshotBytes, draft.UseVss, draft.Excludes, CancellationToken.None,
                     schedule: draft.Schedule, runImmediately: draft.RunImmediately, maximumStorageBytes: draft.MaximumStorageBytes,
                     retention: draft.Retention, storageBudgetMode: draft.StorageBudgetMode, secondaryFrequency: draft.SecondaryFrequency,
-                    submissionId: submissionId));
+                    requestId: submissionId));
             else
-                await Task.Run(() => engine.QueueJobAsync(draft.Name, draft.Sources, draft.Destination, draft.Password, 24, draft.Retention, draft.UseVss, draft.Excludes,
-                    cadenceMinutes: draft.IntervalMinutes, maximumFileBytes: draft.MaximumFileBytes, maximumSnapshotBytes: draft.MaximumSnapshotBytes,
+                await Task.Run(() => engine.QueueJobAsync(draft.Name, draft.Sources, draft.Destination, draft.Password, 24, draft.Retention, draft.UseVss, draft.Excludes, CancellationToken.None,
+                    intervalMinutes: draft.IntervalMinutes, maximumFileBytes: draft.MaximumFileBytes, maximumSnapshotBytes: draft.MaximumSnapshotBytes,
                     schedule: draft.Schedule, runImmediately: draft.RunImmediately, maximumStorageBytes: draft.MaximumStorageBytes,
-                    storageBudgetMode: draft.StorageBudgetMode, secondaryFrequency: draft.SecondaryFrequency, submissionId: submissionId));
+                    storageBudgetMode: draft.StorageBudgetMode, secondaryFrequency: draft.SecondaryFrequency, requestId: submissionId));
             editor.ClearSubmittedDraft(); editor.Detach(); NewJobEditor = null; NewJobHost.Content = null; Navigate("Overview");
             Notify("Backup job saved. Repository setup and backups run in queue order.");
         }
@@ -173,12 +173,12 @@ public partial class MainWindow
     }
     private void PauseJob_Click(object sender, RoutedEventArgs e) { try { engine.PauseJob(ButtonJob(sender)); } catch (Exception caught) { Notify(caught.Message, true); } }
     private void StopJob_Click(object sender, RoutedEventArgs e) { try { engine.StopJob(ButtonJob(sender)); } catch (Exception caught) { Notify(caught.Message, true); } }
-    private async void Verify_Click(object sender, RoutedEventArgs e) => await Execute(async () => { var id = ButtonJob(sender); await Task.Run(() => engine.VerifyAsync(id)); Notify("Repository structure verified."); }, "Checking repository structure and snapshot references.");
+    private async void Verify_Click(object sender, RoutedEventArgs e) => await Execute(async () => { var id = ButtonJob(sender); await Task.Run(() => engine.VerifyAsync(id, false, CancellationToken.None)); Notify("Repository structure verified."); }, "Checking repository structure and snapshot references.");
     private async void Enable_Click(object sender, RoutedEventArgs e) => await Execute(() => { var id = ButtonJob(sender); var job = engine.Store.Read().Jobs.Single(j => j.Id == id); engine.SetEnabled(id, !job.Enabled); return Task.CompletedTask; });
     private async void Policy_Click(object sender, RoutedEventArgs e)
     {
         if (!uiBusy && engine.CanEditJobSources(ButtonJob(sender))) { await Execute(async () => { var id = ButtonJob(sender); var form = new PolicyDialog(engine.GetJobForEditing(id), !engine.CanEditJobSources(id), engine.GetJobSourcePaths(id), !engine.CanEditJobSettings(id)) {
-                SaveRequested = async edited => { if (edited.SourcesOnly) { var paths = edited.ChangedSourcePaths; var patterns = edited.Excludes; await Task.Run(() => engine.ChangeJobSources(id, paths, patterns)); return; } var schedule = edited.Schedule; var policy = edited.Policy; var maximumFileBytes = edited.MaximumFileBytes; var maximumStorageBytes = edited.MaximumStorageBytes; var excludes = edited.Excludes; var useVss = edited.Options.UseVss.IsChecked == true; var budget = edited.Options.StorageBudgetMode; var secondary = edited.Options.ReadSecondaryFrequency(); var sources = edited.ChangedSourcePaths; await Task.Run(() => engine.ChangeJobOptions(id, schedule, policy, maximumFileBytes, maximumStorageBytes, excludes, useVss, budget, secondary, sources)); engine.SetJobIcon(id, edited.Icon); } }; if (await ShowForm(form)) Notify("Settings saved."); if (form.PreviewRequested) { var plan = await Task.Run(() => engine.PreviewRetentionAsync(id)); await ShowForm(new TextDialog("Retention plan", plan)); } });
+                SaveRequested = async edited => { if (edited.SourcesOnly) { var paths = edited.ChangedSourcePaths; var patterns = edited.Excludes; await Task.Run(() => engine.ChangeJobSources(id, paths, patterns)); return; } var schedule = edited.Schedule; var policy = edited.Policy; var maximumFileBytes = edited.MaximumFileBytes; var maximumStorageBytes = edited.MaximumStorageBytes; var excludes = edited.Excludes; var useVss = edited.Options.UseVss.IsChecked == true; var budget = edited.Options.StorageBudgetMode; var secondary = edited.Options.ReadSecondaryFrequency(); var sources = edited.ChangedSourcePaths; await Task.Run(() => engine.ChangeJobOptions(id, schedule, policy, maximumFileBytes, maximumStorageBytes, excludes, useVss, budget, secondary, sources)); engine.SetJobIcon(id, edited.Icon); } }; if (await ShowForm(form)) Notify("Settings saved."); if (form.PreviewRequested) { var plan = await Task.Run(() => engine.PreviewRetentionAsync(id, CancellationToken.None)); await ShowForm(new TextDialog("Retention plan", plan)); } });
         return; }
         try
         {
@@ -189,7 +189,7 @@ public partial class MainWindow
     private async void Recover_Click(object sender, RoutedEventArgs e)
     {
         var form = new RecoveryDialog(engine.Store.Read().CloudConnections); if (!await ShowForm(form)) return;
-        await Execute(async () => { var state = engine.Store.Read(); bool cloud = form.StorageKind == RootKind.Cloud; BoundPath source; if (cloud) source = new BoundPath(RootKind.Cloud, form.ConnectionId, form.SourcePath, Path.GetFileName(form.SourcePath)); else { var found = engine.FindDriveBySignature(form.ExpectedDriveSignature); if (found == null) { form.DriveCards.ItemsSource = engine.DiscoverDriveCandidates(); throw new InvalidOperationException("Connect the matching backup drive, verify the drive identity, then try again."); } source = new BoundPath(RootKind.LocalDrive, found, form.SourcePath, Path.GetFileName(form.SourcePath)); } var destination = form.DestinationPath.Length == 0 ? state.Settings.DefaultRestoreFolder : new BoundPath(RootKind.LocalDrive, form.DestinationPath, "", form.DestinationPath); var copyResult = await Task.Run(() => engine.CopyForRecoveryAsync(source, destination, form.Password, form.SnapshotId, form.RequestedItemPath, CancellationToken.None)); await RecoveryKeyDelivery.SendCompletionAsync(state.Settings.Viber, form.ShareRecoveryByViber, Path.GetFileName(source.Path), form.Password, copyResult.OutputNames, recoveryPublisher); Notify("Recovery copy completed. The original files were not changed."); Navigate("Overview"); });
+        await Execute(() => RecoverRepositoryAsync(form));
     }
     private async void DeleteJob_Click(object sender, RoutedEventArgs e)
     {
@@ -199,12 +199,12 @@ public partial class MainWindow
             var job = engine.Store.Read().Jobs.Single(observed => observed.Id == id);
             var choice = new JobDeletionChoiceDialog(job);
             if (!await ShowForm(choice)) return;
-            var plan = await Task.Run(() => engine.PrepareJobDeletionAsync(id, choice.DeleteBackupData));
+            var plan = await Task.Run(() => engine.PrepareJobDeletionAsync(id, choice.DeleteBackupData, CancellationToken.None));
             try
             {
                 var confirmation = new JobDeletionConfirmationDialog(plan);
                 if (!await ShowForm(confirmation)) return;
-                await Task.Run(() => engine.DeleteJobAsync(plan.Token, confirmation.ConfirmationName, confirmation.DataLossAcknowledged));
+                await Task.Run(() => engine.DeleteJobAsync(plan.Token, confirmation.ConfirmationName, confirmation.DataLossAcknowledged, CancellationToken.None));
                 Notify(plan.DeleteBackupData ? "Job and its backup repository deleted." : "Job removed. Existing backup data was retained.");
                 _ = BeginRestoreRefresh();
             }

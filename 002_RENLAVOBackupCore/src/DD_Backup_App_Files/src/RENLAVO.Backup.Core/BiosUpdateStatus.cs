@@ -7,5 +7,9 @@ public enum BiosUpdateStatus
     AwaitingRestart,
     Installed,
     NotInstalled,
-    Cancelled
+    Cancelled,
+    Offered,
+    ReadyForBios,
+    RestartRefused,
+    Scheduled
 }

@@ -20,13 +20,13 @@ public sealed partial class BackupEngine {
 			AppState queue=store.Read();
 			if(!queue.Maintenance.UpdateQueue.Automatic.GetValueOrDefault(selected.Candidate.Domain) || EligibleBackupWaiting(queue)
 				|| RefreshMaintenanceWorkloadStatus().ShouldYield) return;
-			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Id==selected.Id); var now=DateTimeOffset.UtcNow; item.State=MaintenanceUpdateState.Downloading; item.Status="Downloading and verifying the update"; item.LastAttemptAt=now; item.AttemptCount++; item.LastError=""; item.Safeguards=null; item.NextRetryAt=null; });
+			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Candidate.Id==selected.Candidate.Id); item.Phase=MaintenanceUpdatePhase.Preparing; item.Status="Downloading and verifying the update"; item.Attempts=Math.Min(100,item.Attempts+1); item.Detail=""; item.RetryAfterUtc=null; });
 			MaintenanceChanged();
 			progress=WatchMachineUpdatePreparationAsync(selected.Candidate.Domain,linked,overlayCancellation.Token,true);
 			using(MaintenanceResourceScope.Enter()) plan=await adapter.PrepareAsync(selected.Candidate,linked.Token);
 			linked.Token.ThrowIfCancellationRequested();
 			if(!MaintenanceUpdates.CanCommit(selected.Candidate,plan,DateTimeOffset.UtcNow)) {
-				store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Id==selected.Id); item.State=MaintenanceUpdateState.Deferred; item.Status="No longer actionable with the current update inventory"; item.PreparedSha256s=[]; });
+				store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Candidate.Id==selected.Candidate.Id); item.Phase=MaintenanceUpdatePhase.Blocked; item.Status="No longer actionable with the current update inventory"; item.Detail=plan.BlockedReason; });
 				MaintenanceChanged(); return;
 			}
 			// Reserialize and admit at the last possible moment.  While this guard
@@ -36,20 +36,20 @@ public sealed partial class BackupEngine {
 				linked.Token.ThrowIfCancellationRequested();
 				queue=store.Read();
 				if(foregroundWaiting || UpdatePending || shutdownQueue!=null || shutdownLease!=null || EligibleBackupWaiting(queue) || GetMaintenanceWorkloadStatus().ShouldYield || !queue.Maintenance.UpdateQueue.Automatic.GetValueOrDefault(selected.Candidate.Domain)) throw new OperationCanceledException(linked.Token);
-				store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Id==selected.Id); item.State=MaintenanceUpdateState.Applying; item.Status="Installing"; item.LastError=""; item.RequiresRestart=false; item.Safeguards=null; });
+				store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Candidate.Id==selected.Candidate.Id); item.Phase=MaintenanceUpdatePhase.Committed; item.Status="Installing"; item.Detail=""; item.TransactionId=plan.TransactionId; item.InstallerMayBeActive=true; item.StartedUtc=DateTimeOffset.UtcNow; });
 				committed=true; machineUpdatePreparation=null; machineUpdatePreparingDomain=null; machineUpdatePreparationNeedsConsent=false;
 			}
 			MaintenanceChanged();
 			overlayCancellation.Cancel();
 			var result=await adapter.InstallAsync(selected.Candidate,plan,CancellationToken.None);
-			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Id==selected.Id); item.State=result.RestartRequired?MaintenanceUpdateState.WaitingForRestart:MaintenanceUpdateState.Succeeded; item.Status=result.Message; item.RequiresRestart=result.RestartRequired; item.Safeguards=result.Safeguards; });
+			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.Single(i=>i.Candidate.Id==selected.Candidate.Id); item.Phase=MaintenanceUpdatePhase.AwaitingVerification; item.Status="Waiting for installed-version verification"; item.Detail=result.Detail; item.InstallerMayBeActive=!(result.TransactionVerified && result.TransactionId==plan.TransactionId && result.InstallerState is MaintenanceInstallerState.Succeeded or MaintenanceInstallerState.Failed or MaintenanceInstallerState.NotStarted); });
 			MaintenanceChanged();
-			await VerifyMachineUpdateAsync(adapter,store.Read().Maintenance.UpdateQueue.Items.Single(i=>i.Id==selected.Id),token);
+			await VerifyMachineUpdateAsync(adapter,store.Read().Maintenance.UpdateQueue.Items.Single(i=>i.Candidate.Id==selected.Candidate.Id),token);
 		} catch(OperationCanceledException) when(!committed) {
-			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.FirstOrDefault(i=>i.Id==selected.Id); if(item!=null){ item.State=MaintenanceUpdateState.Deferred; item.Status="Will download on the next safe opportunity"; item.PreparedSha256s=[]; } });
+			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.FirstOrDefault(i=>i.Candidate.Id==selected.Candidate.Id); if(item!=null){ item.Phase=MaintenanceUpdatePhase.Queued; item.Status="Will download on the next safe opportunity"; } });
 			MaintenanceChanged();
 		} catch(Exception ex) when(!(ex is OutOfMemoryException || ex is StackOverflowException)) {
-			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.FirstOrDefault(i=>i.Id==selected.Id); if(item!=null){ item.State=MaintenanceUpdateState.DownloadFailed; item.Status="Automatic download failed"; item.RetryCount++; item.LastError=Err(ex); var delay=Math.Min(TimeSpan.FromHours(6).TotalSeconds,TimeSpan.FromMinutes(15).TotalSeconds*Math.Pow(2,Math.Min(item.RetryCount,4))); item.NextRetryAt=DateTimeOffset.UtcNow+TimeSpan.FromSeconds(delay); } });
+			store.UpdateMaintenance(m=>{ var item=m.Maintenance.UpdateQueue.Items.FirstOrDefault(i=>i.Candidate.Id==selected.Candidate.Id); if(item!=null && !item.InstallerMayBeActive){ item.Phase=MaintenanceUpdatePhase.Failed; item.Status="Automatic download failed"; item.Detail=Err(ex); var delay=Math.Min(TimeSpan.FromHours(6).TotalSeconds,TimeSpan.FromMinutes(15).TotalSeconds*Math.Pow(2,Math.Min(item.Attempts,4))); item.RetryAfterUtc=DateTimeOffset.UtcNow+TimeSpan.FromSeconds(delay); } });
 			MaintenanceChanged();
 		} finally {
 			overlayCancellation.Cancel(); if(progress!=null) { try { await progress; } catch(OperationCanceledException) when(overlayCancellation.IsCancellationRequested) { } }
@@ -61,10 +61,12 @@ public sealed partial class BackupEngine {
 		}
 	}
 
+	static string Err(Exception ex)=>new(ex.Message.Take(256).Select(c=>char.IsControl(c)?' ':c).ToArray());
+
 	public async Task StartBiosUpdateAsync(Guid id,CancellationToken token) {
 		await biosWorkflow.WaitAsync(token);
 		try {
-			var attempt=store.Read().Maintenance.Suggestions.BiosAttempt; if(attempt is null||attempt.Id!=id||attempt.Status is not(BiosUpdateStatus.Offered or BiosUpdateStatus.NotInstalled)) throw new InvalidOperationException("The BIOS update status changed. Reopen the update to continue.");
+			var attempt=store.Read().Maintenance.Suggestions.BiosAttempt; if(attempt is null||attempt.Id!=id||attempt.Status is not(BiosUpdateStatus.UsbPrepared or BiosUpdateStatus.NotInstalled)) throw new InvalidOperationException("The BIOS update status changed. Reopen the update to continue.");
 			RequireBiosOffer(attempt.Package);
 			var hardware=await biosPlatform.ReadHardwareAsync(token);
 			RequireEligibleHardware(hardware,attempt.Package);
@@ -74,6 +76,15 @@ public sealed partial class BackupEngine {
 			token.ThrowIfCancellationRequested();
 			ChangeBiosAttempt(attempt,attempt with {BootId=hardware.BootId,Status=BiosUpdateStatus.AwaitingRestart,RestartAccepted=false,ObservedVersion="",ObservedMeVersion=""});
 		} finally { biosWorkflow.Release(); }
+	}
+
+	public async Task<BiosStepProgress> CheckBiosWorkflowAsync(MaintenanceBiosPackage package,string language,bool force,CancellationToken token) {
+		var attempt=force?await VerifyBiosAttemptAsync(token):store.Read().Maintenance.Suggestions.BiosAttempt;
+		if(attempt?.Package!=package) attempt=null;
+		var guide=BiosGuideFor(store.Read().Maintenance.Suggestions,package,attempt?.PreviousVersion??store.Read().Maintenance.Diagnostics?.Bios.Version??"");
+		var usb=attempt?.Status is BiosUpdateStatus.UsbPrepared or BiosUpdateStatus.AwaitingRestart or BiosUpdateStatus.NotInstalled;
+		if(usb&&force) try { var drive=await ResolveBiosUsbAsync(attempt!.UsbVolumeId,attempt.UsbIdentityHash,token); usb=await BiosUsbPreparation.MatchesAsync(Path.Combine(biosPlatform.VolumeRoot(drive.EligibleDrive!),attempt.CapsuleName),attempt.CapsuleSha256,token); } catch(IOException) { usb=false; }
+		return new(attempt!,usb,guide.InstructionsPrintedFor(language),guide.InstructionsEmailedFor(language),attempt?.Status==BiosUpdateStatus.Installed);
 	}
 
 	private sealed class FileVersionEnumerable(string json,IReadOnlyDictionary<string,DateTimeOffset> captured,BackupJob job):IEnumerable<FileVersion>{

@@ -102,7 +102,30 @@ public sealed partial class StateStore {
 
     internal void UpdateMaintenance(Action<AppState> action) {UpdateCore(action,true);}
 
+    void UpdateCore(Action<AppState> action,bool maintenance) {lock(gate) {var before=maintenance?CloneSnapshot():null;var next=CloneSnapshot();action(next);if(before is not null) MaintenanceJournal.Capture(before,next);Validate(next);
+            var bytes=JsonSerializer.SerializeToUtf8Bytes(next,JsonOptions);
+            if(durableBytes is null||!bytes.AsSpan().SequenceEqual(durableBytes)) {var temp=Path.Combine(DirectoryPath,"state.json."+Guid.NewGuid().ToString("N")+".tmp");
+                try {using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)) {stream.Write(bytes);stream.Flush(true);}
+                    if(File.Exists(FilePath)) File.Replace(temp,FilePath,FilePath+".bak"); else File.Move(temp,FilePath);}
+                finally {File.Delete(temp);}
+                durableBytes=bytes;}
+            state=next;snapshotBytes=bytes;Interlocked.Increment(ref revision);}}
+
+    public const int SchemaVersion=14;
+    public AppSettings ReadSettings()=>Read().Settings;
+    /// <summary>The job's current secret revision; a restore started under another one must stop.</summary>
+    public string? CurrentStoreRevision(string jobId) {lock(gate) return state.Jobs.FirstOrDefault(j=>j.Id==jobId)?.SecretRevision;}
+    int restoring;
+    /// <summary>Admits one restore at a time; throws InvalidOperationException while another runs.</summary>
+    public BackupLock TryAcquireRestore()=>Interlocked.Exchange(ref restoring,1)==0?new BackupLock(()=>Volatile.Write(ref restoring,0)):throw new InvalidOperationException("Another restore is running.");
+
     public void Record(string id,string name,string operation,string outcome,string message) => Update(s=>s.Activity.Add(new ActivityEntry(DateTimeOffset.UtcNow,id,name,operation,outcome,message)));
     internal static bool IsMaintenanceIdentity(string? id, bool optional=false)=>id!=null&&((optional&&id.Length==0)||System.Text.RegularExpressions.Regex.IsMatch(id,"\\A[a-f0-9]{32}\\z"));
     internal static bool IsMaintenanceHash(string? hash, bool optional=false)=>hash!=null&&((optional&&hash.Length==0)||System.Text.RegularExpressions.Regex.IsMatch(hash,"\\A[a-f0-9]{64}\\z"));
+}
+
+public sealed class BackupLock(Action release) : IDisposable
+{
+    Action? release = release;
+    public void Dispose() => Interlocked.Exchange(ref release, null)?.Invoke();
 }

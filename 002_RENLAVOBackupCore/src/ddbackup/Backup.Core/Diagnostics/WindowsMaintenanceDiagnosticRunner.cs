@@ -119,7 +119,7 @@ $report | ConvertTo-Json -Depth 7 -Compress
             "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
         return ChildProcess.RunAsync(powershell,
             new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command", Script },
-            token: token, maxOutputCharacters: OutputLimit, onProcessStarted: started,
+            token: token, outputCapacity: OutputLimit, onProcessStarted: started,
             throwOnFailure: false, runAtLowPriority: true, runInProcessGroup: true);
     }
 }

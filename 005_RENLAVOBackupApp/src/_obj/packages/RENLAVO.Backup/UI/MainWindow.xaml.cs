@@ -260,17 +260,7 @@ public partial class MainWindow : Window
             RestoreTarget.Focus();
             return;
         }
-        await Execute(async ()=>{
-            var result=selected.Count==1
-                ? await engine.RestoreAsync(selected[0],target)
-                : await engine.RestoreAsync(selected,target);
-            ShowRestoreFeedback(result.State switch
-            {
-                RestoreState.Succeeded=>result.Message,
-                RestoreState.Cancelled=>L.T("Restore cancelled."),
-                _=>result.Message
-            },result.State==RestoreState.Failed);
-        },"Restoring and verifying…");
+        await Execute(()=>RestoreAndRefreshAsync(selected,target),"Restoring and verifying…");
         UpdateRestoreSelection();
     }
 

@@ -45,7 +45,7 @@ static class Program
             var cloud = new CloudService(store, Path.Combine(AppContext.BaseDirectory, "engine", "rclone.exe"));
             var engine = new BackupEngine(store, new ResticClient(enginePath, Path.Combine(dataDirectory, "cache"), cloud: cloud), new WindowsVolumes(), new WindowsActivity(), viber, cloud);
             engine.ConfigureMaintenance(new WindowsMaintenanceDiagnostics(), new MaintenanceStartup(dataDirectory),
-                suggestionProvider: render is null && !args.Contains("--desktop-test") ? new WindowsMaintenanceSuggestions() : null);
+                suggestions: render is null && !args.Contains("--desktop-test") ? new WindowsMaintenanceSuggestions() : null);
             using MaintenanceBiosDownloads? biosDownloads = render is null && !args.Contains("--desktop-test")
                 ? new MaintenanceBiosDownloads() : null;
             if (biosDownloads is not null) engine.ConfigureBiosDownloads(biosDownloads);
