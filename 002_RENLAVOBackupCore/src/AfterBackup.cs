@@ -25,7 +25,7 @@ public static class AutomaticResources
     private static SystemResources ReadSystem()
     {
         var status = new Memory { Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<Memory>() };
-        long memory = GlobalMemoryStatusEx(ref status)
+        long memory = OperatingSystem.IsWindows() && GlobalMemoryStatusEx(ref status)
             ? (long)status.Available
             : 2147483648;
         var activity = new WindowsActivity();

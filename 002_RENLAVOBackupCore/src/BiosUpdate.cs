@@ -1,7 +1,7 @@
 namespace RENLAVO.Backup.Core;
 
 public sealed record BiosStepProgress(
-    BiosUpdateAttempt Attempt,
+    BiosUpdateAttempt? Attempt,
     bool UsbPrepared,
     bool InstructionsPrinted,
     bool InstructionsEmailed,

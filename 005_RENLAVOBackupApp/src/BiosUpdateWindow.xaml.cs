@@ -75,7 +75,7 @@ public partial class BiosUpdateWindow : Window
                 Page.Email => MailAddress.TryCreate(EmailAddress.Text.Trim(), out var mail) && mail.Address == EmailAddress.Text.Trim() && string.IsNullOrEmpty(mail.DisplayName),
                 Page.Instructions => true,
                 Page.EraseReview => false,
-                _ => preflight is { PowerReady: true } && WorkSaved.IsChecked == true && (preflight.Encryption != BiosProtectionState.Detected || RecoveryReady.IsChecked == true)
+                _ => preflight is { PowerReady: true } && WorkSaved.IsChecked == true && (preflight.Encryption != BiosProtectionState.On || RecoveryReady.IsChecked == true)
             });
             UsbPicker.IsEnabled = !busy && !restarting && UsbPicker.Items.Count > 0;
             var selected = UsbPicker.SelectedItem as DriveChoice;
@@ -149,12 +149,12 @@ public partial class BiosUpdateWindow : Window
             preflight = await actions.Preflight();
             var power = preflight.PowerReady ? "Power is ready." : "Connect the PC to AC power, then choose Check again.";
             var encryption = preflight.Encryption switch {
-                BiosProtectionState.None => "BitLocker protection is off on the Windows drive.",
-                BiosProtectionState.Detected => "BitLocker protects the Windows drive. Have its recovery key available on paper or on another device.",
+                BiosProtectionState.Off => "BitLocker protection is off on the Windows drive.",
+                BiosProtectionState.On => "BitLocker protects the Windows drive. Have its recovery key available on paper or on another device.",
                 _ => "Windows will check encryption with administrator access. If BitLocker is on, you will need its recovery key before the PC can restart."
             };
             ProtectionAdvice.Text = L.T(power) + "\n" + L.T(encryption);
-            RecoveryReady.Visibility = Visible(preflight.Encryption != BiosProtectionState.None);
+            RecoveryReady.Visibility = Visible(preflight.Encryption != BiosProtectionState.Off);
         }
 
         private async Task RunAction(string progress, Func<Task> action) {

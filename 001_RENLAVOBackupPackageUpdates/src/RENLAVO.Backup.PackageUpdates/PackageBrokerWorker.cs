@@ -496,7 +496,7 @@ internal static class PackageBrokerWorker
             CreateNoWindow = true,
             WorkingDirectory = workingDirectory
         };
-        if (recipe.Installer == ReviewedPackageInstaller.WindowsInstaller)
+        if (recipe.Installer == ReviewedPackageInstaller.WindowsMsi)
         {
             startInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe");
             foreach (string value in new[]

@@ -48,7 +48,7 @@ public sealed partial class BackupEngine
             var rewrite = x.TryGetProperty("tags", out var tags1) && tags1.EnumerateArray().Any(t => t.GetString() == "rewrite");
             var original = x.TryGetProperty("original", out var origin) ? origin.GetString() ?? "" : "";
             var scope = x.TryGetProperty("tags", out var tags2) ? BackupSelection.SnapshotScope(tags2.EnumerateArray().Select(t => t.GetString() ?? "")) : "all";
-            return new Snapshot(id, time, files, bytes, paths, tree, rewrite, original, scope);
+            return new Snapshot(id, time, files, bytes, paths, tree, rewrite, original, scope) { Verified = id == job.LastVerifiedSnapshotId };
         }).OrderByDescending(x => x.Time).ToList();
     }
 

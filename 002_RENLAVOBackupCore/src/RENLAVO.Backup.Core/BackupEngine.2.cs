@@ -48,7 +48,7 @@ public sealed partial class BackupEngine
         var snapshots = await Snapshots(job, repository, settings, token, false);
         var saved = Job(job.Id);
         // Verified means "safe to make decisions"; sampled verification may still contain a suspect item.
-        var newest = snapshots.SingleOrDefault(s => (s.Verified || fullyVerified) && !s.Suspect && !s.Unverifiable)
+        var newest = snapshots.FirstOrDefault(s => (s.Verified || fullyVerified) && !s.Suspect && !s.Unverifiable)
             ?? throw new IOException("The verified backup version could not be found. Cleanup was stopped.");
         if (job.Retention.Mode == "automatic" && job.StorageBudgetMode == "fixed" && job.MaximumStorageBytes <= 0)
             throw new IOException("Automatic space management requires a storage limit.");

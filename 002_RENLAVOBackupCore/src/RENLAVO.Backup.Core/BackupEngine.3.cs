@@ -36,7 +36,7 @@ public sealed partial class BackupEngine
         var root = Path.Combine(store.DirectoryPath, "maintenance-work");
         var terminal = state.Maintenance.Requests
             .Where(r => r.Kind == MaintenanceActionKind.TestRestore
-                && r.State is MaintenanceRequestState.Completed or MaintenanceRequestState.Attention or MaintenanceRequestState.Failed)
+                && r.State is MaintenanceRequestState.Succeeded or MaintenanceRequestState.Failed or MaintenanceRequestState.Cancelled)
             .OrderByDescending(r => r.Sequence).ToArray();
         if (terminal.Length == 0) return false;
         var start = maintenanceWorkspaceCursor % terminal.Length;
@@ -419,5 +419,5 @@ public sealed partial class BackupEngine
     private static bool RepositoryMaintenance(MaintenanceActionKind kind) => kind is MaintenanceActionKind.Credentials or MaintenanceActionKind.DetachedVerify or MaintenanceActionKind.TestRestore;
     private static bool HeavyMaintenance(MaintenanceActionKind kind) => kind is MaintenanceActionKind.DetachedVerify or MaintenanceActionKind.TestRestore;
     private static bool PendingMaintenance(MaintenanceRequest request) =>
-        request.State is MaintenanceRequestState.Scheduled or MaintenanceRequestState.Starting;
+        request.State is MaintenanceRequestState.Queued or MaintenanceRequestState.Running;
 }

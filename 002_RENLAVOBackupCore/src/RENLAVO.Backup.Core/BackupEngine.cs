@@ -89,20 +89,23 @@ public sealed partial class BackupEngine
             if (adapters.Length == 0) return Task.CompletedTask;
             return installedVersionRefresh = Task.Run(async () =>
             {
-                static bool Pending(MaintenanceUpdateItem item) => !MaintenanceUpdates.Terminal(item.Phase) &&
-                    !MaintenanceUpdates.NeedsVerification(item) && item.Phase != MaintenanceUpdatePhase.Preparing;
-                var observations = new List<MaintenanceUpdateVerification>();
-                foreach (var adapter in adapters)
+                var checkedVersions = new ho { proofs = [] };
+                try
                 {
-                    token.ThrowIfCancellationRequested();
-                    observations.AddRange(await adapter.RecheckInstalledAsync(store.Read().Maintenance.UpdateQueue.Items
-                        .Where(i => adapter.Domains.Contains(i.Candidate.Domain) && Pending(i)).ToArray(), token).ConfigureAwait(false));
+                    foreach (var adapter in adapters)
+                    {
+                        var known = store.Read().Maintenance.UpdateQueue.Items.Where(new hp { adapter = adapter }.cuj).ToArray();
+                        if (known.Length > 0) checkedVersions.proofs.AddRange(await adapter.RecheckInstalledAsync(known, token).ConfigureAwait(false));
+                    }
+                    if (checkedVersions.proofs.Count == 0) return;
+                    store.UpdateMaintenance(checkedVersions.cui);
                 }
-                store.UpdateMaintenance(state =>
+                catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
+                catch (Exception error) when (error is not OutOfMemoryException and not StackOverflowException)
                 {
-                    foreach (var proof in observations.Where(p => state.Maintenance.UpdateQueue.Items.Any(i => i.Candidate.Id == p.CandidateId && Pending(i))))
-                        MaintenanceUpdates.ApplyVerification(state.Maintenance.UpdateQueue, proof, DateTimeOffset.UtcNow);
-                });
+                    store.UpdateMaintenance(new hr { error = error }.cul);
+                }
+                MaintenanceChanged();
             }, CancellationToken.None);
         }
     }
@@ -271,7 +274,7 @@ public sealed partial class BackupEngine
             });
         }
         if (store.Read().Maintenance.UpdateQueue.Items.Any(i => i.Phase is MaintenanceUpdatePhase.Preparing
-            or MaintenanceUpdatePhase.Installing))
+            or MaintenanceUpdatePhase.Committed))
         {
             store.UpdateMaintenance(state => MaintenanceUpdates.RecoverInterrupted(
                 state.Maintenance.UpdateQueue, DateTimeOffset.UtcNow));

@@ -35,7 +35,7 @@ public sealed record MaintenanceRequest
     public string JobId { get; set; } = "";
     public MaintenanceActionKind Kind { get; set; }
     public string RepositoryId { get; set; } = "";
-    public MaintenanceRequestState State { get; set; } = MaintenanceRequestState.Requested;
+    public MaintenanceRequestState State { get; set; } = MaintenanceRequestState.Queued;
     public bool Automatic { get; set; }
     public bool Paused { get; set; }
     public long Sequence { get; set; }

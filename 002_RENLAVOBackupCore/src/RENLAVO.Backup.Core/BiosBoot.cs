@@ -45,7 +45,7 @@ public sealed record BiosUpdateAttempt
             ObservedVersion == null || ObservedMeVersion == null ||
             ObservedMeVersion.Length > 64 ||
             PrintedGuideLanguages > 7 || EmailedGuideLanguages > 7 ||
-            RestartAccepted && Status is not (BiosUpdateStatus.ReadyForBios or BiosUpdateStatus.RestartRefused) ||
+            RestartAccepted && Status is not (BiosUpdateStatus.AwaitingRestart or BiosUpdateStatus.Installed) ||
             UsbIdentityHash == null ||
             UsbIdentityHash.Length is not (0 or 64) ||
             UsbIdentityHash.Length == 64 && !System.Text.RegularExpressions.Regex.IsMatch(

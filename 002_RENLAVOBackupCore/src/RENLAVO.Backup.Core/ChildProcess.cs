@@ -29,11 +29,13 @@ public static class ChildProcess
         var output = new StringBuilder();
         var error = new StringBuilder();
         bool overflow = false;
+        // The callback sees every line the child writes, standard error included (rclone logs there), one at a time.
+        void Line(string text) { if (line is not null) lock (error) line(text); }
         async Task ReadOutput()
         {
             while (await process.StandardOutput.ReadLineAsync(deadline.Token) is { } text)
             {
-                line?.Invoke(text);
+                Line(text);
                 if (linesOnly) continue;
                 if (output.Length + text.Length + 1 > outputCapacity) { overflow = true; deadline.Cancel(); return; }
                 output.Append(text).Append('\n');
@@ -42,7 +44,10 @@ public static class ChildProcess
         async Task ReadError()
         {
             while (await process.StandardError.ReadLineAsync(deadline.Token) is { } text)
-                if (error.Length + text.Length + 1 <= errorCapacity) error.Append(text).Append('\n');
+            {
+                Line(text);
+                lock (error) if (error.Length + text.Length + 1 <= errorCapacity) error.Append(text).Append('\n');
+            }
         }
         try
         {

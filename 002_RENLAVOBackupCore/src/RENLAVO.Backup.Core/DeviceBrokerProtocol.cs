@@ -44,7 +44,7 @@ public static class DeviceBrokerProtocol
     public const string RequestFormat = "dd-backup-maintenance-request-1";
     public const string ResponseFormat = "dd-backup-maintenance-response-1";
     public const string SetupFailureFormat = "dd-backup-maintenance-setup-failure-1";
-    public const string TaskFolder = @"\Drzewiecki Design";
+    public const string TaskFolder = @"\Ixrerex Design";
     public const string TaskName = "RENLAVO Backup Maintenance";
     public const string RegistryPath = @"SOFTWARE\Ixrerex Design\RENLAVO Backup Maintenance";
     public const string ProgramSubdirectory = @"Ixrerex Design\RENLAVO Backup Maintenance";

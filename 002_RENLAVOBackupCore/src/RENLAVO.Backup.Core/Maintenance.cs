@@ -8,7 +8,6 @@ public sealed record MaintenanceState
     public List<MaintenanceEvidence> Evidence { get; set; } = [];
     public MaintenanceDiagnosticReport? Diagnostics { get; set; }
     public DateTimeOffset? LastAssessmentUtc { get; set; }
-    public DateTimeOffset? UpdatedUtc { get; set; }
     public long NextSequence { get; set; }
     public List<MaintenanceJournalEntry> Journal { get; set; } = [];
     public Dictionary<string, string> RecordedHealth { get; set; } = [];

@@ -6,7 +6,7 @@ using RENLAVO.Backup.PackageMaintenance;
 
 namespace RENLAVO.Backup.Core;
 
-public enum MaintenanceRequestState { Queued, Running, Succeeded, Failed, Cancelled, Attention, Completed, Deferred, Manual, Pending, Requested, Scheduled, Starting }
+public enum MaintenanceRequestState { Queued, Running, Succeeded, Failed, Cancelled, Deferred }
 public enum MaintenanceActionKind { Assess, CheckRepository, FullVerification, TestRestore, CleanTemporaryFiles, RepairStartup, DiscoverWindowsUpdates, DiscoverVendorUpdates, DiscoverApplicationUpdates, Credentials, DetachedVerify, MetadataVerification, CleanExpiredState, RepairSavedStatus, VerifyLocalFull, VerifyRepository }
 public enum MaintenanceBiosDownloadStatus { Pending, Downloading, Ready, Deferred, Failed, Cancelled }
 public enum MaintenanceHealthColor { Gray, Green, Amber, Red }
@@ -18,7 +18,7 @@ public enum MaintenanceSuggestionType { WindowsSoftwareUpdate, WindowsDriverUpda
 public enum MaintenanceUpdateCapability { Unsupported, Interactive, RequiresAdministrator, Silent, PluginRequired, UserActionRequired }
 public enum MaintenanceUpdateDomain { Applications, Drivers, Firmware }
 public enum MaintenanceUpdateImportance { Unknown, Optional, Recommended, Cumulative, Important, Critical, Security }
-public enum MaintenanceUpdatePhase { Queued, Preparing, Committed, AwaitingVerification, AwaitingRestart, Blocked, Failed, Succeeded, NotApplicable, Superseded, AutomationUnsupported, Installing, RetryScheduled }
+public enum MaintenanceUpdatePhase { Queued, Preparing, Committed, AwaitingVerification, AwaitingRestart, Blocked, Failed, Succeeded, NotApplicable, Superseded, AutomationUnsupported }
 public enum MaintenanceUpdateResolution { None, AdministratorSetup, CloseApplication, Restart, VendorGuide, OpenSource, RestartWhenReady, Unavailable, Url }
 public enum RestoreRepositoryHealth { Available, Warning, Attention, Error, Unavailable, Offline }
 public interface IChannelPublisher { Task SendAsync(ViberSettings settings, string message, CancellationToken token); }

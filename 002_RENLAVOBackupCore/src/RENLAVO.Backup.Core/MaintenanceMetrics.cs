@@ -91,7 +91,7 @@ var failures = state.Maintenance.Requests.Where(r => r.JobId.Length == 0 && (r.S
 var adminSetup = LatestAdministratorSetup(state, version);
 var setupBlocked = adminSetup?.Outcome is "Unavailable" or "PreviouslyAttempted" or "Declined" or "Failed";
 if (setupBlocked) failures++;
-var pending = state.Maintenance.Requests.Count(r => r.State is MaintenanceRequestState.Pending or MaintenanceRequestState.Manual);
+var pending = state.Maintenance.Requests.Count(r => r.State is MaintenanceRequestState.Queued);
 var own = state.Maintenance.Policy.AutomaticChecksEnabled;
 var updateAvailable = Version.TryParse(version, out var installed) && Version.TryParse(availableUpdateVersion, out var available) && available > installed;
 var color = MaintenanceHealthColor.Green;

@@ -202,7 +202,7 @@ public static class MaintenanceUpdates
         bool transactionBound = proof.TransactionVerified && Id(proof.TransactionId)
             && proof.TransactionId == item.TransactionId
             && item.StartedUtc != null && proof.ObservedUtc >= item.StartedUtc.Value;
-        if (transactionBound && proof.InstallerState is MaintenanceInstallerState.NotStarted or MaintenanceInstallerState.Failed
+        if (transactionBound && proof.InstallerState is MaintenanceInstallerState.NotStarted or MaintenanceInstallerState.Failed or MaintenanceInstallerState.Succeeded
             or MaintenanceInstallerState.RollbackRequired or MaintenanceInstallerState.RollbackSucceeded)
             item.InstallerMayBeActive = false;
         if (transactionBound && proof.InstallerState == MaintenanceInstallerState.RestartRequired)

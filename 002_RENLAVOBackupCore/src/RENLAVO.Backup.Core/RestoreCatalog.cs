@@ -246,6 +246,7 @@ public sealed record RestoreCatalogEntry(string JobId, string JobName, string Pa
     string SnapshotId, DateTimeOffset Captured)
 {
     public string Name => Path == "/" ? "/" : System.IO.Path.GetFileName(Path);
+    public bool IsFolder => Type == "dir";
 }
 public sealed record RestoreCatalogInfo(DateTimeOffset Updated, int SnapshotCount, string LatestSnapshotId);
 public sealed record RestoreRepositoryInfo(BackupJob Job, RestoreRepositoryHealth Health, string? Message, bool CanRestore);

@@ -340,7 +340,7 @@ internal static class WindowsDevices
         DeviceBrokerRequest request,
         CancellationToken token)
     {
-        if (request.Kind != DeviceBrokerCommand.DdBackupExecuteDeviceAction ||
+        if (request.Kind != DeviceBrokerKind.WindowsDevice ||
             request.Domain != "Drivers")
             throw new InvalidDataException(
                 "Firmware activation has no approved autonomous adapter.");

@@ -23,7 +23,7 @@ internal static class BiosRestartCoordinator
     {
         var args = Environment.GetCommandLineArgs();
         var executable = Environment.ProcessPath ?? "";
-        if (!string.Equals(Path.GetFileName(executable), "DD Backup.exe",
+        if (!string.Equals(Path.GetFileName(executable), "RENLAVO Backup.exe",
                 StringComparison.OrdinalIgnoreCase)
             || args.Contains("--desktop-test") || args.Contains("--render"))
             throw new InvalidOperationException(
@@ -71,6 +71,26 @@ internal static class BiosRestartCoordinator
                     if (registered) ClearRegistration((name, command));
                 }
         }
+    }
+
+    /// <summary>After the restart: compares the installed BIOS with the prepared update; null while nothing is to report.</summary>
+    internal static async Task<string?> CheckResultAsync(BackupEngine engine, CancellationToken token = default)
+    {
+        if (engine.Store.Read().Maintenance.Suggestions.BiosAttempt is not { Status: BiosUpdateStatus.AwaitingRestart or BiosUpdateStatus.Scheduled } pending)
+            return null;
+        var attempt = (await engine.CheckBiosWorkflowAsync(pending.Package, L.Language, true, token)).Attempt;
+        return attempt?.Status switch
+        {
+            BiosUpdateStatus.Installed => BiosInstructions.Local(
+                $"BIOS {attempt.ObservedVersion} is installed.",
+                $"BIOS {attempt.ObservedVersion} jest zainstalowany.",
+                $"BIOS {attempt.ObservedVersion} установлен."),
+            BiosUpdateStatus.NotInstalled => BiosInstructions.Local(
+                $"The BIOS was not updated. Version {attempt.ObservedVersion} is still installed. Open RENLAVO Backup to try again.",
+                $"BIOS nie został zaktualizowany. Nadal zainstalowana jest wersja {attempt.ObservedVersion}. Otwórz RENLAVO Backup, aby spróbować ponownie.",
+                $"BIOS не обновлён. Установлена прежняя версия {attempt.ObservedVersion}. Откройте RENLAVO Backup, чтобы повторить попытку."),
+            _ => null
+        };
     }
 
     internal static (string Name, string Command) VerificationEntry(

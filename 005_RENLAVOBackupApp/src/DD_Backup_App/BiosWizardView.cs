@@ -23,3 +23,5 @@ internal sealed record BiosWizardActions(
                 engine, id, firmware, key),
             BiosInstructions.PrintAsync, BiosInstructions.SendEmailAsync);
 }
+
+internal enum BiosCardAction { Prepare, Print, Email, Restart }

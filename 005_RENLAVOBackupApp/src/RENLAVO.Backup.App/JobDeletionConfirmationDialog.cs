@@ -50,3 +50,16 @@ public sealed class JobDeletionConfirmationDialog : FormDialog
     private void Update() => Confirm.IsEnabled = TypedName.Text == plan.JobName && (!plan.DeleteBackupData || DataLossAcknowledged);
     public override void Complete(bool result) => base.Complete(result && TypedName.Text == plan.JobName && (!plan.DeleteBackupData || DataLossAcknowledged));
 }
+
+public sealed class JobDeletionChoiceDialog : FormDialog
+{
+    public bool DeleteBackupData { get; private set; }
+
+    public JobDeletionChoiceDialog(BackupJob job) : base("Delete job")
+    {
+        Fields.Children.Add(new TextBlock { Text = job.Name, FontSize = 18, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+        Note("Choose whether the backup versions are kept. The next step asks you to confirm.");
+        ActionButton("Remove job; keep backup files", () => Complete(true), true, true);
+        ActionButton("Delete job and backup data", () => { DeleteBackupData = true; Complete(true); }, false, true);
+    }
+}

@@ -99,6 +99,27 @@ public partial class JobEditorView : UserControl {
     }
     private string FolderName => string.Concat((JobName.Text.Trim() is { Length: > 0 } ? JobName.Text.Trim() : "Backup").Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == '/' ? '-' : c)).TrimEnd('.', ' ') + "-" + suffix;
     private string Destination => connectionId.Length > 0 ? "RENLAVO Backup/" + FolderName : targetParent.Length == 0 ? "" : Path.Combine(targetParent, "RENLAVO Backup", FolderName);
+    private void RefreshSummary() {
+        if (!ready || detached) return;
+        SelectedSources.ItemsSource = SourceTree.IncludedPaths;
+        ExcludedSources.ItemsSource = SourceTree.ExcludedPaths;
+        ExcludedSourcesPanel.Visibility = SourceTree.ExcludedPaths.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        SourceSummary.Text = SourceTree.SelectedPaths.Count == 0 ? L.T("Select at least one source file or folder.")
+            : L.F("{0} source roots · {1} excluded folders", SourceTree.SelectedPaths.Count, SourceTree.ExcludedPaths.Count);
+        DestinationSummary.Text = targetName.Length > 0 ? targetName : L.T("Choose a destination.");
+        DestinationPath.Text = Destination;
+        JobIconPreview.Source = JobIcons.Get(DetectedIcon);
+        try {
+            ScheduleSummary.Text = Options.ReadSchedule().Description;
+            var retention = Options.ReadRetention();
+            RulesSummary.Text = retention.Mode == "legacy" ? L.T("Keep every version")
+                : L.F("Keep {0} versions · {1} days · {2} weeks · {3} months", retention.KeepLast, retention.KeepDays, retention.KeepWeekly, retention.KeepMonthly);
+            FileSizeSummary.Text = Options.MaximumFileBytes == 0 ? L.T("No file size limit") : L.F("Files up to {0}", MainWindow.Bytes(Options.MaximumFileBytes));
+        } catch (Exception error) when (error is ArgumentException or FormatException or OverflowException or IOException) {
+            ScheduleSummary.Text = L.T("Enter valid numbers for the selected settings.");
+        }
+        NextButton.Visibility = SetupTabs.SelectedIndex < 2 ? Visibility.Visible : Visibility.Collapsed;
+    }
     private void Name_Changed(object sender, TextChangedEventArgs e) { if (ready) RefreshSummary(); }
     private void Tab_Changed(object sender, SelectionChangedEventArgs e) { if (ready && ReferenceEquals(e.Source, SetupTabs)) RefreshSummary(); }
     private void AddFiles_Click(object sender, RoutedEventArgs e) {

@@ -41,6 +41,35 @@ internal static class KingstonSsdManager
         return File.Exists(candidate) ? candidate : null;
     }
 
+    /// <summary>Opens Kingston SSD Manager; installs the verified vendor setup first when it is missing.</summary>
+    internal static async Task OpenAsync()
+    {
+        var installed = InstalledPath();
+        if (installed is null)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "RENLAVO Backup Kingston " + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var setup = Path.Combine(folder, Path.GetFileName(new Uri(SetupUrl).LocalPath));
+                using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(20) })
+                    await DownloadAsync(http, setup, CancellationToken.None);
+                using var lease = new InstallerPathLease(setup);
+                await VerifySetupAsync(lease, CancellationToken.None);
+                using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(lease.Path) { UseShellExecute = true })
+                    ?? throw new IOException("Kingston setup could not start.");
+                await process.WaitForExitAsync();
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); }
+                catch (IOException) { }
+            }
+            installed = InstalledPath() ?? throw new IOException("Kingston SSD Manager was not installed.");
+        }
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installed) { UseShellExecute = true })?.Dispose();
+    }
+
     internal static async Task DownloadAsync(HttpClient http, string path, CancellationToken token)
     {
         using var response = await http.GetAsync(SetupUrl,

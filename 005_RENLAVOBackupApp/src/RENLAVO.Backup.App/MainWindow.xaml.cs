@@ -82,7 +82,7 @@ public partial class MainWindow
         button.Focus();
     }
 
-    private async Task RefreshStorageAsync(bool cloudCapacity)
+    private async Task RefreshStorage(bool cloudCapacity)
     {
         if (refreshingStorage || Exiting)
         {
@@ -93,7 +93,7 @@ public partial class MainWindow
         {
             await Task.Run(engine.RefreshDestinationIcons);
             AppState state = engine.Store.Read();
-            DriveAvailabilitySnapshot driveAvailabilitySnapshot = await Task.Run(() => ReadDriveAvailability(state));
+            DriveAvailabilitySnapshot driveAvailabilitySnapshot = await Task.Run(() => StorageInventory.Observe(state));
             driveAvailability = driveAvailabilitySnapshot;
             Refresh();
             if (cloudCapacity || DateTimeOffset.UtcNow - lastQuotaRefresh > TimeSpan.FromMinutes(5.0))
@@ -120,6 +120,38 @@ public partial class MainWindow
         finally
         {
             refreshingStorage = false;
+        }
+    }
+
+    /// <summary>Installs an offered release unattended while the window is hidden and the PC has no foreground work.</summary>
+    private async Task TryAutomaticApplicationUpdateAsync(AppState state = null)
+    {
+        if (checkingAutomaticUpdate || updating || isolatedTest || availableUpdate is not { } release || !CanonicalAutomaticUpdateInstallation
+            || AutomaticUpdateUiBlocked || DateTimeOffset.UtcNow < nextAutomaticUpdateObservation
+            || !AutomaticApplicationsEnabled(state ?? engine.Store.Read())) return;
+        nextAutomaticUpdateObservation = DateTimeOffset.UtcNow.AddMinutes(1);
+        if (engine.IsBusy || engine.GetMaintenanceWorkloadStatus().ShouldYield
+            || !engine.TryBeginAutomaticApplicationUpdateAttempt(DateTimeOffset.UtcNow)) return;
+        checkingAutomaticUpdate = updating = true;
+        using CancellationTokenSource watch = new();
+        Task watcher = WatchForAutomaticUpdateShutdownAsync(watch.Token).ContinueWith(_ => watch.Cancel(), TaskScheduler.Default);
+        try
+        {
+            await UpdateWorkflow.RunAsync(engine, token => PrepareAutomaticUpdateAsync(release, token), WaitForAutomaticUpdateIdleAsync,
+                prepared => HandoffAutomaticUpdateAsync(prepared, watch.Token), RequestAutomaticUpdateMainAppExitAsync, ShowUpdatePhase, watch.Token);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            updating = false;
+            UpdateHint.Text = release.Version;
+            if (exception is not OperationCanceledException && !Exiting)
+                engine.RecordAutomaticApplicationUpdateFailure(DateTimeOffset.UtcNow, exception.Message);
+        }
+        finally
+        {
+            checkingAutomaticUpdate = false;
+            watch.Cancel();
+            try { await watcher; } catch (OperationCanceledException) { }
         }
     }
 

@@ -36,11 +36,7 @@ public sealed record MaintenanceSuggestionState
 
     public DateTimeOffset? NextVendorAttemptUtc { get; set; }
 
-    public DateTimeOffset? NextDiscoveryUtc { get; set; }
-
     public int VendorAdapterRevision { get; set; }
-
-    public string[] VendorObservation { get; set; } = [];
 
     public DateTimeOffset? VendorInvalidatedUtc { get; set; }
 

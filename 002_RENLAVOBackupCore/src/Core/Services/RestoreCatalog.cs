@@ -254,7 +254,7 @@ internal sealed class CatalogDatabase : IDisposable
         token.ThrowIfCancellationRequested();
         // The catalog path may exceed MAX_PATH; use the long-path VFS when available and SQLite's default otherwise.
         string fullPath = Path.GetFullPath(path);
-        string queryPath = fullPath.StartsWith(@"\\?\", StringComparison.Ordinal) ? fullPath
+        string queryPath = !OperatingSystem.IsWindows() || fullPath.StartsWith(@"\\?\", StringComparison.Ordinal) ? fullPath
             : fullPath.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + fullPath[2..]
             : @"\\?\" + fullPath;
         int result = Native.sqlite3_open_v2(queryPath, out handle, write ? 2 | 4 : 1, LongPathVfs);

@@ -60,6 +60,12 @@ public sealed class MaintenanceDeviceBrokerClient : IMaintenanceDeviceBroker
         if (pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) is not SecurityIdentifier owner ||
             !owner.IsWellKnown(WellKnownSidType.LocalSystemSid) && !owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid))
             throw new UnauthorizedAccessException("The maintenance pipe is not owned by the protected broker.");
+        return await ExchangeAsync(pipe, request, token);
+    }
+
+    // One request and one response per connection; the answer must name the request's transaction.
+    internal static async Task<DeviceBrokerResponse> ExchangeAsync(Stream pipe, DeviceBrokerRequest request, CancellationToken token)
+    {
         await DeviceBrokerProtocol.WriteMessageAsync(pipe, request, token);
         var response = await DeviceBrokerProtocol.ReadMessageAsync<DeviceBrokerResponse>(pipe, token);
         DeviceBrokerProtocol.Validate(response, request);

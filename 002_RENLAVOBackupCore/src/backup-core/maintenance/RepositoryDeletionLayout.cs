@@ -28,6 +28,7 @@ internal sealed class DeletionDirectoryGuard : IDisposable
             foreach (var directory in chain)
             {
                 PathSafety.NoReparseAncestors(directory);
+                if (!OperatingSystem.IsWindows()) continue; // NTFS share modes pin a folder; other systems have no such lock.
                 const uint backupSemantics = 0x02000000, openReparsePoint = 0x00200000;
                 var handle = CreateFile(directory, 0, 3, 0, 3,
                     backupSemantics | openReparsePoint, 0);
@@ -69,7 +70,7 @@ internal static class RepositoryDeletionLayout
         bool Hash(string s) => System.Text.RegularExpressions.Regex.IsMatch(s, "\\A[a-f0-9]{64}\\z");
         var p = relative.Replace('\\', '/').TrimEnd('/').Split('/');
         bool ok = !directory
-            ? relative == "config" || (p.Length == 2 && Flat.Contains(p[0]) && Hash(p[1])) ||
+            ? relative is "config" or ".dd-backup-setup" || (p.Length == 2 && Flat.Contains(p[0]) && Hash(p[1])) ||
               (p.Length == 3 && p[0] == "data" && System.Text.RegularExpressions.Regex.IsMatch(p[1], "\\A[a-f0-9]{2}\\z") && Hash(p[2]) && p[2].StartsWith(p[1], StringComparison.Ordinal))
             : (p.Length == 1 && (Flat.Contains(p[0]) || p[0] == "data")) ||
               (p.Length == 2 && p[0] == "data" && System.Text.RegularExpressions.Regex.IsMatch(p[1], "\\A[a-f0-9]{2}\\z"));

@@ -17,7 +17,7 @@ internal sealed partial class BiosRestartHost : IBiosRestartOperations {
 
     public bool BoardMatches => BiosWindowsRestart.SupportedBoard();
     public bool PowerReady => BiosWindowsRestart.PowerReady();
-    public (BiosProtectionState State, bool Engaged) Protection() => volume.Value.Status();
+    public (BiosProtectionState State, bool CurrentBootUsesController) Protection() => volume.Value.Status();
     public void SuspendOnce() => volume.Value.SuspendOnce();
 
     internal static int Restart(bool firmware, bool confirmed) {
@@ -57,7 +57,7 @@ internal sealed partial class BiosRestartHost : IBiosRestartOperations {
         return key?.GetValue(OwnedBoot) != null;
     }
 
-    private static dynamic Scheduler() {
+    internal static dynamic Scheduler() {
         dynamic scheduler = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service", true)!)!;
         scheduler.Connect();
         return scheduler;

@@ -138,9 +138,9 @@ public partial class MainWindow : Window
     async void ConnectOrDisconnectCloud_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (((Button)sender).DataContext is not CloudRow row) { return; }
-        if (row.Id.StartsWith("setup-", StringComparison.Ordinal)) { await ConnectCloud(row.Id[6..], null); return; }
+        if (row.Id.StartsWith("setup-", StringComparison.Ordinal)) { await ExecuteConnection(row.Id, () => ConnectCloud(row.Id[6..], null), "Complete sign-in in your browser. You can cancel the connection here."); return; }
         var connection = engine.Store.Read().CloudConnections.Single(c => c.Id == row.Id);
-        if (!row.IsConnected) { await ConnectCloud(connection.Provider, connection); return; }
+        if (!row.IsConnected) { await ExecuteConnection(connection.Id, () => ConnectCloud(connection.Provider, connection), "Complete sign-in in your browser. You can cancel the connection here."); return; }
         await ExecuteConnection(row.Id, () =>
         {
             engine.DisconnectCloudConnection(row.Id);
@@ -154,36 +154,8 @@ public partial class MainWindow : Window
     {
         if (((Button)sender).DataContext is not CloudRow row || !row.IsConnected) { return; }
         var connection = engine.Store.Read().CloudConnections.Single(c => c.Id == row.Id);
-        await ConnectCloud(connection.Provider, connection);
+        await ExecuteConnection(connection.Id, () => ConnectCloud(connection.Provider, connection), "Complete sign-in in your browser. You can cancel the connection here.");
     }
-    async Task ConnectCloud(string provider, CloudConnection previous)
-    {
-        await ExecuteConnection(previous?.Id ?? "setup-" + provider, async () =>
-        {
-            var previousQuota = previous == null ? null : quotas.TryGetValue(previous.Id, out var q) ? q.Quota : null;
-            var previousError = previous == null ? "not loaded yet" : quotas.GetValueOrDefault(previous.Id).Error;
-            var result = await cloud.ConnectAsync(provider, this, previousQuota, previousError, cloudSetupCancellation.Token);
-            var replacingLinkedJobs = previous != null && engine.Store.Read().Jobs.Any(j =>
-                (!j.SecondaryEnabled && j.PrimaryDrive.Kind == DestinationKind.Cloud && j.PrimaryDrive.CloudConnectionId == previous.Id)
-                || (j.SecondaryEnabled && j.SecondaryDrive.Kind == DestinationKind.Cloud && j.SecondaryDrive.CloudConnectionId == previous.Id));
-            if (replacingLinkedJobs && !Microsoft.Win32.Registry.CurrentUser.OpenSubKey(BackupEngine.RootKey)!.GetBinaryValue(BackupEngine.EncryptionKeyValue)!.Any(b => b != 0))
-            {
-                engine.DeleteCloudConnectionCredentials(result.Id); throw new InvalidOperationException(
-                    "No encrypted data was uploaded before the old cloud credentials were replaced. Restore and verify the local encryption key backup before reconnecting.");
-            }
-            engine.ConnectCloudConnection(result);
-            RefreshStorageCards();
-            await FinalizeCloudConnection(result);
-            Notify(previous == null ? "Cloud connected." : "Cloud reconnected. Account, backup jobs, indexes and retention information were kept.", false);
-        }, "Complete sign-in in your browser. You can cancel the connection here.");
-    }
-    internal Task<string> AskCloudQuestionAsync(CloudQuestion question, CancellationToken token)
-        => Dispatcher.InvokeAsync(() =>
-        {
-            if (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
-            Navigate("NewJob");
-            return NewJobEditor.AskDestinationQuestionAsync(question.Provider, question.Confirm);
-        }).Task.Unwrap();
     async void ToggleCloud_Click(object sender, System.Windows.RoutedEventArgs e)
     {
         if (((Button)sender).DataContext is not CloudRow row || !row.IsConfigured) { return; }

@@ -125,19 +125,19 @@ public partial class MaintenanceView : UserControl {
 
   static string Tone(MaintenanceHealthColor value) => value switch {
     MaintenanceHealthColor.Green => "#25805B",
-    MaintenanceHealthColor.Yellow => "#AA720D",
+    MaintenanceHealthColor.Amber => "#AA720D",
     MaintenanceHealthColor.Red => "#B33D34",
     _ => "#727B89"
   };
   static string SlotBackground(MaintenanceHealthColor value) => value switch {
     MaintenanceHealthColor.Green => "#E7F4EC",
-    MaintenanceHealthColor.Yellow => "#FFF4DC",
+    MaintenanceHealthColor.Amber => "#FFF4DC",
     MaintenanceHealthColor.Red => "#FFF0E8",
     _ => "#FFFFFF"
   };
   static System.Windows.Media.Color SlotTint(MaintenanceHealthColor value) => value switch {
     MaintenanceHealthColor.Green => System.Windows.Media.Color.FromRgb(0x26, 0x80, 0x58),
-    MaintenanceHealthColor.Yellow => System.Windows.Media.Color.FromRgb(0xAE, 0x7D, 0x0A),
+    MaintenanceHealthColor.Amber => System.Windows.Media.Color.FromRgb(0xAE, 0x7D, 0x0A),
     MaintenanceHealthColor.Red => System.Windows.Media.Color.FromRgb(0xBC, 0x38, 0x2B),
     _ => System.Windows.Media.Color.FromRgb(0x79, 0x83, 0x90)
   };
@@ -291,7 +291,7 @@ public partial class MaintenanceView : UserControl {
         ? F("Processed avg: {0}/s", Bytes((long)Math.Min(speed, long.MaxValue)))
         : L.T("Rate unavailable");
       if (saved.RateChangePercent is { } change && double.IsFinite(change) && saved.Trend != MaintenanceMetricTrend.Unknown)
-        rate += " · " + (saved.Trend == MaintenanceMetricTrend.Up ? "↑ " : saved.Trend == MaintenanceMetricTrend.Down ? "↓ " : "≈ ")
+        rate += " · " + (saved.Trend == MaintenanceMetricTrend.Faster ? "↑ " : saved.Trend == MaintenanceMetricTrend.Slower ? "↓ " : "≈ ")
           + Math.Abs(change).ToString("0.#", DisplayCulture) + '%';
     }
     string access = cachedAvailability.TryGetValue(job.JobId, out var drive) ? L.T(drive) + " · " + L.T(job.OperationalStatus) : L.T(job.OperationalStatus);
@@ -328,18 +328,18 @@ public partial class MaintenanceView : UserControl {
   };
 
   static MaintenanceHealthColor UpdateColor(MaintenanceUpdateItem item) =>
-    item.Phase is MaintenanceUpdatePhase.RestartRequired or MaintenanceUpdatePhase.Failed ||
-    item.Candidate.Capability is MaintenanceUpdateCapability.Blocked or MaintenanceUpdateCapability.ManualOnly ||
-    item.Phase == MaintenanceUpdatePhase.NeedsPrerequisite && item.Candidate.Resolution == MaintenanceUpdateResolution.Manual
-      ? MaintenanceHealthColor.Red : MaintenanceHealthColor.Yellow;
+    item.Phase is MaintenanceUpdatePhase.AwaitingRestart or MaintenanceUpdatePhase.Failed ||
+    item.Candidate.Capability is MaintenanceUpdateCapability.Unsupported or MaintenanceUpdateCapability.UserActionRequired ||
+    item.Phase == MaintenanceUpdatePhase.Blocked && item.Candidate.Resolution == MaintenanceUpdateResolution.VendorGuide
+      ? MaintenanceHealthColor.Red : MaintenanceHealthColor.Amber;
 
   static bool ShowUpdateResolution(MaintenanceUpdateItem item) =>
-    item.Phase is not (MaintenanceUpdatePhase.Queued or MaintenanceUpdatePhase.Applying or MaintenanceUpdatePhase.Verifying) &&
+    item.Phase is not (MaintenanceUpdatePhase.Queued or MaintenanceUpdatePhase.Committed or MaintenanceUpdatePhase.AwaitingVerification) &&
     (UpdateColor(item) == MaintenanceHealthColor.Red ||
-     item.Candidate.Resolution is MaintenanceUpdateResolution.Appx or MaintenanceUpdateResolution.Administrator or MaintenanceUpdateResolution.LiveApplication);
+     item.Candidate.Resolution is MaintenanceUpdateResolution.AdministratorSetup or MaintenanceUpdateResolution.CloseApplication or MaintenanceUpdateResolution.RestartWhenReady);
 
   static bool HasUpdateResolution(MaintenanceUpdateItem item) => !MaintenanceUpdates.Terminal(item.Phase) && ShowUpdateResolution(item) &&
-    (item.Phase == MaintenanceUpdatePhase.RestartRequired || item.Candidate.Resolution != MaintenanceUpdateResolution.None ||
+    (item.Phase == MaintenanceUpdatePhase.AwaitingRestart || item.Candidate.Resolution != MaintenanceUpdateResolution.None ||
     MaintenanceSuggestionSources.IsTrustedSource(item.Candidate.ResolutionUri) ||
     MaintenanceSuggestionSources.IsTrustedSource(item.Candidate.SourceUri));
 
@@ -380,36 +380,36 @@ public partial class MaintenanceView : UserControl {
           Servicing = servicing });
       } else if (card.Code == "bios") {
         var attempt = current.Maintenance.Suggestions.BiosAttempt;
-        var apply = attempt?.Status is BiosUpdateStatus.Completed or BiosUpdateStatus.Failed;
+        var apply = attempt?.Status is BiosUpdateStatus.Installed or BiosUpdateStatus.NotInstalled;
         string installed = report?.Bios.Version ?? "";
         if (installed.Length == 0 && apply) installed = attempt!.ObservedVersion;
         var offered = card.Suggestions.FirstOrDefault(item => item.AvailableVersion.Length > 0);
         string available = offered?.AvailableVersion
-          ?? current.Maintenance.Suggestions.VendorReport?.ReviewedProducts.Where(r => r.Type == MaintenanceSuggestionType.BiosUpdate).OrderByDescending(r => r.ObservedUtc).FirstOrDefault()?.AvailableVersion ?? "";
+          ?? current.Maintenance.Suggestions.VendorReport?.ReviewedProducts.Where(r => r.Type == MaintenanceSuggestionType.BiosFirmware).OrderByDescending(r => r.ObservedUtc).FirstOrDefault()?.AvailableVersion ?? "";
         bool newer = int.TryParse(available, out var latest) && int.TryParse(installed, out var current_version) &&
           latest > current_version;
         bool canOffer = newer && offered?.BiosDownload is { } package && MaintenanceBiosDownloads.MatchesHardware(report, package);
         var context = GetBiosContext(current);
         var receipt = context == checkedBios ? biosProgress : null;
         bool prepared = receipt?.UsbPrepared ?? false, restarted = receipt?.RestartCompleted ?? false;
-        bool locked = attempt?.Status == BiosUpdateStatus.RestartRequested, checking = context?.Attempt is not null && receipt is null;
+        bool locked = attempt?.Status == BiosUpdateStatus.AwaitingRestart, checking = context?.Attempt is not null && receipt is null;
         BiosActionState Step(BiosCardAction action, string label, bool required, bool canRun, bool complete) =>
           new(action, L.T(label), required, canRun && !checking && !locked && !complete && !biosActionBusy, complete);
         string health = attempt?.Status switch {
-          BiosUpdateStatus.RestartRequested => "Checking BIOS after restart",
-          BiosUpdateStatus.Completed when !newer && installed == attempt?.ObservedVersion => "BIOS update verified",
-          BiosUpdateStatus.Failed when installed == attempt?.ObservedVersion && (!newer || available == attempt.Package.Version) => "BIOS update not verified",
+          BiosUpdateStatus.AwaitingRestart => "Checking BIOS after restart",
+          BiosUpdateStatus.Installed when !newer && installed == attempt?.ObservedVersion => "BIOS update verified",
+          BiosUpdateStatus.NotInstalled when installed == attempt?.ObservedVersion && (!newer || available == attempt.Package.Version) => "BIOS update not verified",
           _ when prepared => "BIOS USB ready",
           _ when newer => "BIOS update available · manual installation",
           _ => card.Status
         };
         string bios_note = apply ? F("After restart, Windows reported BIOS {0}. Target was {1}.", attempt!.ObservedVersion, attempt.Package.Version) :
-          L.T(attempt?.Status == BiosUpdateStatus.RestartRequested ? "RENLAVO Backup will check the installed BIOS when Windows starts."
+          L.T(attempt?.Status == BiosUpdateStatus.AwaitingRestart ? "RENLAVO Backup will check the installed BIOS when Windows starts."
             : prepared ? "Your USB is ready. Continue to the instructions and restart."
             : canOffer ? "Review the download, then prepare a USB drive for ASUS EZ Flash."
             : newer ? "BIOS download unverified. Follow the official UEFI procedure." : "A UEFI step and restart are required. Review recovery and power precautions.");
         rows.Add(new SystemCardRow { Code = card.Code, Title = L.T(card.Title), Status = L.T(health),
-          Tone = Tone(newer ? MaintenanceHealthColor.Red : apply && attempt?.Status == BiosUpdateStatus.Completed ? MaintenanceHealthColor.Green : card.Color),
+          Tone = Tone(newer ? MaintenanceHealthColor.Red : apply && attempt?.Status == BiosUpdateStatus.Installed ? MaintenanceHealthColor.Green : card.Color),
           Scope = scope + '\n' + bios_note,
           CanOpenBiosProcedure = MaintenanceSystemHealth.HasAsusBiosProcedure(report),
           GuidedBios = context is not null,
@@ -436,13 +436,13 @@ public partial class MaintenanceView : UserControl {
         string empty = failed ? "The last catalogue check did not finish. Another check is scheduled." :
           report_state is null ? "Waiting for the first catalogue check." : "No pending update in the checked catalogues.";
         bool waitingForSetup = queue.Items.Any(i => i.Candidate.Domain == domain &&
-          i.Phase is MaintenanceUpdatePhase.Applying or MaintenanceUpdatePhase.Verifying);
+          i.Phase is MaintenanceUpdatePhase.Committed or MaintenanceUpdatePhase.AwaitingVerification);
         string versions = pending > 0
           ? F(automatic || waitingForSetup ? "Auto: {0} · Manual: {1}" : "Auto paused: {0} · Manual: {1}",
             pendingWork.AutomaticCount, pendingWork.ManualCount)
           : L.T(scanComplete ? "No offered updates" : report_state is null && !failed ? "Check scheduled" : "Coverage limited");
         string tone = Tone(pending > 0 ? pendingWork.AutomaticCount > 0 || pendingWork.SetupCount > 0
-          ? MaintenanceHealthColor.Yellow : MaintenanceHealthColor.Red
+          ? MaintenanceHealthColor.Amber : MaintenanceHealthColor.Red
           : scanComplete ? MaintenanceHealthColor.Green : MaintenanceHealthColor.Gray);
         string hint = string.Concat(
           L.T("Install supported updates automatically when they become available."), '\n',
@@ -456,9 +456,9 @@ public partial class MaintenanceView : UserControl {
           bool setup_state = item.Phase == MaintenanceUpdatePhase.Queued || MaintenanceUpdates.NeedsVerification(item);
           string description = DisplayMessage(!setup_state && candidate.BlockedReason.Length > 0 ? candidate.BlockedReason : item.Detail.Length > 0 ? item.Detail : candidate.Detail) +
             '\n' + DisplayMessage(candidate.ImportanceEvidence) + '\n' + L.T(item.Status);
-          string action = L.T(item.Phase == MaintenanceUpdatePhase.RestartRequired || candidate.Resolution == MaintenanceUpdateResolution.LiveApplication
-            ? "Review restart…" : candidate.Resolution == MaintenanceUpdateResolution.Appx ? "Set up…"
-            : candidate.Resolution == MaintenanceUpdateResolution.Administrator ? "Close app…" : warning ? "Resolve…" : "Details…");
+          string action = L.T(item.Phase == MaintenanceUpdatePhase.AwaitingRestart || candidate.Resolution == MaintenanceUpdateResolution.RestartWhenReady
+            ? "Review restart…" : candidate.Resolution == MaintenanceUpdateResolution.AdministratorSetup ? "Set up…"
+            : candidate.Resolution == MaintenanceUpdateResolution.CloseApplication ? "Close app…" : warning ? "Resolve…" : "Details…");
           bool kingstonWorkflow = !setup_state &&
             WindowsMaintenanceSuggestions.HasKingstonManagerWorkflow(candidate);
           if (kingstonWorkflow) {
@@ -480,10 +480,10 @@ public partial class MaintenanceView : UserControl {
             ? item.VerifiedInstalledVersion : candidate.InstalledVersion;
           string handling = item.Phase switch {
             MaintenanceUpdatePhase.Queued => "Preparing update",
-            MaintenanceUpdatePhase.Applying => "Installing update",
-            MaintenanceUpdatePhase.Verifying => "Verifying",
-            MaintenanceUpdatePhase.RestartRequired => "Manual · restart",
-            _ when candidate.Resolution == MaintenanceUpdateResolution.Appx => "Manual · setup",
+            MaintenanceUpdatePhase.Committed => "Installing update",
+            MaintenanceUpdatePhase.AwaitingVerification => "Verifying",
+            MaintenanceUpdatePhase.AwaitingRestart => "Manual · restart",
+            _ when candidate.Resolution == MaintenanceUpdateResolution.AdministratorSetup => "Manual · setup",
             _ when MaintenanceUpdates.RequiresUserAction(item) => "Manual",
             _ => automatic ? "Automatic" : "Auto paused"
           };
@@ -532,12 +532,12 @@ public partial class MaintenanceView : UserControl {
     if (report is not { CollectionCompleted: true }) return null;
     var attempt = maintenance.Suggestions.BiosAttempt;
     var package = MaintenanceSystemHealth.OwnedSuggestions(maintenance.Suggestions)
-      .FirstOrDefault(s => s.Type == MaintenanceSuggestionType.BiosUpdate)?.BiosDownload;
+      .FirstOrDefault(s => s.Type == MaintenanceSuggestionType.BiosFirmware)?.BiosDownload;
     var receipt = maintenance.Suggestions.BiosInstructions;
     if (package is not null && BackupEngine.HasCurrentBiosOffer(state, package))
-      return new(package, attempt?.Package == package && attempt.Status != BiosUpdateStatus.Canceled ? attempt : null,
+      return new(package, attempt?.Package == package && attempt.Status != BiosUpdateStatus.Cancelled ? attempt : null,
         receipt, report.Bios.Version, L.Language);
-    if (attempt is { Status: BiosUpdateStatus.Completed } && report.Bios.Version == attempt.Package.Version &&
+    if (attempt is { Status: BiosUpdateStatus.Installed } && report.Bios.Version == attempt.Package.Version &&
         (package is null || package == attempt.Package) && new BiosHardwareSnapshot(report.Bios.Manufacturer,
         report.Bios.BoardModel, report.Bios.Version, "", "").MatchesBoard(attempt.Package))
       return new(attempt.Package, attempt, receipt, report.Bios.Version, L.Language);
@@ -564,7 +564,7 @@ public partial class MaintenanceView : UserControl {
   internal async Task RunBiosActionAsync(BiosCardAction action, Action<BiosUpdateWindow>? present = null) {
     if (biosActionBusy || submitting || engine.UpdatePending || engine.ShutdownPending) return;
     var context = GetBiosContext(engine.Store.Read());
-    if (context is null || context.Attempt is { Status: BiosUpdateStatus.RestartRequested }) return;
+    if (context is null || context.Attempt is { Status: BiosUpdateStatus.AwaitingRestart }) return;
     biosActionBusy = true; feedback.Remove("bios"); RenderSystem();
     try {
       var progress = await BiosActions.Check(context.Package, context.Language, true, default);
@@ -608,12 +608,12 @@ public partial class MaintenanceView : UserControl {
     var item = current.Maintenance.UpdateQueue.Items.SingleOrDefault(i => i.Candidate.Id == candidateId);
     if (item is null || !HasUpdateResolution(item)) return Task.CompletedTask;
     string code = item.Candidate.Domain.ToString().ToLowerInvariant();
-    if (item.Phase != MaintenanceUpdatePhase.RestartRequired &&
+    if (item.Phase != MaintenanceUpdatePhase.AwaitingRestart &&
         WindowsMaintenanceSuggestions.HasKingstonManagerWorkflow(item.Candidate))
       return OpenKingstonManagerAsync(candidateId);
     return Act(code, async () => {
       var current = CurrentResolutionItem(candidateId);
-      if (current is null || current.Phase != MaintenanceUpdatePhase.RestartRequired &&
+      if (current is null || current.Phase != MaintenanceUpdatePhase.AwaitingRestart &&
           WindowsMaintenanceSuggestions.HasKingstonManagerWorkflow(current.Candidate))
       {
         feedback.Remove(code);
@@ -621,10 +621,10 @@ public partial class MaintenanceView : UserControl {
       }
       bool opened = false; var candidate = current.Candidate;
       try {
-        if (current.Phase == MaintenanceUpdatePhase.RestartRequired || candidate.Resolution == MaintenanceUpdateResolution.LiveApplication)
+        if (current.Phase == MaintenanceUpdatePhase.AwaitingRestart || candidate.Resolution == MaintenanceUpdateResolution.RestartWhenReady)
           await openOfficialSource("ms-settings:windowsupdate");
-        else if (candidate.Resolution == MaintenanceUpdateResolution.Appx) await installAdministratorComponent();
-        else if (candidate.Resolution == MaintenanceUpdateResolution.Administrator) {
+        else if (candidate.Resolution == MaintenanceUpdateResolution.AdministratorSetup) await installAdministratorComponent();
+        else if (candidate.Resolution == MaintenanceUpdateResolution.CloseApplication) {
           if (!confirmApplicationClosed(candidate.Title)) { feedback.Remove(code); return; }
         }
         else {
@@ -644,7 +644,7 @@ public partial class MaintenanceView : UserControl {
     if (kingstonManagerBusy || submitting || biosActionBusy || engine.UpdatePending ||
         engine.ShutdownPending) return;
     if (current?.Maintenance.UpdateQueue.Items.Any(item => item.Phase ==
-        MaintenanceUpdatePhase.RestartRequired) != false) return;
+        MaintenanceUpdatePhase.AwaitingRestart) != false) return;
     kingstonManagerBusy = true;
     submitting = true;
     kingstonCandidateId = candidateId;

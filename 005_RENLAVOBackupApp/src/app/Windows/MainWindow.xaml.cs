@@ -146,6 +146,38 @@ public partial class MainWindow : Window
         await OpenRestoreFolderAsync(branch.JobId, branch.Path);
     }
 
+    /// <summary>Rebuilds the backup roots of the folder tree from the restore catalogs.</summary>
+    private async Task RefreshRestoreLibraryAsync()
+    {
+        var token = restoreLifetime.Token;
+        RestoreLibraryJob[] jobs;
+        try { jobs = await Task.Run(() => LoadRestoreLibraryJobs(token), token); }
+        catch (OperationCanceledException) when (restoreClosed) { return; }
+        catch (Exception e)
+        {
+            ShowRestoreFeedback(L.Message(e.Message), true);
+            return;
+        }
+        if (restoreClosed || page != "Restore") return;
+        restoreLanguage = L.Language;
+        restoreJobs.Clear();
+        restoreRoots.Clear();
+        FolderTree.Items.Clear();
+        foreach (var library in jobs)
+        {
+            restoreJobs[library.Job.Id] = library;
+            FolderTree.Items.Add(restoreRoots[library.Job.Id] = MakeRestoreNode(library.Job.Id, "/", library.Root));
+        }
+        checkedRestoreEntries.RemoveAll(entry => !restoreJobs.ContainsKey(entry.JobId));
+        RestoreEmptyTree.Visibility = jobs.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        if (restoreJobId is null || !restoreJobs.ContainsKey(restoreJobId))
+        {
+            restoreJobId = jobs.FirstOrDefault()?.Job.Id;
+            restoreFolder = "/";
+        }
+        await LoadRestoreRowsAsync();
+    }
+
     private static IEnumerable<RestoreTreeBranch> LoadedRestoreBranches(
         ItemsControl parent)
     {
@@ -302,6 +334,13 @@ public partial class MainWindow : Window
             warning.Activate();
             cancel.Focus();
         }
+    }
+
+    private void CancelShutdownFromWarning()
+    {
+        engine.CancelShutdown();
+        CloseShutdownWarning();
+        Notify("Automatic shutdown cancelled.", false);
     }
 
     private void CloseShutdownWarning()

@@ -19,9 +19,9 @@ public partial class MainWindow
     void Refresh()
     {
         if (Exiting) return; long read; var state = engine.Store.Read(out read); var now = DateTimeOffset.UtcNow;
-        JobsGrid.ItemsSource = state.Jobs.Select(job => new JobRow(job.Id, job.Name, string.Join("\n", job.Sources.Select(RootLabel)), job.Destination.RootName, $"{L.T("Created")} {job.CreatedAt.ToLocalTime():g}", job.Enabled ? (L.Plural(job.Sources.Count, "One source folder", "{0} source folders") + " · " + job.RunState switch { "WaitingForWake" => L.T("Resuming safely"), "WaitingForLogon" => L.T("Waiting for Windows sign-in"), "Paused" => L.T("Paused by you"), "Cancelled" => L.T("Stopped"), "Waiting" => job.WaitReason == "Queued" ? L.T("Queued") : L.T("Waiting"), "Running" => job.PhaseItems == 0 ? L.T("Running") : PhaseName(job.CurrentPhase) + (job.CurrentPhase is "Analysis" or "Scanning" || job.SpaceSavingsBytes == 0 ? "" : $" · {BackupProgressText.Format(job.SpaceSavingsBytes)} {L.T("unique data")}"), "CleaningUp" => L.T("Cleaning up"), _ when job.NextAttemptAt == null && job.NextRetention == null => L.T("Waiting for first backup"), _ => (job.DueAt == DateTimeOffset.MaxValue ? L.T("Scanning once") : NextRun(job)) + " · " + L.Plural(job.Requests.Count(r => r.RunAt == DateTimeOffset.MaxValue), "one scan can be queued", "{0} scans can be queued"), }) : L.T("Paused"), FriendlyStatus(job, now), job.RunState == "Failed" ? "#C34232" : job.Enabled ? "#25805B" : "#727B89", job.Id) { Icon = job.Icon }).ToArray();
+        JobsGrid.ItemsSource = state.Jobs.Select(job => CreateJobRow(job, state, now)).ToArray();
         EmptyJobs.Visibility = state.Jobs.Count == 0 ? Visibility.Visible : Visibility.Collapsed; JobsScroll.VerticalScrollBarVisibility = state.Jobs.Count > 9 ? System.Windows.Controls.ScrollBarVisibility.Auto : System.Windows.Controls.ScrollBarVisibility.Disabled; NewJobButton.IsEnabled = !engine.UpdatePending && !engine.ShutdownPending;
-        ActivityList.ItemsSource = state.Activity.Concat(uiMessages).OrderByDescending(a => a.Time).Take(100).Select(a => new { Time = a.Time.ToLocalTime().ToString("g"), a.Job, Module = L.Message(a.Module), State = L.Message(a.State), Message = L.Message(a.Message) }).ToArray();
+        ActivityList.ItemsSource = state.Activity.Concat(uiMessages).OrderByDescending(a => a.Time).Take(100).Select(a => new { Time = a.Time.ToLocalTime().ToString("g"), Job = a.JobName, Module = L.Message(a.Operation), State = L.Message(a.Outcome), Message = L.Message(a.Message) }).ToArray();
         PauseButton.Content = L.T(state.Settings.Paused ? "Resume schedule" : "Pause schedule"); PauseButton.Tag = state.Settings.Paused;
         ToolTipPolicy.SetHelpText(PauseButton, L.T(state.Settings.Paused ? "Automatic starts are paused. Run / Resume still starts a job manually." : "Pause automatic starts. Active jobs continue; automatic shutdown is cancelled."));
         RefreshShutdownButton();
@@ -29,13 +29,13 @@ public partial class MainWindow
         var viberColor = !state.Settings.Viber.Enabled ? "#727B89" : deliveryFailed ? "#C34232" : "#25805B";
         ViberStatus.Text = (!state.Settings.Viber.Enabled ? "○  " : deliveryFailed ? "!  " : "✓  ") + L.T(!state.Settings.Viber.Enabled ? "Disabled" : deliveryFailed ? "Attention required" : "Connected"); ViberBadge.Background = ViberStatusPanel.BorderBrush = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(viberColor); ViberStatusPanel.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(!state.Settings.Viber.Enabled ? "#F1F3F7" : deliveryFailed ? "#FFF0E8" : "#E7F4EC"); ViberDetail.Text = L.Message(state.Settings.Viber.LastDeliveryStatus);
         ToolTipPolicy.SetHelpText(ViberStatus, ViberDetail.Text);
-        cloudRows = state.CloudConnections.Select(ConnectionRow).ToList();
+        var cloudRows = state.CloudConnections.Select(ConnectionRow).ToList();
         foreach (var provider in CloudProviders.All)
         {
             if (state.CloudConnections.Any(connection => connection.Provider == provider.Id)) continue;
             cloudRows.Add(new CloudRow("setup-" + provider.Id, provider.Name, provider.Id, L.T("Not connected"), "#727B89", false) { BlockReason = L.T(ConnectionBlockReason(null)), DashboardVisible = !state.Settings.HiddenCloudProviders.Contains(provider.Id) });
         }
-        CloudGrid.ItemsSource = CloudProviders.All.SelectMany(provider => cloudRows.Where(row => row.Provider == provider.Id).OrderBy(row => row.CloudActive ? 0 : row.Configured ? 1 : 2)).ToList();
+        CloudGrid.ItemsSource = CloudProviders.All.SelectMany(provider => cloudRows.Where(row => row.Provider == provider.Id).OrderBy(row => row.IsConnected && row.Enabled ? 0 : row.IsConfigured ? 1 : 2)).ToList();
         ApplyStorageCards(state); RefreshConnectionControls();
         if (page == "Maintenance")
         {
@@ -94,7 +94,7 @@ public partial class MainWindow
         }
         if (page == "Maintenance" && !Exiting) _ = engine.RefreshMaintenanceInstalledVersionsAsync(maintenanceVersionCheckCancellation.Token);
         PageTitle.Text = PageName(page); if (page == "Settings") { LoadSettings(); Refresh(); }
-        if (page == "Restore") { _ = BeginRestoreRefresh(); } else { CancelRestoreRead(); return; } }
+        if (page == "Restore") { BeginRestoreRefresh(); } else { CancelRestoreRead(); return; } }
     private void Navigate_Click(object sender, RoutedEventArgs e) => Navigate((string)((System.Windows.Controls.Button)sender).Tag!);
 
     static string ButtonJob(object sender) { var id = ((sender as System.Windows.FrameworkElement)?.DataContext as JobRow)?.Id; if (id == null) throw new InvalidOperationException("Choose a job action."); return id; }
@@ -133,7 +133,7 @@ public partial class MainWindow
             if (draft.SendRecoveryKeyToViber && !editor.Options.RecoverySent)
             {
                 editor.ValidationMessage.Text = L.T("Sending recovery key to Viber…");
-                await RecoveryKeyDelivery.SendAsync(engine.Store.Read().Settings.Viber, draft.Name, draft.Password, recoveryPublisher);
+                await RecoveryKeyDelivery.SendAsync(engine.Store.Read().Settings.Viber, draft.Name, draft.Password, recoveryPublisher, CancellationToken.None);
                 editor.Options.MarkRecoverySent();
             }
             editor.ValidationMessage.Text = L.T("Saving this job to the queue…");
@@ -206,45 +206,10 @@ public partial class MainWindow
                 if (!await ShowForm(confirmation)) return;
                 await Task.Run(() => engine.DeleteJobAsync(plan.Token, confirmation.ConfirmationName, confirmation.DataLossAcknowledged, CancellationToken.None));
                 Notify(plan.DeleteBackupData ? "Job and its backup repository deleted." : "Job removed. Existing backup data was retained.");
-                _ = BeginRestoreRefresh();
+                BeginRestoreRefresh();
             }
             finally { engine.CancelJobDeletion(plan.Token); }
         });
-    }
-    async Task RefreshStorage(bool cloudCapacity)
-    {
-        long version = dataVersion;
-        var state = engine.Store.Read();
-        driveAvailability.Observe(state, DateTimeOffset.UtcNow);
-        List<StorageItem> cards = await Task.Run(() => driveAvailability.Cards(state, Marshal.SizeOf<nint>()));
-        if (version != dataVersion || Exiting) return;
-        if (cloudCapacity)
-        {
-            var results = new Dictionary<string, CloudQuotaResult>(StringComparer.Ordinal);
-            foreach (var connection in state.CloudConnections)
-            {
-                if (cancellation.IsCancellationRequested || Exiting || cloudCapacity != true) break;
-                if (connection.ProtectedConfigPassword.Length == 0)
-                {
-                    results[connection.Id] = new CloudQuotaResult(null, ConnectionBlockReason(null)); continue;
-                }
-                if (!connection.Enabled)
-                {
-                    results[connection.Id] = new CloudQuotaResult(null, "Remote storage is disabled"); continue;
-                }
-                try
-                {
-                    using var check = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token); check.CancelAfter(RemoteQuotaTimeout);
-                    results[connection.Id] = new CloudQuotaResult(await Task.Run(() => engine.ReadCloudQuotaAsync(connection.Id, check.Token)), "Capacity status recorded");
-                }
-                catch (OperationCanceledException) when (!Exiting && !cancellation.IsCancellationRequested) { results[connection.Id] = new CloudQuotaResult(null, ConnectionBlockReason("timed out")); }
-                catch (Exception caught) { results[connection.Id] = new CloudQuotaResult(null, ConnectionBlockReason(caught.Message)); }
-            }
-            if (version != dataVersion || Exiting) return;
-            foreach (var result in results) quotas[result.Key] = (result.Value.Quota, result.Value.Detail);
-        }
-        ApplyStorageCards(state);
-        NewJobEditor?.UpdateCloudCapacity(quotas);
     }
     void RefreshStorageCards() { ApplyStorageCards(engine.Store.Read()); NewJobEditor?.UpdateCloudCapacity(quotas); }
     void ApplyStorageCards(AppState state)
@@ -255,7 +220,7 @@ public partial class MainWindow
         {
             var quota = quotas.GetValueOrDefault(connection.Id);
             var owners = state.Jobs.Where(job => job.Enabled && job.CloudConnectionId == connection.Id).ToArray();
-            var usage = string.Join(" · ", owners.Select(job => $"{job.Name}: {Formatting.Bytes(job.LastBackupUsedBytes)}{(job.SafetyReserveBytes == 0 ? "" : " + reserve")}"));
+            var usage = string.Join(" · ", owners.Select(job => $"{job.Name}: {Bytes(job.StoredBytes)}{(job.MaximumStorageBytes == 0 ? "" : " + reserve")}"));
             bool configured = connection.ProtectedConfigPassword.Length > 0;
             items.Add(new StorageItem(connection.Name, "Cloud", CloudProviders.Get(connection.Provider).Name, !configured ? "Not connected" : connection.Enabled ? quota.Item2 ?? "Connected" : "Disabled", configured ? quota.Item1?.Free : null, configured ? quota.Item1?.Total : null, usage, false) { CloudProvider = connection.Provider, CanHide = !configured || !connection.Enabled, CloudActive = configured && connection.Enabled });
         }

@@ -16,6 +16,27 @@ public partial class FormDialog : UserControl
     protected StackPanel Actions { get; }
     public Task<bool> Result => completion.Task;
 
+    public FormDialog(string title)
+    {
+        tabs = new TabControl { BorderThickness = new Thickness(0) };
+        error = new TextBlock { Foreground = System.Windows.Media.Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16, 4, 16, 0) };
+        Actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(16, 0, 16, 12) };
+        var cancel = new Button { Margin = new Thickness(0, 9, 8, 0) };
+        Localize.Bind(cancel, ContentControl.ContentProperty, "Cancel");
+        cancel.Click += Cancel;
+        Actions.Children.Add(cancel);
+        Section(title);
+        var root = new DockPanel();
+        DockPanel.SetDock(Actions, Dock.Bottom);
+        DockPanel.SetDock(error, Dock.Bottom);
+        root.Children.Add(Actions);
+        root.Children.Add(error);
+        root.Children.Add(tabs);
+        Content = root;
+        AddHandler(KeyDownEvent, new System.Windows.Input.KeyEventHandler(KeyDown));
+        C.Changed += RefreshLanguage;
+    }
+
     public virtual void Complete(bool result)
     {
         C.Changed -= RefreshLanguage;

@@ -8,8 +8,5 @@ public enum BiosUpdateStatus
     Installed,
     NotInstalled,
     Cancelled,
-    Offered,
-    ReadyForBios,
-    RestartRefused,
     Scheduled
 }

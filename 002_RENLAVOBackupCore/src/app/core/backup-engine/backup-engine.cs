@@ -84,7 +84,7 @@ public sealed partial class BackupEngine {
 		var guide=BiosGuideFor(store.Read().Maintenance.Suggestions,package,attempt?.PreviousVersion??store.Read().Maintenance.Diagnostics?.Bios.Version??"");
 		var usb=attempt?.Status is BiosUpdateStatus.UsbPrepared or BiosUpdateStatus.AwaitingRestart or BiosUpdateStatus.NotInstalled;
 		if(usb&&force) try { var drive=await ResolveBiosUsbAsync(attempt!.UsbVolumeId,attempt.UsbIdentityHash,token); usb=await BiosUsbPreparation.MatchesAsync(Path.Combine(biosPlatform.VolumeRoot(drive.EligibleDrive!),attempt.CapsuleName),attempt.CapsuleSha256,token); } catch(IOException) { usb=false; }
-		return new(attempt!,usb,guide.InstructionsPrintedFor(language),guide.InstructionsEmailedFor(language),attempt?.Status==BiosUpdateStatus.Installed);
+		return new(attempt,usb,guide.InstructionsPrintedFor(language),guide.InstructionsEmailedFor(language),attempt?.Status==BiosUpdateStatus.Installed);
 	}
 
 	private sealed class FileVersionEnumerable(string json,IReadOnlyDictionary<string,DateTimeOffset> captured,BackupJob job):IEnumerable<FileVersion>{

@@ -53,7 +53,7 @@ static class Program
             if (render is null && !args.Contains("--desktop-test")) engine.ConfigureMaintenanceUpdates(new IMaintenanceUpdateAdapter[]
             {
                 new WindowsPackageUpdateAdapter(),
-                new WindowsDeviceUpdateAdapter(() => store.Read())
+                new WindowsDeviceUpdateAdapter(snapshot: () => store.Read())
             });
             if (render is null) engine.RecoverInterruptedState();
             var window = new MainWindow(engine, viber, cloud, args.Contains("--desktop-test"));

@@ -13,20 +13,20 @@ public partial class MainWindow : Window
         public string CardBorder => CardAppearance.Border(Background);
         public ImageSource? Icon { get; init; }
         public string Detail { get; init; } = "";
-        public bool CanRun { get; init; }
-        public bool CanPause { get; init; }
-        public bool CanInspect { get; init; }
-        public bool CanStop { get; init; }
-        public bool CanManage { get; init; }
-        public bool CanDelete { get; init; }
+        public bool CanRun { get; set; }
+        public bool CanPause { get; set; }
+        public bool CanInspect { get; set; }
+        public bool CanStop { get; set; }
+        public bool CanManage { get; set; }
+        public bool CanDelete { get; set; }
         public bool Paused { get; init; }
         public bool Running { get; init; }
-        public string RunId { get; init; } = "";
+        public string RunId { get; set; } = "";
         public string RunHint => Paused ? L.T("Resume job") : L.T("Run now");
         public string PauseHint => L.T("Pause job");
-        public string EnableHint { get; init; } = "";
-        public string EnableTone { get; init; } = "";
-        public string EnableBackground { get; init; } = "";
+        public string EnableHint { get; set; } = "";
+        public string EnableTone { get; set; } = "";
+        public string EnableBackground { get; set; } = "";
         public double LiveProgress { get; private set; }
         public string Estimate { get; private set; } = "";
         public JobProgress? DataProgress { get; private set; }
