@@ -110,6 +110,26 @@ public sealed class BackupJobsTests : IDisposable
         Assert.Equal(["keep.txt"], engine.RestoreCatalog.Entries(Job(job.Id), other, 0, 50).Select(e => e.Name));
     }
 
+    [Fact]
+    public async Task FilesRetentionKeepsOnlyTheNewestVersionsOfEachFile()
+    {
+        var source = Folder("source", ("a.txt", "v0"), ("b.txt", "same"));
+        var job = await CreateAsync(source, new RetentionPolicy { Mode = "files", Enabled = true, KeepLast = 2, KeepDays = 0 });
+        for (var i = 1; i <= 2; i++)
+        {
+            File.WriteAllText(Path.Combine(source, "a.txt"), "v" + i);
+            await engine.RunBackupAsync(job.Id);
+            Assert.True(Job(job.Id).Status == "Protected", Job(job.Id).Detail);
+        }
+        await engine.MaintainRestoreCatalogsAsync(CancellationToken.None);
+        var versions = engine.RestoreCatalog.Search([Job(job.Id)], "a.txt", 0, 50);
+        Assert.Equal(2, versions.Count);
+        Assert.Single(engine.RestoreCatalog.Search([Job(job.Id)], "b.txt", 0, 50));
+        var target = Folder("restored");
+        await engine.RestoreSelectionAsync([versions[0]], target, CancellationToken.None);
+        Assert.Equal("v2", File.ReadAllText(target + source + "/a.txt"));
+    }
+
     async Task WaitForStatus(string id, string status)
     {
         for (var i = 0; i < 3000 && Job(id).Status != status; i++) await Task.Delay(20);

@@ -14,7 +14,7 @@ public sealed partial class BackupEngine
             foreach (var child in catalog.Where(c => c.Snapshot.Id != newest.Id).OrderBy(c => c.Snapshot.Time))
             {
                 var childKeys = child.Files.Values.Select(VersionKey).ToArray();
-                if (childKeys.Any(key => !references.ContainsKey(key))) continue;
+                if (childKeys.Any(key => references[key] <= 1)) continue;
                 redundant.Add(child);
                 foreach (var key in childKeys) references[key]--;
             }
