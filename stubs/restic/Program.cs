@@ -27,16 +27,19 @@ return command switch
 
 (int Code, byte[] Output) Run(IEnumerable<string> arguments, bool capture = false, string? folder = null, Action<string>? line = null)
 {
-    var info = new ProcessStartInfo(real) { UseShellExecute = false, RedirectStandardOutput = capture || line is not null };
+    var info = new ProcessStartInfo(real) { UseShellExecute = false, RedirectStandardOutput = capture || line is not null, RedirectStandardError = capture };
     foreach (var argument in arguments) info.ArgumentList.Add(argument);
     if (folder is not null) info.WorkingDirectory = folder;
     if (line is not null) info.Environment["RESTIC_PROGRESS_FPS"] = "2";
     if (folder is not null) info.Environment["TZ"] = "UTC";
     using var process = Process.Start(info)!;
+    // A captured helper run speaks only through its result: its warnings (parallel cache use) are shown only when it fails.
+    var error = capture ? process.StandardError.ReadToEndAsync() : null;
     var bytes = new MemoryStream();
     if (line is not null) while (process.StandardOutput.ReadLine() is { } text) line(text);
     else if (capture) process.StandardOutput.BaseStream.CopyTo(bytes);
     process.WaitForExit();
+    if (error is not null && process.ExitCode != 0) Console.Error.Write(error.Result);
     return (process.ExitCode, bytes.ToArray());
 }
 
