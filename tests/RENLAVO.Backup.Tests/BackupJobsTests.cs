@@ -123,7 +123,7 @@ public sealed class BackupJobsTests : IDisposable
         }
         await engine.MaintainRestoreCatalogsAsync(CancellationToken.None);
         var versions = engine.RestoreCatalog.Search([Job(job.Id)], "a.txt", 0, 50);
-        Assert.Equal(2, versions.Count);
+        Assert.True(versions.Count == 2, versions.Count + " versions; " + string.Join("; ", engine.GetRestoreRepositories().Select(r => r.Health + " " + r.Message)));
         Assert.Single(engine.RestoreCatalog.Search([Job(job.Id)], "b.txt", 0, 50));
         var target = Folder("restored");
         await engine.RestoreSelectionAsync([versions[0]], target, CancellationToken.None);
