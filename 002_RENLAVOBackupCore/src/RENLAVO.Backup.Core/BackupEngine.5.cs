@@ -146,16 +146,6 @@ public sealed partial class BackupEngine
             throw new InvalidOperationException("Wait for the active backup operation to finish.");
         return new UpdateLease(operation);
     }
-    private static void PublishPreparedRestore(string destination, string prepared)
-    {
-        foreach (var entry in Directory.EnumerateFileSystemEntries(prepared))
-        {
-            var target = Path.Combine(destination, Path.GetFileName(entry));
-            if (Directory.Exists(entry)) Directory.Move(entry, target);
-            else File.Move(entry, target);
-        }
-        Directory.Delete(prepared);
-    }
     private static string RestoreParent(string path) =>
         path[..Math.Max(1, path.LastIndexOf('/'))];
     private async Task<List<SnapshotFile>> SelectedRestoreNodes(
