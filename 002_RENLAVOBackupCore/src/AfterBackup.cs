@@ -107,8 +107,8 @@ public static class AutomaticResources
     }
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll")]
-    private static extern bool GlobalMemoryStatusEx(ref Memory status);
-    private struct Memory
+    internal static extern bool GlobalMemoryStatusEx(ref Memory status);
+    internal struct Memory
     {
         public uint Length, Load;
         public ulong Physical, Available, Page, AvailablePage;

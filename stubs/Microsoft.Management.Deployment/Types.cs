@@ -82,4 +82,4 @@ public sealed record DownloadResult(DownloadResultStatus Status, Exception? Exte
 public sealed record PackageVersionId(string Version, string Channel);
 public sealed record CatalogPackageMetadata(string Publisher, IReadOnlyList<string> Agreements);
 public sealed record PackageInstallerInfo(PackageInstallerType InstallerType, ProcessorArchitecture Architecture,
-    PackageInstallerScope Scope, ElevationRequirement ElevationRequirement, string File = "", string Sha256 = "");
+    PackageInstallerScope Scope, ElevationRequirement ElevationRequirement);

@@ -43,11 +43,6 @@ internal static class MaintenanceJournal
             RequestId = requestId,
             SuggestionId = suggestionId
         });
-        Prune(state);
-    }
-
-    internal static void Prune(MaintenanceState state)
-    {
         if (state.Journal.Count > MaximumEntries)
             state.Journal.RemoveRange(0, state.Journal.Count - MaximumEntries);
         while (state.Journal.Count > 1

@@ -27,8 +27,8 @@ public sealed class WindowsMaintenanceTelemetry : IMaintenanceTelemetry, IDispos
                 else query = IntPtr.Zero;
             }
             bool counters = query != IntPtr.Zero && PdhCollectQueryData(query) == 0;
-            var memory = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
-            bool hasMemory = GlobalMemoryStatusEx(ref memory);
+            var memory = new AutomaticResources.Memory { Length = (uint)Marshal.SizeOf<AutomaticResources.Memory>() };
+            bool hasMemory = AutomaticResources.GlobalMemoryStatusEx(ref memory);
             double? Value(IntPtr counter) => counters && counter != IntPtr.Zero &&
                 PdhGetFormattedCounterValue(counter, DoubleFormat | NoCap100, IntPtr.Zero, out var value) == 0 &&
                 value.Status == 0 ? value.Value : null;
@@ -36,8 +36,8 @@ public sealed class WindowsMaintenanceTelemetry : IMaintenanceTelemetry, IDispos
             {
                 Available = counters && hasMemory,
                 CpuPercent = Value(cpu),
-                AvailableMemoryBytes = hasMemory ? (long)memory.AvailablePhysical : null,
-                TotalMemoryBytes = hasMemory ? (long)memory.TotalPhysical : null,
+                AvailableMemoryBytes = hasMemory ? (long)memory.Available : null,
+                TotalMemoryBytes = hasMemory ? (long)memory.Physical : null,
                 DiskBusyPercent = Value(diskIdle) is { } idle ? Math.Clamp(100 - idle, 0, 100) : null,
                 DiskBytesPerSecond = Value(diskBytes),
                 DiskQueueLength = Value(diskQueue)
@@ -61,14 +61,6 @@ public sealed class WindowsMaintenanceTelemetry : IMaintenanceTelemetry, IDispos
         [FieldOffset(8)] public double Value;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus
-    {
-        public uint Length, Load;
-        public ulong TotalPhysical, AvailablePhysical, TotalPageFile, AvailablePageFile,
-            TotalVirtual, AvailableVirtual, AvailableExtendedVirtual;
-    }
-
     [DllImport("pdh.dll", CharSet = CharSet.Unicode)]
     private static extern uint PdhOpenQuery(string? source, IntPtr data, out IntPtr query);
     [DllImport("pdh.dll", CharSet = CharSet.Unicode, EntryPoint = "PdhAddEnglishCounterW")]
@@ -79,6 +71,4 @@ public sealed class WindowsMaintenanceTelemetry : IMaintenanceTelemetry, IDispos
     private static extern uint PdhGetFormattedCounterValue(IntPtr counter, uint format, IntPtr type, out CounterValue value);
     [DllImport("pdh.dll")]
     private static extern uint PdhCloseQuery(IntPtr query);
-    [DllImport("kernel32.dll")]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 }

@@ -13,16 +13,15 @@ public sealed class FolderBrowser : UserControl
 {
     private readonly TreeView tree = new() { BorderThickness = new Thickness(0) };
     private readonly TextBlock empty = new() { Margin = new Thickness(8), TextWrapping = TextWrapping.Wrap };
-    private readonly List<string> roots = [];
-    private readonly List<string> excluded = [];
+    private readonly FolderSelection selection = new();
     private bool chooser;
     public event Action? SelectionEdited;
     public event Action<string>? FolderChosen;
     public bool ReadOnly { get; set; }
-    public IReadOnlyList<string> SelectedPaths => roots;
-    public IReadOnlyList<string> IncludedPaths => [.. roots];
-    public IReadOnlyList<string> ExcludedPaths => [.. excluded];
-    public string[] ExclusionPatterns => [.. excluded];
+    public IReadOnlyList<string> SelectedPaths => selection.Roots;
+    public IReadOnlyList<string> IncludedPaths => selection.IncludedPaths;
+    public IReadOnlyList<string> ExcludedPaths => selection.ExcludedPaths;
+    public string[] ExclusionPatterns => selection.BackupExclusions();
 
     public FolderBrowser()
     {
@@ -31,11 +30,7 @@ public sealed class FolderBrowser : UserControl
         RefreshLanguage();
     }
 
-    private static bool Below(string parent, string path) =>
-        path.StartsWith(Path.TrimEndingDirectorySeparator(parent) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    private static bool Same(string a, string b) => string.Equals(Path.TrimEndingDirectorySeparator(a), Path.TrimEndingDirectorySeparator(b), StringComparison.OrdinalIgnoreCase);
-    private bool Covered(string path) => roots.Any(root => Same(root, path) || Below(root, path))
-        && !excluded.Any(folder => Same(folder, path) || Below(folder, path));
+    private bool Covered(string path) => selection.State(path).Included;
 
     public void OpenDrives(IEnumerable<(string Location, string Label)> drives)
     {
@@ -84,49 +79,24 @@ public sealed class FolderBrowser : UserControl
 
     public void AddPaths(IEnumerable<string> paths)
     {
-        foreach (var path in paths) Include(Path.GetFullPath(path));
+        foreach (var path in paths) selection.Set(path, true);
         Edited();
     }
 
     public void AddPath(string path) => AddPaths([path]);
 
-    private void Include(string path)
-    {
-        excluded.RemoveAll(folder => Same(folder, path) || Below(path, folder));
-        if (Covered(path)) return;
-        roots.RemoveAll(root => Below(path, root));
-        excluded.RemoveAll(folder => Below(path, folder));
-        roots.Add(path);
-    }
-
     public void RemovePath(string path)
     {
-        if (roots.FirstOrDefault(root => Same(root, path)) is { } root)
-        {
-            roots.Remove(root);
-            excluded.RemoveAll(folder => Below(root, folder) && !roots.Any(other => Below(other, folder)));
-        }
-        else if (Covered(path))
-        {
-            excluded.RemoveAll(folder => Below(path, folder));
-            excluded.Add(path);
-        }
-        else excluded.RemoveAll(folder => Same(folder, path));
+        selection.Set(path, false);
         Edited();
     }
 
     /// <summary>Shows a saved selection; returns the exclusions the tree cannot show.</summary>
     public string[] LoadSelection(IEnumerable<string> paths, IEnumerable<string> excludes)
     {
-        roots.Clear();
-        excluded.Clear();
-        roots.AddRange(paths);
-        var rest = new List<string>();
-        foreach (var pattern in excludes)
-            if (Path.IsPathFullyQualified(pattern) && pattern.IndexOfAny(['*', '?', '[']) < 0 && roots.Any(root => Below(root, pattern))) excluded.Add(pattern);
-            else rest.Add(pattern);
+        var rest = selection.Load(paths, [.. excludes]);
         RefreshChecks();
-        return [.. rest];
+        return rest;
     }
 
     public void RefreshLanguage()
@@ -150,8 +120,8 @@ public sealed class FolderBrowser : UserControl
             {
                 var path = (string)node.Tag;
                 var check = (CheckBox)((StackPanel)node.Header).Children[0];
-                check.IsChecked = Covered(path) ? excluded.Any(folder => Below(path, folder)) ? null : true
-                    : roots.Any(root => Below(path, root)) ? null : false;
+                var (included, mixed) = selection.State(path);
+                check.IsChecked = mixed ? null : included;
                 check.IsEnabled = !ReadOnly;
                 Walk(node);
             }

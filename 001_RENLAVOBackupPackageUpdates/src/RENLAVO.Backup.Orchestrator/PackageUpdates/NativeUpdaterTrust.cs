@@ -27,12 +27,12 @@ internal static class NativeUpdaterTrust
 
     private static NativeUpdaterLease Lease(string path, string packageId, string? sha256, bool userScope)
     {
-        if (!userScope)
+        if (userScope) DeviceBrokerProtocol.NoReparseAncestors(path);
+        else
         {
             DemandMachineDirectory(Path.GetDirectoryName(path)!);
             ProtectedMaintenanceFiles.DemandProtected(path, false);
         }
-        DeviceBrokerProtocol.NoReparseAncestors(path);
         FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         try
         {

@@ -280,7 +280,7 @@ public sealed partial class BackupEngine
                     var exists = await DeletionExists(job, staged, token);
                     if (!exists) await ValidateDeletionRepository(job, original, token);
                     else await AuditDeletionRepository(job, staged, token);
-                    store.Update(s => { var staged = s.Jobs.Single(j => j.Id == job.Id); staged.DeletionToken = nonce; staged.Paused = true; staged.Enabled = staged.RunRequested = false; staged.Checkpoint = null; });
+                    store.Update(new DeletionConfirmation { nonce = nonce, deletion = new JobDeletion { job = job } }.Confirm);
                     deleting = true;
                     job = Job(job.Id);
                     if (!job.DeletionStaged)

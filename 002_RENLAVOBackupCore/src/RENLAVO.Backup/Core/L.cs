@@ -23,7 +23,6 @@ public static partial class L
     /// <summary>The text in the current language; the English key when no translation exists.</summary>
     public static string T(string key) => Language != "en" && catalog.TryGetValue(key, out var translations)
         && translations.ElementAtOrDefault(Language == "pl" ? 0 : 1) is { Length: > 0 } text ? text : key;
-    public static string Plural(int count, string one, string many) => count == 1 ? T(one) : F(many, count);
 	public static string F(string format, params object?[] args) => string.Format(CultureInfo.CurrentCulture, T(format), args);
 	public static string Message(string message)
 	{
