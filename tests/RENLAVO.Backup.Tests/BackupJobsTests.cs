@@ -77,6 +77,12 @@ public sealed class BackupJobsTests : IDisposable
         await engine.RestoreAsync(job.Id, older.SnapshotId, earlier, older.Path, CancellationToken.None);
         Assert.Equal("first", File.ReadAllText(earlier + older.Path));
 
+        // Versions of two backup dates go into a new folder, each date into its own subfolder.
+        var both = Path.Combine(root, "both");
+        Assert.Equal(both, await engine.RestoreSelectionAsync([entries[1], older], both, CancellationToken.None));
+        Assert.Equal(["first", "second version"], Directory.GetDirectories(both).Select(d => File.ReadAllText(d + source + "/a.txt")).Order());
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => engine.RestoreSelectionAsync([older], Path.Combine(root, "missing", "new"), CancellationToken.None));
+
         // Restoring over a file the target already holds keeps that file and reports the restore as incomplete.
         File.WriteAllText(earlier + older.Path, "mine");
         await Assert.ThrowsAsync<IOException>(() => engine.RestoreSelectionAsync([older], earlier, CancellationToken.None));

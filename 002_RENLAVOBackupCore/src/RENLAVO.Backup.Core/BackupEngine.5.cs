@@ -89,7 +89,10 @@ public sealed partial class BackupEngine
         {
             throw new ArgumentException("Restore versions from the same job together.");
         }
-        var destination = PathSafety.ExistingDirectory(target, "restored file");
+        // The restore creates a new folder inside an existing one.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
+        var destination = Directory.Exists(full) ? PathSafety.ExistingDirectory(full, "restored file")
+            : Path.Combine(PathSafety.ExistingDirectory(Path.GetDirectoryName(full) ?? full, "restored file"), Path.GetFileName(full));
         var deadline = DateTimeOffset.UtcNow + TimeSpan.FromHours(2);
         BackupLock? restoreLock = null;
         while (true)
@@ -121,21 +124,40 @@ public sealed partial class BackupEngine
             {
                 throw new InvalidDataException("Encryption changed before restore began. Rejoin this job folder before restoring.");
             }
-            var snapshot = await CheckSnapshot(job, repository, settings, picks[0].SnapshotId, token);
-            if (picks.Length == 1 &&
-                picks[0].Path == "/" &&
-                picks[0].Type == null &&
-                picks[0].Size == null)
+            var dates = picks.GroupBy(pick => pick.SnapshotId).ToArray();
+            if (dates.Length == 1)
             {
-                await restic.RestoreAsync(job, repository, settings, snapshot.Id, destination, token);
+                await RestoreSnapshotPicksAsync(job, repository, settings, picks, destination, false, token);
                 return destination;
             }
-            Directory.CreateDirectory(destination);
-            await WriteRestoreNodes(job, repository, settings, snapshot.Id,
-                await SelectedRestoreNodes(job, repository, settings, snapshot.Id, picks, token),
-                destination, false, token);
+            // Each backup date is restored into a separate folder named after it (and its snapshot, for two in one second).
+            foreach (var date in dates)
+            {
+                await RestoreSnapshotPicksAsync(job, repository, settings, [.. date], destination, true, token);
+            }
             return destination;
         }
+    }
+    private async Task RestoreSnapshotPicksAsync(BackupJob job, string repository, AppSettings settings,
+        RestorePick[] picks, string destination, bool dateFolder, CancellationToken token)
+    {
+        var snapshot = await CheckSnapshot(job, repository, settings, picks[0].SnapshotId, token);
+        if (dateFolder)
+        {
+            destination = Path.Combine(destination, $"{snapshot.Time.ToLocalTime():yyyy-MM-dd HHmmss} {snapshot.Id[..8]}");
+        }
+        if (picks.Length == 1 &&
+            picks[0].Path == "/" &&
+            picks[0].Type == null &&
+            picks[0].Size == null)
+        {
+            await restic.RestoreAsync(job, repository, settings, snapshot.Id, destination, token);
+            return;
+        }
+        Directory.CreateDirectory(destination);
+        await WriteRestoreNodes(job, repository, settings, snapshot.Id,
+            await SelectedRestoreNodes(job, repository, settings, snapshot.Id, picks, token),
+            destination, false, token);
     }
     // The restore owns the repository: the catalog yields, and backups wait until the restore has finished.
     private IDisposable AcquireForRestore(string id)
