@@ -28,11 +28,19 @@ internal static class MaintenanceSetup
             try { scheduler.GetFolder(DeviceBrokerProtocol.TaskFolder).GetTask(DeviceBrokerProtocol.TaskName).Stop(0); }
             catch (Exception e) when (TaskProtection.IsMissingFolder(e)) { }
             stage = "copy";
-            foreach (var file in new[] { DeviceBrokerProtocol.BrokerFileName, DeviceBrokerProtocol.PackageWorkerFileName })
+            // Each helper starts with its .dll, .deps.json, .runtimeconfig.json and libraries beside it: the broker from the
+            // app's DeviceUpdates\ folder (this one), the package worker from PackageUpdates\ beside it.
+            foreach (var (helper, program) in new[] { (AppContext.BaseDirectory, DeviceBrokerProtocol.BrokerFileName),
+                (Path.Combine(AppContext.BaseDirectory, "..", "PackageUpdates"), DeviceBrokerProtocol.PackageWorkerFileName) })
             {
-                var installed = Path.Combine(DeviceBrokerProtocol.ProgramDirectory, file);
-                File.Copy(Path.Combine(AppContext.BaseDirectory, file), installed, true);
-                ProtectedMaintenanceFiles.DemandProtected(installed, false);
+                if (!File.Exists(Path.Combine(helper, program)))
+                    throw new FileNotFoundException("A maintenance program is missing beside the app.", program);
+                foreach (var file in Directory.EnumerateFiles(helper))
+                {
+                    var installed = Path.Combine(DeviceBrokerProtocol.ProgramDirectory, Path.GetFileName(file));
+                    File.Copy(file, installed, true);
+                    ProtectedMaintenanceFiles.DemandProtected(installed, false);
+                }
             }
             stage = "enrol";
             using (var key = Registry.LocalMachine.CreateSubKey(DeviceBrokerProtocol.RegistryPath))

@@ -108,9 +108,9 @@ public partial class JobOptionsView : UserControl
     public bool RunImmediately => RunNow.IsChecked == true;
     public string[] Excludes => TemporaryFileFilter.WithEnabled([], SkipTemporary.IsChecked == true);
     public string Password => RecoveryPassword.Password;
-    public bool RecoveryReady => RecoveryPassword.Password.Length >= 8 && RecoveryPassword.Password == RepeatPassword.Password;
-    public string RecoveryRequirement => RecoveryPassword.Password.Length < 8
-        ? "Enter a recovery password of at least 8 characters." : "The recovery passwords do not match.";
+    public bool RecoveryReady => RecoveryPassword.Password.Length >= 12 && RecoveryPassword.Password == RepeatPassword.Password;
+    public string RecoveryRequirement => RecoveryPassword.Password.Length < 12
+        ? "Enter a recovery password of at least 12 characters." : "The recovery passwords do not match.";
     public bool RecoverySent => sentFor == (JobName?.Invoke() ?? "", Password);
     public void MarkRecoverySent() => sentFor = (JobName?.Invoke() ?? "", Password);
     internal bool HasDraftChanges => edited || RecoveryPassword.Password.Length > 0;

@@ -13,7 +13,7 @@ internal sealed record MaintenanceSetupReport(string Version, MaintenanceSetupOu
 
 /// <summary>
 /// Installs the protected maintenance component: the device broker, started elevated from the
-/// application folder, copies itself and the package worker to its program directory, registers
+/// app's DeviceUpdates folder, copies itself and the package worker to its program directory, registers
 /// its scheduled task and enrols this account (OwnerSid).
 /// </summary>
 internal static class MaintenanceAdministratorSetup
@@ -22,9 +22,12 @@ internal static class MaintenanceAdministratorSetup
 
     internal static bool IsInProgress => !running.IsCompleted;
 
+    // The build ships the helpers in DeviceUpdates\ and PackageUpdates\ beside the app.
+    private static string Broker => Path.Combine(AppContext.BaseDirectory, "DeviceUpdates", DeviceBrokerProtocol.BrokerFileName);
+
     internal static bool CanProvision() =>
-        File.Exists(Path.Combine(AppContext.BaseDirectory, DeviceBrokerProtocol.BrokerFileName)) &&
-        File.Exists(Path.Combine(AppContext.BaseDirectory, DeviceBrokerProtocol.PackageWorkerFileName));
+        File.Exists(Broker) &&
+        File.Exists(Path.Combine(AppContext.BaseDirectory, "PackageUpdates", DeviceBrokerProtocol.PackageWorkerFileName));
 
     internal static Task<bool> IsReadyAsync() => Task.Run(() => new MaintenanceDeviceBrokerClient().IsAvailable);
 
@@ -34,10 +37,10 @@ internal static class MaintenanceAdministratorSetup
         return running = Task.Run(async () =>
         {
             using var identity = WindowsIdentity.GetCurrent();
-            var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, DeviceBrokerProtocol.BrokerFileName))
+            var start = new ProcessStartInfo(Broker)
             {
                 UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden,
-                WorkingDirectory = AppContext.BaseDirectory
+                WorkingDirectory = Path.GetDirectoryName(Broker)
             };
             start.ArgumentList.Add("--install");
             start.ArgumentList.Add(identity.User?.Value ?? throw new UnauthorizedAccessException("The current account has no security identifier."));
