@@ -9,13 +9,13 @@ namespace RENLAVO.Backup.Core;
 public static class BiosWindowsRestart
 {
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetSystemPowerStatus(out PowerStatus status);
+    internal static extern bool GetSystemPowerStatus(out PowerStatus status);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetSystemMetrics(int metric);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PowerStatus
+    internal struct PowerStatus
     {
         public byte Ac;
         public byte Battery;

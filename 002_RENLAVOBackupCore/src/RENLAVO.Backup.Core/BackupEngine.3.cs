@@ -74,8 +74,8 @@ public sealed partial class BackupEngine
     private MaintenanceEvidence CleanMaintenanceWorkspaces()
     {
         var root = Path.Combine(store.DirectoryPath, "maintenance-work");
-        var terminal = store.Read().Maintenance.Requests.Where(r => r.Kind == MaintenanceActionKind.TestRestore && !PendingMaintenance(r)
-            && r.State is not (MaintenanceRequestState.Queued or MaintenanceRequestState.Running)).OrderByDescending(r => r.Sequence).ToArray();
+        var terminal = store.Read().Maintenance.Requests.Where(r => r.Kind == MaintenanceActionKind.TestRestore
+            && r.State is MaintenanceRequestState.Succeeded or MaintenanceRequestState.Failed or MaintenanceRequestState.Cancelled).OrderByDescending(r => r.Sequence).ToArray();
         int removed = 0, start = terminal.Length == 0 ? 0 : maintenanceCleanupCursor % terminal.Length;
         long bytes = 0;
         for (var offset = 0; offset < Math.Min(MaintenanceCleanupScanLimit, terminal.Length) && removed < MaintenanceCleanupWorkspaceLimit; offset++)

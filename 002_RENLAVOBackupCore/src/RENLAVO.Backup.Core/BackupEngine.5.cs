@@ -124,16 +124,12 @@ public sealed partial class BackupEngine
             {
                 throw new InvalidDataException("Encryption changed before restore began. Rejoin this job folder before restoring.");
             }
+            // A selection of several backup dates restores each date into a separate folder named after it (and its
+            // snapshot, for two in one second).
             var dates = picks.GroupBy(pick => pick.SnapshotId).ToArray();
-            if (dates.Length == 1)
-            {
-                await RestoreSnapshotPicksAsync(job, repository, settings, picks, destination, false, token);
-                return destination;
-            }
-            // Each backup date is restored into a separate folder named after it (and its snapshot, for two in one second).
             foreach (var date in dates)
             {
-                await RestoreSnapshotPicksAsync(job, repository, settings, [.. date], destination, true, token);
+                await RestoreSnapshotPicksAsync(job, repository, settings, [.. date], destination, dates.Length > 1, token);
             }
             return destination;
         }

@@ -169,7 +169,7 @@ public sealed partial class BackupEngine
             if (CurrentIntegrityFinding(state) is { } currentIntegrity) findings.Add(currentIntegrity);
             // Integrity incidents are historical evidence and intentionally remain recorded forever, even after a
             // newer qualifying full verification supersedes the current warning above.
-            MaintenanceRequest[] requestOutcomes = [.. state.Maintenance.Requests.Where(r => r.CreatedUtc >= now.AddDays(-7) && r.State == MaintenanceRequestState.Failed).OrderByDescending(r => r.CompletedUtc ?? r.CreatedUtc).Take(20)];
+            MaintenanceRequest[] requestOutcomes = [.. state.Maintenance.Requests.Where(assessment.IsRecentFailure).OrderByDescending(r => r.CompletedUtc ?? r.CreatedUtc).Take(20)];
             if (requestOutcomes.Length > 0)
                 Add("maintenance:failures", "Recent maintenance failures", "Needs attention",
                     $"{requestOutcomes.Length} failed maintenance requests in the last seven days (maximum 20); latest completed at {(requestOutcomes[0].CompletedUtc ?? requestOutcomes[0].CreatedUtc):O}.",

@@ -23,7 +23,7 @@ public enum MaintenanceUpdateResolution { None, AdministratorSetup, CloseApplica
 public enum RestoreRepositoryHealth { Available, Warning, Attention, Error, Unavailable, Offline }
 public interface IChannelPublisher { Task SendAsync(ViberSettings settings, string message, CancellationToken token); }
 public interface IResticRunner { Task<ProcessResult> RunAsync(ResticRequest request, Action<string> progress, CancellationToken token); }
-public sealed record MaintenanceContentRecovery(string Destination, long RecoveredBytes);
+public sealed record MaintenanceContentRecovery;
 public interface IMaintenanceContentRunner { Task<MaintenanceContentRecovery> RecoverContentAsync(ResticRequest request, string destination, long expectedBytes, CancellationToken token); }
 public interface IMaintenanceApplicationInventory { MaintenanceApplicationInventoryReport Read(CancellationToken token); }
 public interface IMaintenanceApplicationUpdateReader { Task<MaintenanceSuggestionDomainReport> ReadAsync(CancellationToken token); }

@@ -9,11 +9,11 @@ public sealed partial class WindowsActivity : IComputerActivity
     const string PowerSupplies = "/sys/class/power_supply";
 
     public bool HasBattery => OperatingSystem.IsWindows()
-        ? GetSystemPowerStatus(out var status) && status.BatteryFlag is not (128 or 255)
+        ? BiosWindowsRestart.GetSystemPowerStatus(out var status) && status.Battery is not (128 or 255)
         : Supplies("Battery").Any();
 
     public bool OnBattery => OperatingSystem.IsWindows()
-        ? GetSystemPowerStatus(out var status) && status.ACLineStatus == 0
+        ? BiosWindowsRestart.GetSystemPowerStatus(out var status) && status.Ac == 0
         : HasBattery && !Supplies("Mains").Any(s => Read(s, "online") == "1");
 
     public TimeSpan IdleTime
@@ -37,14 +37,7 @@ public sealed partial class WindowsActivity : IComputerActivity
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    struct PowerStatus { public byte ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag; public int BatteryLifeTime, BatteryFullLifeTime; }
-
-    [StructLayout(LayoutKind.Sequential)]
     struct LastInputInfo { public uint Size, Time; }
-
-    [LibraryImport("kernel32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool GetSystemPowerStatus(out PowerStatus status);
 
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
