@@ -104,7 +104,7 @@ int Restore()
     var split = snapshot.IndexOf(':');
     var folder = split < 0 ? "" : snapshot[(split + 1)..].Trim('/');
     var prefix = folder.Length == 0 ? "" : "/" + Literal(folder);
-    if (prefix.Length > 0 && includes.Count == 0) includes.Add(prefix);
+    if (prefix.Length > 0 && includes.Count == 0) includes.Add("");
     var staging = Path.Combine(target, ".dd-restore-" + Guid.NewGuid().ToString("N"));
     try
     {

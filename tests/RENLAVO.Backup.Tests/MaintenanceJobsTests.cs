@@ -254,6 +254,7 @@ public sealed class MaintenanceJobsTests : IDisposable
         Assert.Equal(bios.Id, MaintenanceSystemHealth.OwnedSuggestions(suggestions).Single().Id);
         Assert.Equal(1, suggestions.VendorFailures);
         Assert.True(suggestions.NextVendorAttemptUtc > DateTimeOffset.UtcNow.AddHours(23));
+        await engine.WaitForIdleAsync(default);
     }
 
     [Fact]

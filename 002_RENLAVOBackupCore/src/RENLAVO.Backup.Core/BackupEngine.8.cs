@@ -47,8 +47,12 @@ public sealed partial class BackupEngine
         if (!viber.Enabled || !viber.DailySummary || today.Hour < viber.SummaryHour || DateTime.TryParseExact(viber.LastSummaryDate, "yyyy-MM-dd",
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime last) && (today.Date - last).TotalDays < viber.IntervalDays) return;
         store.Update(s => { s.Settings.Viber.LastSummaryDate = today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); s.Settings.Viber.LastDeliveryAttempt = DateTimeOffset.UtcNow; });
-        await publisher.SendAsync(viber, "RENLAVO Backup\n" + string.Join("\n", state.Jobs.Select(j =>
-            j.Name + ": " + j.Status + (j.LastSuccess is { } success ? ", last backup " + success.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) : ""))), token);
+        try
+        {
+            await publisher.SendAsync(viber, "RENLAVO Backup\n" + string.Join("\n", state.Jobs.Select(j =>
+                j.Name + ": " + j.Status + (j.LastSuccess is { } success ? ", last backup " + success.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) : ""))), token);
+        }
+        catch (Exception error) when (error is HttpRequestException or IOException or InvalidOperationException) { }
     }
 
     private async Task RunDueJobsAsync(CancellationToken token)

@@ -51,9 +51,12 @@ internal sealed class MaintenanceBroker(string dataDirectory, string worker)
             {
                 try
                 {
-                    string? caller = null;
-                    pipe.RunAsClient(() => caller = WindowsIdentity.GetCurrent(true)?.User?.Value);
-                    if (caller == owner.Value) await broker.ServeAsync(pipe, CancellationToken.None);
+                    await broker.ServeAsync(pipe, CancellationToken.None, () =>
+                    {
+                        string? caller = null;
+                        pipe.RunAsClient(() => caller = WindowsIdentity.GetCurrent(true)?.User?.Value);
+                        return caller == owner.Value;
+                    });
                 }
                 catch (Exception e) when (e is IOException or InvalidDataException or JsonException or UnauthorizedAccessException) { }
                 finally { pipe.Dispose(); Interlocked.Decrement(ref active); }
@@ -61,9 +64,11 @@ internal sealed class MaintenanceBroker(string dataDirectory, string worker)
         }
     }
 
-    internal async Task ServeAsync(Stream pipe, CancellationToken token)
+    // Windows impersonates a pipe client only after a read from it, so the caller is checked after the request.
+    internal async Task ServeAsync(Stream pipe, CancellationToken token, Func<bool>? authorized = null)
     {
         var request = await DeviceBrokerProtocol.ReadMessageAsync<DeviceBrokerRequest>(pipe, token);
+        if (authorized?.Invoke() == false) return;
         await DeviceBrokerProtocol.WriteMessageAsync(pipe, await HandleAsync(request, token), token);
     }
 
@@ -150,7 +155,13 @@ internal sealed class MaintenanceBroker(string dataDirectory, string worker)
         dynamic installer = Session().CreateUpdateInstaller();
         WindowsDevices.ConfigureQuietInstaller((object)installer, (object)Updates(update));
         Save(job, DeviceBrokerProtocol.ResultFileName, Response(request, "Running") with { Evidence = "The exact signed device update was committed to Windows." });
-        var response = WindowsDevices.InstallationResult(request, (object)installer.Install());
+        DeviceBrokerResponse response;
+        try { response = WindowsDevices.InstallationResult(request, (object)installer.Install()); }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Save(job, DeviceBrokerProtocol.ResultFileName, Response(request, "Failed", error.Message) with { ErrorCode = error.HResult });
+            throw;
+        }
         Save(job, DeviceBrokerProtocol.ResultFileName, response);
         return response with { TransactionVerified = true };
     }

@@ -18,11 +18,11 @@ internal static class MaintenanceSetup
                 if (!owner.IsAccountSid() || !new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
                     throw new UnauthorizedAccessException("An administrator must enrol a user account.");
             stage = "directories";
-            foreach (var directory in new[] { DeviceBrokerProtocol.ProgramDirectory, DeviceBrokerProtocol.DataDirectory })
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(directory)!);
-                ProtectedMaintenanceFiles.CreateJobDirectory(directory);
-            }
+            // The program folder keeps Program Files' protection, which lets the app read and start the helpers there;
+            // the data folder is closed to everyone but SYSTEM and Administrators.
+            ProtectedMaintenanceFiles.DemandProtected(Directory.CreateDirectory(DeviceBrokerProtocol.ProgramDirectory).FullName, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(DeviceBrokerProtocol.DataDirectory)!);
+            ProtectedMaintenanceFiles.CreateJobDirectory(DeviceBrokerProtocol.DataDirectory);
             stage = "stop-broker";
             dynamic scheduler = BiosRestartHost.Scheduler();
             try { scheduler.GetFolder(DeviceBrokerProtocol.TaskFolder).GetTask(DeviceBrokerProtocol.TaskName).Stop(0); }

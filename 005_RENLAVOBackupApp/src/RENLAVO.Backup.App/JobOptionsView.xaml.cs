@@ -13,6 +13,7 @@ public partial class JobOptionsView : UserControl
     private bool edited;
     private bool cloud;
     private (string Name, string Password)? sentFor;
+    private BoundPath? shownDrive;
     public event Action? Edited;
     public event Action<string>? Error;
     public Func<string>? JobName { get; set; }
@@ -50,7 +51,7 @@ public partial class JobOptionsView : UserControl
         MonthDay.Text = schedule.MonthDay.ToString(CultureInfo.InvariantCulture);
         EveryMinutes.Text = schedule.EveryMinutes.ToString(CultureInfo.InvariantCulture);
         MinimumDays.Text = schedule.MinimumDays.ToString(CultureInfo.InvariantCulture);
-        if (schedule.TriggerDrive is { } drive)
+        if ((shownDrive = schedule.TriggerDrive) is { } drive)
         {
             if (!TriggerDrive.Items.Contains(drive.OriginalPath)) TriggerDrive.Items.Add(drive.OriginalPath);
             TriggerDrive.SelectedItem = drive.OriginalPath;
@@ -85,7 +86,9 @@ public partial class JobOptionsView : UserControl
             EveryMinutes = mode == "Interval" ? BackupLimits.ParseInterval(EveryMinutes.Text.Trim()) : Number(EveryMinutes),
             MinimumDays = Number(MinimumDays),
             Weekdays = [.. Enumerable.Range(0, 7).Where(i => days[i].IsChecked == true).Select(i => (i + 1) % 7)],
-            TriggerDrive = mode == "DriveAvailable" && TriggerDrive.SelectedItem is string drive ? new WindowsVolumes().Capture(drive) : null
+            TriggerDrive = mode == "DriveAvailable" && TriggerDrive.SelectedItem is string drive
+                // The saved drive keeps its volume while it is unplugged or back under another letter.
+                ? drive == shownDrive?.OriginalPath ? shownDrive : new WindowsVolumes().Capture(drive) : null
         };
     }
 

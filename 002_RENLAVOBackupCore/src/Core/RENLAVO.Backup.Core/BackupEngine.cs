@@ -125,7 +125,7 @@ public sealed partial class BackupEngine
                 .Select(s => s.GetProperty("id").GetString())
                 .ToHashSet(StringComparer.Ordinal);
             expired = snapshots
-                .Where(s => removeIds.Contains(s.Id))
+                .Where(s => removeIds.Contains(s.Id) && !protectedSnapshots.Contains(s.Id))
                 .ToArray();
         }
 

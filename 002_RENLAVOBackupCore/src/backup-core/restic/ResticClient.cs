@@ -48,7 +48,7 @@ public sealed class ResticClient(string executable, string cacheDir, CloudServic
     /// <summary>Restores a whole snapshot into destination, checking the restored data.</summary>
     public async Task RestoreAsync(BackupJob job, string repository, AppSettings settings, string snapshotId,
         string destination, CancellationToken token) => RequireSuccess(await RunAsync(job, repository, settings,
-            ["restore", snapshotId, "--target", destination, "--verify"], token));
+            ["restore", snapshotId, "--target", destination, "--verify", "--sparse", "--overwrite", "never"], token));
 
     public static void RequireSuccess(ProcessResult result)
     {

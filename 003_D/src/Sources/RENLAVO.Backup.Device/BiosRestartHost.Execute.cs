@@ -15,16 +15,18 @@ internal sealed partial class BiosRestartHost {
         if (state == BiosProtectionState.On && !confirmed) return BiosRestartResult.RecoveryKeyRequired;
         if (controlled) {
             try { host.ArmRecovery(); host.SuspendOnce(); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException) { return Restore(host, BiosRestartResult.SuspensionFailed); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException) { return Restore(host, controlled, BiosRestartResult.SuspensionFailed); }
         }
         int code;
         try { code = host.RequestRestart(firmware); }
-        catch (Exception e) when (e is IOException or Win32Exception) { return Restore(host, BiosRestartResult.Rejected); }
+        catch (Exception e) when (e is IOException or Win32Exception) { return Restore(host, controlled, BiosRestartResult.Rejected); }
         return code == 0 ? BiosRestartResult.Accepted
-            : Restore(host, firmware ? BiosRestartResult.UnsupportedFirmwareSetup : BiosRestartResult.Rejected);
+            : Restore(host, controlled, firmware ? BiosRestartResult.UnsupportedFirmwareSetup : BiosRestartResult.Rejected);
     }
 
-    private static BiosRestartResult Restore(IBiosRestartOperations host, BiosRestartResult result) {
+    // Only protection that this restart suspended is resumed.
+    private static BiosRestartResult Restore(IBiosRestartOperations host, bool controlled, BiosRestartResult result) {
+        if (!controlled) return result;
         try { host.RestoreProtection(); return result; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException) { return BiosRestartResult.RecoveryFailed; }
     }
