@@ -54,7 +54,8 @@ internal static class PackageInstallerLauncher
         using SafeAccessTokenHandle token = ShellToken();
         StartupInfo startup = new() { Size = Marshal.SizeOf<StartupInfo>() };
         string command = string.Join(" ", info.ArgumentList.Prepend(info.FileName)
-            .Select(a => a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\""));
+            .Select(a => a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a : "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"(\\*)(""|\z)",
+                m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Value == "\"" ? "\\\"" : "")) + "\""));
         // Suspended until this worker holds the process open.
         if (!CreateProcessWithTokenW(token, 0, null, new(command), 0x08000404, IntPtr.Zero, info.WorkingDirectory, ref startup, out ProcessInformation created))
             throw new Win32Exception();
