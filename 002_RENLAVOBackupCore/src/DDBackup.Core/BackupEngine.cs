@@ -159,7 +159,8 @@ public sealed partial class BackupEngine
             lock (gate)
             {
                 // A file, link or mount at any existing ancestor would change what the spelled path reaches.
-                if (scopes.Any(scope => scope.Root?.Type != "dir")) safe = false;
+                if (path is not null && type != "dir" && scopes.Any(scope => scope.RelativePath is not null &&
+                        scope.RelativePath != path && SnapshotContains(path, scope.RelativePath))) safe = false;
                 foreach (var index in scopes.Index())
                 {
                     var scope = index.Item;
