@@ -328,6 +328,9 @@ public sealed class MaintenanceJobsTests : IDisposable
         Assert.True(progress.RestartCompleted);
         Assert.Equal((BiosUpdateStatus.Installed, true), (progress.Attempt!.Status, progress.Attempt.RestartAccepted));
         Assert.Equal(BiosUpdateStatus.Installed, new StateStore(store.DirectoryPath).Read().Maintenance.Suggestions.BiosAttempt!.Status);
+
+        store.Update(s => s.Jobs.Add(new BackupJob { Name = "Stick", Sources = [new() { VolumeId = usb.EligibleDrive!.VolumeId }] }));
+        Assert.DoesNotContain(await engine.ListBiosUsbChoicesAsync(), c => c.EligibleDrive is not null);
     }
 
     [Fact]

@@ -324,10 +324,7 @@ public sealed partial class BackupEngine
     )
     {
         var choices = await biosPlatform.ListUsbChoicesAsync(token);
-        if (!choices.Any(c =>
-                c.DeviceIdentity is not null
-            ))
-            return choices;
+        var identified = choices.Any(c => c.DeviceIdentity is not null);
         var protectedVolumes = store
             .Read()
             .Jobs.SelectMany(job => job.Sources)
@@ -344,7 +341,7 @@ public sealed partial class BackupEngine
             return choices.Select(c => c with { EligibleDrive = null }).ToArray();
         }
         return choices.Select(c =>
-            c.DeviceIdentity is not null
+            (c.DeviceIdentity is not null || !identified)
             && c.EligibleDrive is not null
             && !protectedVolumes.Contains(c.EligibleDrive.VolumeId)
                 ? c
