@@ -368,13 +368,14 @@ public sealed class MaintenanceJobsTests : IDisposable
         store.Update(s =>
         {
             s.Jobs.Add(job);
-            s.Activity.Add(new(now.AddHours(-3), job.Id, job.Name, "Restore", "Error", "restic: pack 3f2a: hash mismatch"));
+            s.Activity.Add(new(now.AddHours(-3), job.Id, job.Name, "Restore", "Error", "restic: pack 3f2a: hash mismatch at https://ann:pw1@dav.example/repo, Authorization: Bearer tok2"));
         });
 
         await engine.AssessMaintenanceAsync(default);
         var state = store.Read();
         var incident = state.Maintenance.IntegrityIncidents.Single();
         Assert.Equal((job.Id, MaintenanceHealthColor.Red), (incident.JobId, engine.GetMaintenanceJobHealth(state).Single().Color));
+        Assert.Equal("restic: pack 3f2a: hash mismatch at https://dav.example/repo, Authorization: [redacted]", incident.Detail);
         Assert.Contains(state.Maintenance.Findings, f => f.Id == "integrity:unresolved" && f.JobId == job.Id);
         Assert.Contains(state.Maintenance.Journal, e => e.Kind == MaintenanceJournalKind.Health && e.Outcome == "Red" && e.JobId == job.Id);
         var metrics = engine.GetMaintenanceJobMetrics(state).Single();

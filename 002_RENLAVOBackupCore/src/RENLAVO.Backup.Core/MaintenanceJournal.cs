@@ -207,11 +207,12 @@ internal static class MaintenanceJournal
         // diagnostic excerpt in durable maintenance evidence.
         var text = string.Concat(message.Select(c => char.IsControl(c) && c is not '\t' and not '\n' and not '\r' ? ' ' : c));
         text = System.Text.RegularExpressions.Regex.Replace(text,
-            @"(?i)(RESTIC_PASSWORD|RCLONE_CONFIG_PASS|access_token|refresh_token|authorization|password|token)([\""' ]*[:=]\s*)(\""[^\""]*\""|[^,\s;]+)",
+            @"(?i)(RESTIC_PASSWORD|RCLONE_CONFIG_PASS|access_token|refresh_token|authorization|password|token)([\""' ]*[:=]\s*)(\""[^\""]*\""|(?:[A-Za-z]+ +)?[^,\s;]+)",
             "$1$2[redacted]");
         text = System.Text.RegularExpressions.Regex.Replace(text, @"https?://[^\s\""<>]+", match =>
-            Uri.TryCreate(match.Value, UriKind.Absolute, out var uri) && uri.Query.Length > 0
-                ? uri.GetLeftPart(UriPartial.Path) + "?[redacted]" : match.Value);
+            Uri.TryCreate(match.Value, UriKind.Absolute, out var uri) && (uri.Query.Length > 0 || uri.UserInfo.Length > 0)
+                ? uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped)
+                  + (uri.Query.Length > 0 ? "?[redacted]" : "") : match.Value);
         return text.Length <= 1500 ? text : text[..1488] + " [truncated]";
     }
 }
