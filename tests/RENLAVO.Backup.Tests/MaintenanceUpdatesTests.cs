@@ -31,9 +31,10 @@ public class MaintenanceUpdatesTests
         Assert.Equal(Now.AddHours(22), state.NextDiscoveryUtc[MaintenanceUpdateDomain.Applications]);
 
         var newer = Candidate("Git.Git", "2.48.0", true, Now);
-        MaintenanceUpdates.Reconcile(state, Report(Now, true, newer), Now);
+        MaintenanceUpdates.Reconcile(state, Report(Now, true, newer, Candidate("ALCPU.CoreTemp", "1.21", true, Now)), Now);
         Assert.Equal(MaintenanceUpdatePhase.Superseded, state.Items.Single(i => i.Candidate.Id == git.Id).Phase);
         Assert.Equal(MaintenanceUpdatePhase.Queued, state.Items.Single(i => i.Candidate.Id == newer.Id).Phase);
+        Assert.Equal(MaintenanceUpdatePhase.Queued, state.Items.Single(i => i.Candidate.Id == coreTemp.Id).Phase);
 
         // An older report never overwrites a newer one, and a failed discovery backs off.
         MaintenanceUpdates.Reconcile(state, Report(Now.AddHours(-3), true, Candidate("Git.Git", "2.46.0", true, Now.AddHours(-3))), Now);

@@ -150,7 +150,7 @@ public static class MaintenanceUpdates
                         item.Phase = MaintenanceUpdatePhase.Blocked; item.Status = "Automatic update unavailable";
                         item.Detail = candidate.BlockedReason;
                     }
-                    else if (item.Phase == MaintenanceUpdatePhase.Blocked)
+                    else if (item.Phase is MaintenanceUpdatePhase.Blocked or MaintenanceUpdatePhase.AutomationUnsupported)
                     {
                         item.Phase = MaintenanceUpdatePhase.Queued; item.Status = "Queued"; item.Detail = "";
                         if (item.Attempts == 0 && item.TransactionId.Length == 0) item.RetryAfterUtc = null;
