@@ -258,7 +258,7 @@ public sealed class MaintenanceJobsTests : IDisposable
     }
 
     [Fact]
-    public void VendorPagesYieldOnlyTheExactStableRelease()
+    public async Task VendorPagesYieldOnlyTheExactStableRelease()
     {
         var asus = Data("asus-bios.html");
         var package = MaintenanceBiosDownloads.ParseAsus(asus, "2305", DateTimeOffset.UtcNow)!;
@@ -276,6 +276,10 @@ public sealed class MaintenanceJobsTests : IDisposable
         var feed = Data("nvidia-feed.json");
         Assert.Equal("566.36", MaintenanceVendorDeviceUpdates.ParseNvidia(feed, scan, DateTimeOffset.UtcNow).Candidates.Single().TargetVersion);
         Assert.Throws<InvalidDataException>(() => MaintenanceVendorDeviceUpdates.ParseNvidia(feed.Replace("\"IsBeta\":\"0\"", "\"IsBeta\":\"1\""), scan, DateTimeOffset.UtcNow));
+        using var beta = new MaintenanceVendorContent(new SavedPages(new() { [MaintenanceVendorDeviceUpdates.NvidiaCatalogue] = System.Text.Encoding.UTF8.GetBytes(feed.Replace("\"IsBeta\":\"0\"", "\"IsBeta\":\"1\"")), [MaintenanceVendorDeviceUpdates.SamsungSource] = Bytes("nvidia-feed.json") }));
+        var vendor = new MaintenanceVendorDeviceUpdates(beta);
+        Assert.True((await vendor.DiscoverAsync(MaintenanceUpdateDomain.Drivers, scan, Diagnostics(), default)).Limited);
+        Assert.False((await vendor.DiscoverAsync(MaintenanceUpdateDomain.Firmware, scan, Diagnostics(), default)).Completed);
         Assert.Empty(MaintenanceVendorDeviceUpdates.ParseNvidia(feed, scan with { Inventory = [scan.Inventory[1] with { Version = "32.0.15.6636" }] }, DateTimeOffset.UtcNow).Candidates);
     }
 

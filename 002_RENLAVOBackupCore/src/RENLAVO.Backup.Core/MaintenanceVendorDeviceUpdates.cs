@@ -24,7 +24,7 @@ public sealed class MaintenanceVendorDeviceUpdates : IMaintenanceVendorDeviceUpd
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token); deadline.CancelAfter(TimeSpan.FromSeconds(25));
             try { return ParseNvidia(await nvidia.ReadAsync(NvidiaCatalogue, deadline.Token), inventory, clock()); }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (Exception exception) when (exception is IOException or HttpRequestException or OperationCanceledException or TimeoutException or JsonException) { return new() { Completed = false, Limited = true, Scope = "The fixed official NVIDIA catalogue could not be reviewed. Earlier dated findings remain unresolved.", Issues = [new("NvidiaDriverCatalogue", "Unavailable", "No graphics version or unattended capability was guessed after the bounded official metadata review failed.")] }; }
+            catch (Exception exception) when (exception is IOException or HttpRequestException or OperationCanceledException or TimeoutException or JsonException or InvalidDataException) { return new() { Completed = false, Limited = true, Scope = "The fixed official NVIDIA catalogue could not be reviewed. Earlier dated findings remain unresolved.", Issues = [new("NvidiaDriverCatalogue", "Unavailable", "No graphics version or unattended capability was guessed after the bounded official metadata review failed.")] }; }
         }
         if (domain is not MaintenanceUpdateDomain.Firmware) return new();
         var devicesSnapshot = diagnostics?.Devices ?? [];
@@ -51,7 +51,7 @@ public sealed class MaintenanceVendorDeviceUpdates : IMaintenanceVendorDeviceUpd
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
-            catch (Exception exception) when (exception is IOException or HttpRequestException or OperationCanceledException or TimeoutException) { complete = false; issues.Add(new("SamsungFirmwareCatalogue", "Unavailable", "Samsung's bounded public metadata could not establish the exact 870 QVO release. No outdated-firmware finding was inferred.")); }
+            catch (Exception exception) when (exception is IOException or HttpRequestException or OperationCanceledException or TimeoutException or InvalidDataException) { complete = false; issues.Add(new("SamsungFirmwareCatalogue", "Unavailable", "Samsung's bounded public metadata could not establish the exact 870 QVO release. No outdated-firmware finding was inferred.")); }
         }
         if (devicesSnapshot.Any(d => Normalize(d.Model).StartsWith("WDBLACKSN850X", StringComparison.Ordinal)))
         {
