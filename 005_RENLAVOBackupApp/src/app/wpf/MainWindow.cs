@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             BlockReason = L.T(ConnectionBlockReason(connection.Id)),
             IsConnected = connected,
             DashboardVisible = connected && connection.Enabled
-                || !engine.Store.Read().Settings.HiddenCloudProviders.Contains(connection.Provider)
+                && !engine.Store.Read().Settings.HiddenCloudProviders.Contains(connection.Provider)
         };
     }
 
