@@ -14,7 +14,7 @@ public sealed class MaintenanceJobsTests : IDisposable
     {
         public MaintenanceWorkloadStatus Observe() => new(false, "", DateTimeOffset.UtcNow);
     }
-    // The 001 worker's --discover answers, saved as JSON.
+    // The package worker's --discover answers, saved as JSON.
     sealed class SavedInventory(params string[] answers) : IMaintenancePackageInventory
     {
         int next;
@@ -136,7 +136,7 @@ public sealed class MaintenanceJobsTests : IDisposable
         Assert.False(engine.IsBusy);
     }
 
-    // The 003 broker's --discover / --inventory answers, saved as JSON.
+    // The device broker's --discover / --inventory answers, saved as JSON.
     sealed class SavedDevices(string discovery, string inventory) : IMaintenanceDeviceUpdateReader
     {
         public string Inventory = inventory;
