@@ -7,9 +7,9 @@ namespace RENLAVO.Backup.Core;
 
 public sealed partial class BackupEngine : IDisposable
 {
-    private sealed partial class gm
+    private sealed partial class SnapshotRetentionScope
     {
-        public BackupEngine crj; public BackupJob job; public string path; public AppSettings settings; public CancellationToken token;
+        public BackupEngine engine; public BackupJob job; public string path; public AppSettings settings; public CancellationToken token;
         public bool fullyVerified; public HashSet<string> protectedSnapshots;
 
         internal async Task EnsureFullVerificationAsync()
@@ -18,55 +18,55 @@ public sealed partial class BackupEngine : IDisposable
             {
                 return;
             }
-            crj.Status(job.Id, "Verifying", "Verifying all backup data before removing older versions.");
-            await crj.CheckRepositoryHealthAsync(job, path, settings, true, token, true);
+            engine.Status(job.Id, "Verifying", "Verifying all backup data before removing older versions.");
+            await engine.CheckRepositoryHealthAsync(job, path, settings, true, token, true);
             fullyVerified = true;
-            crj.RecordFullDataVerification(job.Id);
+            engine.RecordFullDataVerification(job.Id);
         }
     }
 
-    private sealed class gn
+    private sealed class RemovableSnapshotFilter
     {
         public HashSet<string> removeIds;
 
-        public gm crx;
+        public SnapshotRetentionScope scope;
 
-        internal bool cry(Snapshot s)
+        internal bool IsRemovable(Snapshot s)
         {
-            return removeIds.Contains(s.Id) && !crx.protectedSnapshots.Contains(s.Id);
+            return removeIds.Contains(s.Id) && !scope.protectedSnapshots.Contains(s.Id);
         }
     }
 
-    private sealed class go
+    private sealed class SelectedSnapshotFilter
     {
         public IReadOnlyList<Snapshot> selected;
 
-        internal bool crz(Snapshot s)
+        internal bool IsSelected(Snapshot s)
         {
             return selected.Any(r => r.Id == s.Id);
         }
     }
 
-    private sealed class gp
+    private sealed class UnownedSnapshotFilter
     {
         public HashSet<string> owned;
 
-        internal bool csa(Snapshot s)
+        internal bool IsUnowned(Snapshot s)
         {
             return !owned.Contains(s.Id);
         }
     }
 
-    private sealed class hc
+    private sealed class SchedulerPass
     {
-        public BackupEngine csx;
+        public BackupEngine engine;
 
         public HashSet<string> attempted;
 
         public HashSet<string> initialized;
     }
 
-    private sealed class hd
+    private sealed class SchedulerCandidates
     {
         public DateTimeOffset now;
 
@@ -74,35 +74,28 @@ public sealed partial class BackupEngine : IDisposable
 
         public HashSet<string> enabledClouds;
 
-        public hc csy;
+        public SchedulerPass pass;
 
-        public Func<BackupJob, bool> csz;
+        public Func<BackupJob, bool> obsoleteWaitFilter;
 
-        public Func<BackupJob, bool> cta;
-
-        internal bool ctb(BackupJob j)
+        internal void ClearObsoleteDriveWaits(AppState s)
         {
-            return j.HasObsoleteDriveWait(now);
-        }
-
-        internal void ctc(AppState s)
-        {
-            foreach (BackupJob j in s.Jobs.Where(csz ?? (csz = ctd)))
+            foreach (BackupJob j in s.Jobs.Where(obsoleteWaitFilter ?? (obsoleteWaitFilter = IsObsoleteDriveWait)))
             {
                 j.ClearObsoleteDriveWait();
             }
         }
 
-        internal bool ctd(BackupJob j)
+        internal bool IsObsoleteDriveWait(BackupJob j)
         {
             return j.HasObsoleteDriveWait(now);
         }
 
-        internal bool cte(BackupJob j)
+        internal bool IsDueForBackup(BackupJob j)
         {
-            if (j.PendingCreation == null && !csy.attempted.Contains(j.Id) && csy.csx.ShutdownAllows(j.Id)
-                && BackupEngine.SchedulerRequiresStorage(j, now, state.Settings.Paused, csy.csx.ShutdownQueued(j.Id), csy.csx.ShutdownManual(j.Id))
-                && (!j.IsCloud || (csy.csx.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
+            if (j.PendingCreation == null && !pass.attempted.Contains(j.Id) && pass.engine.ShutdownAllows(j.Id)
+                && BackupEngine.SchedulerRequiresStorage(j, now, state.Settings.Paused, pass.engine.ShutdownQueued(j.Id), pass.engine.ShutdownManual(j.Id))
+                && (!j.IsCloud || (pass.engine.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
                 && (!j.RetryAfter.HasValue || j.RetryAfter <= now))
             {
                 return true;
@@ -110,10 +103,10 @@ public sealed partial class BackupEngine : IDisposable
             return false;
         }
 
-        internal bool ctf(BackupJob j)
+        internal bool IsDueForCreation(BackupJob j)
         {
-            if (j.PendingCreation != null && !csy.initialized.Contains(j.Id) && j.Enabled && !j.Paused
-                && (!j.IsCloud || (csy.csx.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
+            if (j.PendingCreation != null && !pass.initialized.Contains(j.Id) && j.Enabled && !j.Paused
+                && (!j.IsCloud || (pass.engine.cloud != null && enabledClouds.Contains(j.CloudConnectionId)))
                 && (!j.RetryAfter.HasValue || j.RetryAfter <= now))
             {
                 return true;
@@ -122,25 +115,21 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class he
+    private sealed class BackupRequest
     {
         public string id;
 
         public bool scheduled;
 
-        public BackupEngine ctg;
+        public BackupEngine engine;
 
-        public Func<BackupJob, bool> cth;
-
-        public Func<BackupJob, bool> cti;
-
-        internal (string Original, string Resolved) ctk(BoundPath source)
+        internal (string Original, string Resolved) ResolveSource(BoundPath source)
         {
-            return (source.OriginalPath, ctg.volumes.Resolve(source));
+            return (source.OriginalPath, engine.volumes.Resolve(source));
         }
     }
 
-    private sealed class hf
+    private sealed class BackupOutputMonitor
     {
         public BackupJob job;
 
@@ -150,11 +139,11 @@ public sealed partial class BackupEngine : IDisposable
 
         public CancellationToken ct;
 
-        public he ctm;
+        public BackupRequest request;
 
-        internal void ctn(string line)
+        internal void OnBackupOutput(string line)
         {
-            ctm.ctg.OnProgress(job.Id, "Backing up", line);
+            request.engine.OnProgress(job.Id, "Backing up", line);
             if (job.MaximumSnapshotBytes <= 0)
             {
                 return;
@@ -174,7 +163,7 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class hg
+    private sealed class BackupRun
     {
         public bool shutdownQueued;
 
@@ -200,12 +189,12 @@ public sealed partial class BackupEngine : IDisposable
 
         public JobTiming timing;
 
-        public hf cto;
+        public BackupOutputMonitor monitor;
 
-        internal void ctp(AppState s)
+        internal void Admit(AppState s)
         {
-            BackupJob j = s.Jobs.Single(j => j.Id == cto.ctm.id);
-            if (cto.ctm.scheduled)
+            BackupJob j = s.Jobs.Single(j => j.Id == monitor.request.id);
+            if (monitor.request.scheduled)
             {
                 if (!SchedulerRequiresStorage(j, DateTimeOffset.UtcNow, s.Settings.Paused, shutdownQueued, shutdownManual)
                     || (j.RetryAfter.HasValue && j.RetryAfter.Value > DateTimeOffset.UtcNow) || !shutdownAllows)
@@ -218,27 +207,27 @@ public sealed partial class BackupEngine : IDisposable
             j.RunRequested = false;
         }
 
-        internal bool ctq(string source)
+        internal bool IsOutsideInternalDirectories(string source)
         {
             return !internalDirectories.Any(directory => PathSafety.Contains(directory, source));
         }
 
-        internal bool ctr(string directory)
+        internal bool IsInsideSource(string directory)
         {
             return sources.Any(source => PathSafety.Contains(source, directory));
         }
 
-        internal bool cts(Snapshot s)
+        internal bool IsParentCandidate(Snapshot s)
         {
             return s.Scope == checkpoint.Scope || s.Scope == "all";
         }
 
-        internal bool ctt(Snapshot s)
+        internal bool IsCheckpointSnapshot(Snapshot s)
         {
             return s.Id.StartsWith(checkpoint.SnapshotId, StringComparison.Ordinal);
         }
 
-        internal void ctu(BackupJob j)
+        internal void RecordVerified(BackupJob j)
         {
             if (!checkpoint.Verified)
             {
@@ -286,11 +275,11 @@ public sealed partial class BackupEngine : IDisposable
             j.Detail = fullCheck ? "All stored data verified." : "Repository structure verified.";
         }
 
-        internal void ctv(AppState s)
+        internal void RecordSuccess(AppState s)
         {
-            BackupJob j = s.Jobs.Single(j => j.Id == cto.ctm.id);
-            cto.ct.ThrowIfCancellationRequested();
-            if (j.Paused || cto.ctm.ctg.discardCheckpoint) { throw new OperationCanceledException(cto.ct); }
+            BackupJob j = s.Jobs.Single(j => j.Id == monitor.request.id);
+            monitor.ct.ThrowIfCancellationRequested();
+            if (j.Paused || monitor.request.engine.discardCheckpoint) { throw new OperationCanceledException(monitor.ct); }
             if (j.Status != "Protected") { j.Detail = checkpoint.EmptySelection ? "No files match this scheduled size group. Other saved files are kept." : fullCheck ? "Backup complete; all repository data read and verified." : "Backup complete; repository structure verified."; }
             j.LastSuccess = DateTimeOffset.UtcNow;
             timing = timing with { CompletedUtc = j.LastSuccess, Succeeded = true, RepositoryId = j.RepositoryId, SnapshotId = checkpoint.SnapshotId };
@@ -317,43 +306,43 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class hj
+    private sealed class BackupInterruption
     {
         public string status;
 
         public bool paused;
 
-        public hf cty;
+        public BackupOutputMonitor monitor;
 
-        internal void ctz(BackupJob j)
+        internal void Apply(BackupJob j)
         {
             j.Status = status;
             j.Detail = paused ? "Paused. Resume continues this job using its saved progress." : "Operation interrupted. Saved backup data will be reused on resume.";
-            if (cty.ctm.ctg.discardCheckpoint)
+            if (monitor.request.engine.discardCheckpoint)
             {
                 j.Checkpoint = null;
             }
-            j.RetryAfter = cty.ctm.ctg.discardCheckpoint ? DateTimeOffset.UtcNow.AddMinutes(30) : null;
+            j.RetryAfter = monitor.request.engine.discardCheckpoint ? DateTimeOffset.UtcNow.AddMinutes(30) : null;
         }
     }
 
     public async Task RunBackupAsync(string id, CancellationToken token = default, bool scheduled = false)
     {
         if (!await EnterForegroundAsync(token)) return;
-        var run = new hg { cto = new hf { ctm = new he { id = id, scheduled = scheduled, ctg = this } }, allowed = true,
+        var run = new BackupRun { monitor = new BackupOutputMonitor { request = new BackupRequest { id = id, scheduled = scheduled, engine = this } }, allowed = true,
             shutdownQueued = ShutdownQueued(id), shutdownManual = ShutdownManual(id), shutdownAllows = ShutdownAllows(id) };
-        using var linked = run.cto.linked = CancellationTokenSource.CreateLinkedTokenSource(token);
-        run.cto.ct = linked.Token;
+        using var linked = run.monitor.linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+        run.monitor.ct = linked.Token;
         IDisposable? connection = null;
         Task? clock = null;
         try
         {
             var manual = !scheduled || Job(id).RunRequested;
-            store.Update(run.ctp);
+            store.Update(run.Admit);
             if (!run.allowed) return;
             ApplyNextRunSources(id);
-            connection = UseJobCloudConnection(id, out run.cto.job);
-            var job = run.cto.job;
+            connection = UseJobCloudConnection(id, out run.monitor.job);
+            var job = run.monitor.job;
             var settings = store.Read().Settings;
             run.now = DateTimeOffset.UtcNow;
             run.triggerAvailable = job.Schedule?.Mode == "DriveAvailable" ? TriggerIsAvailable(job.Schedule) : null;
@@ -374,16 +363,16 @@ public sealed partial class BackupEngine : IDisposable
             var path = await ValidateRepository(job, settings, linked.Token);
             if (checkpoint.SnapshotId.Length == 0 && !checkpoint.EmptySelection)
             {
-                var mounts = job.Sources.Select(run.cto.ctm.ctk).ToArray();
+                var mounts = job.Sources.Select(run.monitor.request.ResolveSource).ToArray();
                 run.internalDirectories = job.IsCloud ? [store.DirectoryPath] : [store.DirectoryPath, path];
-                run.sources = [.. mounts.Select(m => m.Resolved).Where(run.ctq)];
-                var parent = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.cts);
+                run.sources = [.. mounts.Select(m => m.Resolved).Where(run.IsOutsideInternalDirectories)];
+                var parent = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.IsParentCandidate);
                 var work = Path.Combine(store.DirectoryPath, "selection-work");
                 PathSafety.NoReparseAncestors(work);
                 Directory.CreateDirectory(work);
                 var excludes = Path.Combine(work, "backup-" + checkpoint.RunId + ".txt");
                 await File.WriteAllLinesAsync(excludes, FolderSelection.RemapTreePatterns(job.Excludes, mounts)
-                    .Concat(run.internalDirectories.Where(run.ctr).Select(BackupCatalogExclusion)), linked.Token);
+                    .Concat(run.internalDirectories.Where(run.IsInsideSource).Select(BackupCatalogExclusion)), linked.Token);
                 var limit = new[] { job.MaximumFileBytes, checkpoint.Scope == "primary" ? secondary.ThresholdBytes : 0 }.Where(b => b > 0).DefaultIfEmpty().Min();
                 Status(id, "Backing up", "Saving new and changed files.");
                 try
@@ -394,7 +383,7 @@ public sealed partial class BackupEngine : IDisposable
                         .. parent is null ? [] : new[] { "--parent", parent.Id }, .. checkpoint.FullSourceScan ? new[] { "--force" } : [],
                         .. job.UseVss && OperatingSystem.IsWindows() ? new[] { "--use-fs-snapshot" } : [], .. run.sources], linked.Token, line =>
                     {
-                        run.cto.ctn(line);
+                        run.monitor.OnBackupOutput(line);
                         if (!line.Contains("\"summary\"", StringComparison.Ordinal)) return;
                         using var summary = JsonDocument.Parse(line);
                         lock (progressGate)
@@ -406,7 +395,7 @@ public sealed partial class BackupEngine : IDisposable
                         }
                     }));
                 }
-                catch (OperationCanceledException) when (run.cto.sizeExceeded)
+                catch (OperationCanceledException) when (run.monitor.sizeExceeded)
                 {
                     throw new IOException("This backup is larger than its snapshot size limit. No incomplete version was counted.");
                 }
@@ -418,10 +407,10 @@ public sealed partial class BackupEngine : IDisposable
             {
                 Status(id, "Verifying", checkpoint.FullCheck ? "Reading and verifying all stored data." : "Checking repository structure.");
                 await CheckRepositoryHealthAsync(job, path, settings, checkpoint.FullCheck, linked.Token, true);
-                var saved = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.ctt)
+                var saved = (await Snapshots(job, path, settings, linked.Token)).FirstOrDefault(run.IsCheckpointSnapshot)
                     ?? throw new IOException("The new backup version could not be found. It was not counted as successful.");
                 run.now = DateTimeOffset.UtcNow;
-                ChangeJob(id, j => { run.ctu(j); j.LastVerifiedSnapshotId = saved.Id; });
+                ChangeJob(id, j => { run.RecordVerified(j); j.LastVerifiedSnapshotId = saved.Id; });
                 lock (progressGate) { checkpoint.Verified = true; checkpoint.FullDataVerified = checkpoint.FullCheck; }
                 SaveCheckpoint();
             }
@@ -429,7 +418,7 @@ public sealed partial class BackupEngine : IDisposable
             if (job.Retention.Mode is "files" or "automatic") await MaintainFileVersions(Job(id), path, settings, checkpoint.FullDataVerified, linked.Token);
             else await MaintainVersions(Job(id), path, settings, checkpoint.FullDataVerified, linked.Token);
             lock (progressGate) { run.timing = activeProgress!.Complete(); activeCheckpoint = null; }
-            store.Update(run.ctv);
+            store.Update(run.RecordSuccess);
             store.Record(id, job.Name, "Backup", "Success", Job(id).Detail);
             ShutdownAttemptFinished(id, BackupAttemptOutcome.Success);
             RestoreCatalogRefreshRequested?.Invoke();
@@ -438,7 +427,7 @@ public sealed partial class BackupEngine : IDisposable
         {
             var paused = Job(id).Paused;
             if (!discardCheckpoint) SaveCheckpoint();
-            ChangeJob(id, new hj { cty = run.cto, paused = paused, status = paused ? "Paused" : discardCheckpoint ? "Cancelled" : "Interrupted" }.ctz);
+            ChangeJob(id, new BackupInterruption { monitor = run.monitor, paused = paused, status = paused ? "Paused" : discardCheckpoint ? "Cancelled" : "Interrupted" }.Apply);
             ShutdownAttemptFinished(id, BackupAttemptOutcome.Cancelled);
         }
         catch (Exception ex)
@@ -466,7 +455,7 @@ public sealed partial class BackupEngine : IDisposable
         foreach (var gate in new[] { operation, catalogPass, maintenancePass, maintenanceAssessment, machineUpdatePass, biosWorkflow, biosProofGate }) gate.Dispose();
     }
 
-    private sealed class hm
+    private sealed class SetupJournalEntry
     {
         public string title;
 
@@ -474,14 +463,14 @@ public sealed partial class BackupEngine : IDisposable
 
         public string detail;
 
-        internal bool cud(AppState state)
+        internal bool IsAlreadyRecorded(AppState state)
         {
             return state.Maintenance.Journal.LastOrDefault(entry => entry.Source == MaintenanceSetupSource && entry.Title == title)?.Outcome == outcome;
         }
 
-        internal void cuf(AppState state)
+        internal void RecordSetupOutcome(AppState state)
         {
-            if (cud(state))
+            if (IsAlreadyRecorded(state))
             {
                 return;
             }
@@ -496,20 +485,20 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class hn
+    private sealed class InstalledVersionRecheck
     {
         public CancellationToken token;
 
-        public BackupEngine cug;
+        public BackupEngine engine;
 
         public IMaintenanceUpdateAdapter[] adapters;
     }
 
-    private sealed class ho
+    private sealed class InstalledVersionProofs
     {
         public List<MaintenanceUpdateVerification> proofs;
 
-        internal void cui(AppState state)
+        internal void RecordProofs(AppState state)
         {
             MaintenanceUpdateQueueState queue = state.Maintenance.UpdateQueue;
             DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -546,11 +535,11 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class hp
+    private sealed class RecheckableItemFilter
     {
         public IMaintenanceUpdateAdapter adapter;
 
-        internal bool cuj(MaintenanceUpdateItem item)
+        internal bool IsRecheckable(MaintenanceUpdateItem item)
         {
             return (item.Candidate.Domain == MaintenanceUpdateDomain.Drivers || item.Candidate.Domain == MaintenanceUpdateDomain.Firmware)
                 && adapter.Domains.Contains(item.Candidate.Domain) && !MaintenanceUpdates.Terminal(item.Phase)
@@ -558,11 +547,11 @@ public sealed partial class BackupEngine : IDisposable
         }
     }
 
-    private sealed class hr
+    private sealed class InstalledVersionCheckFailure
     {
         public Exception error;
 
-        internal void cul(AppState state)
+        internal void RecordDeferral(AppState state)
         {
             MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, "Deferred", "Installed device version check deferred", "The local version check did not complete. Saved update findings were retained.", error.GetType().Name, "Local device inventory");
         }
@@ -570,7 +559,7 @@ public sealed partial class BackupEngine : IDisposable
 
     private async Task DiscoverInstalledVersionsAsync(MaintenanceUpdateDomain domain, CancellationToken token, IMaintenanceUpdateAdapter adapter)
     {
-        bc discovery = new bc();
+        DomainDiscovery discovery = new DomainDiscovery();
         discovery.domain = domain;
         using CancellationTokenSource source = CancellationTokenSource.CreateLinkedTokenSource(token);
         source.CancelAfter(TimeSpan.FromMinutes(5));
@@ -581,8 +570,8 @@ public sealed partial class BackupEngine : IDisposable
         {
             try
             {
-                bd scan = new bd();
-                scan.cep = discovery;
+                DiscoveryResult scan = new DiscoveryResult();
+                scan.discovery = discovery;
                 lock (catalogLeaseGate)
                 {
                     if (foregroundWaiting || maintenanceCancellation != null
@@ -591,7 +580,7 @@ public sealed partial class BackupEngine : IDisposable
                         return;
                     }
                     machineUpdatePreparation = source;
-                    machineUpdatePreparingDomain = scan.cep.domain;
+                    machineUpdatePreparingDomain = scan.discovery.domain;
                     machineUpdatePreparationNeedsConsent = false;
                     acquired = true;
                 }
@@ -600,21 +589,21 @@ public sealed partial class BackupEngine : IDisposable
                 {
                     return;
                 }
-                store.UpdateMaintenance(scan.cep.cem);
-                watcher = WatchMachineUpdatePreparationAsync(scan.cep.domain, source, wait.Token, false);
+                store.UpdateMaintenance(scan.discovery.ScheduleNextDiscovery);
+                watcher = WatchMachineUpdatePreparationAsync(scan.discovery.domain, source, wait.Token, false);
                 using (MaintenanceResourceScope.Enter())
                 {
                     scan.report = await adapter.DiscoverAsync(
-                        scan.cep.domain,
-                        state.Maintenance.UpdateQueue.Items.Where(scan.cep.cen).ToArray(),
+                        scan.discovery.domain,
+                        state.Maintenance.UpdateQueue.Items.Where(scan.discovery.IsInDomain).ToArray(),
                         source.Token);
                 }
                 source.Token.ThrowIfCancellationRequested();
-                if (scan.report.Domain != scan.cep.domain)
+                if (scan.report.Domain != scan.discovery.domain)
                 {
                     throw new InvalidDataException("The update adapter reported a different category.");
                 }
-                store.UpdateMaintenance(scan.ceq);
+                store.UpdateMaintenance(scan.Record);
                 MaintenanceChanged();
             }
             catch (OperationCanceledException) when (source.IsCancellationRequested)
@@ -622,7 +611,7 @@ public sealed partial class BackupEngine : IDisposable
             }
             catch (Exception error) when (error is not OutOfMemoryException and not StackOverflowException)
             {
-                store.UpdateMaintenance(discovery.ceo);
+                store.UpdateMaintenance(discovery.RecordFailure);
                 MaintenanceChanged();
             }
         }

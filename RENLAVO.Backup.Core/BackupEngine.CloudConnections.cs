@@ -100,12 +100,12 @@ public sealed partial class BackupEngine
   }
 
 
-  sealed class bc
+  sealed class DomainDiscovery
   {
     public MaintenanceUpdateDomain domain;
-    internal void cem(AppState state) => state.Maintenance.UpdateQueue.NextDiscoveryUtc[domain] = DateTimeOffset.UtcNow.AddMinutes(15);
-    internal bool cen(MaintenanceUpdateItem item) => item.Candidate.Domain == domain;
-    internal void ceo(AppState state)
+    internal void ScheduleNextDiscovery(AppState state) => state.Maintenance.UpdateQueue.NextDiscoveryUtc[domain] = DateTimeOffset.UtcNow.AddMinutes(15);
+    internal bool IsInDomain(MaintenanceUpdateItem item) => item.Candidate.Domain == domain;
+    internal void RecordFailure(AppState state)
     {
       MaintenanceUpdates.DiscoveryFailed(state.Maintenance.UpdateQueue, domain, DateTimeOffset.UtcNow);
       MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, "Deferred", "Maintenance update discovery deferred",
@@ -114,16 +114,16 @@ public sealed partial class BackupEngine
     }
   }
 
-  sealed class bd
+  sealed class DiscoveryResult
   {
-    public bc cep;
+    public DomainDiscovery discovery;
     public MaintenanceUpdateDiscoveryReport report;
-    internal void ceq(AppState state)
+    internal void Record(AppState state)
     {
       MaintenanceUpdates.Reconcile(state.Maintenance.UpdateQueue, report, DateTimeOffset.UtcNow);
       MaintenanceJournal.Add(state.Maintenance, MaintenanceJournalKind.Discovery, report.Completed ? "Completed" : "Partial or unavailable",
         "Maintenance update catalogue reviewed", report.Completed ? "The trusted update adapter completed its catalogue review." :
-        "Discovery was incomplete. Earlier findings were preserved and the next attempt backs off.", report.Scope, cep.domain.ToString(), report.CollectedUtc);
+        "Discovery was incomplete. Earlier findings were preserved and the next attempt backs off.", report.Scope, discovery.domain.ToString(), report.CollectedUtc);
     }
   }
 

@@ -72,7 +72,7 @@ public sealed partial class BackupEngine
         var full = catalog.Single(s => s.Snapshot.Id == newest.Id).Files;
         var protectedCopies = groups.GroupBy(g => (g.Path, g.Type)).Select(version => version.OrderBy(g => g.DiscoveredAt).Last()).Select(VersionKey)
             .ToHashSet(StringComparer.Ordinal);
-        var scope = new bv { cgw = this, job = job, repository = repository, settings = settings, token = token, catalog = catalog, groups = groups, newest = newest, protectedCopies = protectedCopies };
+        var scope = new FileVersionRemoval { engine = this, job = job, repository = repository, settings = settings, token = token, catalog = catalog, groups = groups, newest = newest, protectedCopies = protectedCopies };
         async Task RemoveGroups(IReadOnlyCollection<FileVersionGroup> selected)
         {
             scope.fullyVerified = fullyVerified;

@@ -5,7 +5,7 @@ namespace RENLAVO.Backup.Core;
 
 public sealed partial class BackupEngine
 {
-    private sealed partial class cd
+    private sealed partial class RewriteProgress
     {
         internal void ReadRewriteStatus(string line)
         {
@@ -19,8 +19,8 @@ public sealed partial class BackupEngine
                     && value.TryGetProperty("total_files", out JsonElement total) && total.TryGetUInt64(out ulong totalFiles)
                     && totalFiles > 0 && files <= totalFiles)
                 {
-                    lock (cil.cij.chy.cgw.progressGate)
-                        cil.cij.chy.cgw.activeProgress?.Read((planIndex + (double)files / totalFiles) / (cil.cij.plans.Length + 2));
+                    lock (originals.plan.removal.engine.progressGate)
+                        originals.plan.removal.engine.activeProgress?.Read((planIndex + (double)files / totalFiles) / (originals.plan.plans.Length + 2));
                 }
             }
             catch (JsonException)
@@ -95,17 +95,9 @@ public sealed partial class BackupEngine
         internal BiosUsbChoice MarkProtected(BiosUsbChoice c)
         {
             BiosUsbFormatTarget? target = c.FormatTarget;
-            BiosUsbChoice r0;
-            if (target != null)
-            {
-                if (protectedVolumes.Contains(target.VolumeId) || c.OriginalPartitions.Any(protectedPartitionFilter ??= IsProtectedPartition))
-                    r0 = c with { DeviceIdentity = null, Issues = [.. c.Issues, "DD Backup uses this USB volume for its application, profile, or a configured backup."] };
-                else
-                    r0 = c;
-            }
-            else
-                r0 = c;
-            return r0;
+            if (target != null && (protectedVolumes.Contains(target.VolumeId) || c.OriginalPartitions.Any(protectedPartitionFilter ??= IsProtectedPartition)))
+                return c with { DeviceIdentity = null, Issues = [.. c.Issues, "DD Backup uses this USB volume for its application, profile, or a configured backup."] };
+            return c;
         }
 
         internal bool IsProtectedPartition(BiosUsbPartition p)
@@ -505,9 +497,9 @@ public sealed partial class BackupEngine
             readCount.sample.token.ThrowIfCancellationRequested();
             using JsonDocument document = JsonDocument.Parse(line);
             JsonElement value = document.RootElement;
-            if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty("struct_type", out JsonElement ztype))
+            if (value.ValueKind != JsonValueKind.Object || !value.TryGetProperty("struct_type", out JsonElement structType))
                 throw new InvalidDataException("Recovery sample metadata is invalid.");
-            if (ztype.GetString() == "snapshot")
+            if (structType.GetString() == "snapshot")
             {
                 if (header || !value.TryGetProperty("id", out JsonElement sid) || sid.GetString() != readCount.sample.snapshot.Id)
                     throw new InvalidDataException("Recovery sample snapshot identity is invalid.");
@@ -516,7 +508,7 @@ public sealed partial class BackupEngine
             }
             if (++readCount.read > MaintenanceSampleNodes)
                 throw new InvalidDataException("The saved recovery sample exceeded its bounded metadata scan.");
-            if (!header || ztype.GetString() != "node" || !value.TryGetProperty("path", out JsonElement path) || path.GetString() is not { } file)
+            if (!header || structType.GetString() != "node" || !value.TryGetProperty("path", out JsonElement path) || path.GetString() is not { } file)
                 throw new InvalidDataException("Recovery sample metadata is invalid.");
             if (file != selectedPath)
                 return;
@@ -533,6 +525,6 @@ public sealed partial class BackupEngine
         public CancellationTokenSource listingBudget;
         public bool header;
         public bool capped;
-        public BackupEngine.RecoverySample cow;
+        public BackupEngine.RecoverySample sample;
     }
 }

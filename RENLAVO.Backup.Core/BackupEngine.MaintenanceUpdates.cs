@@ -89,21 +89,21 @@ public sealed partial class BackupEngine
             if (adapters.Length == 0) return Task.CompletedTask;
             return installedVersionRefresh = Task.Run(async () =>
             {
-                var checkedVersions = new ho { proofs = [] };
+                var checkedVersions = new InstalledVersionProofs { proofs = [] };
                 try
                 {
                     foreach (var adapter in adapters)
                     {
-                        var known = store.Read().Maintenance.UpdateQueue.Items.Where(new hp { adapter = adapter }.cuj).ToArray();
+                        var known = store.Read().Maintenance.UpdateQueue.Items.Where(new RecheckableItemFilter { adapter = adapter }.IsRecheckable).ToArray();
                         if (known.Length > 0) checkedVersions.proofs.AddRange(await adapter.RecheckInstalledAsync(known, token).ConfigureAwait(false));
                     }
                     if (checkedVersions.proofs.Count == 0) return;
-                    store.UpdateMaintenance(checkedVersions.cui);
+                    store.UpdateMaintenance(checkedVersions.RecordProofs);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
                 catch (Exception error) when (error is not OutOfMemoryException and not StackOverflowException)
                 {
-                    store.UpdateMaintenance(new hr { error = error }.cul);
+                    store.UpdateMaintenance(new InstalledVersionCheckFailure { error = error }.RecordDeferral);
                 }
                 MaintenanceChanged();
             }, CancellationToken.None);

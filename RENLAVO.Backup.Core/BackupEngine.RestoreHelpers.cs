@@ -19,7 +19,7 @@ public sealed partial class BackupEngine
                 throw new InvalidDataException("Recovery sample metadata is invalid.");
             if (type.GetString() == "snapshot")
             {
-                if (header || !root.TryGetProperty("id", out var id) || id.GetString() != cow.snapshot.Id)
+                if (header || !root.TryGetProperty("id", out var id) || id.GetString() != sample.snapshot.Id)
                     throw new InvalidDataException("Recovery sample snapshot identity is invalid.");
                 header = true;
                 return;
@@ -29,7 +29,7 @@ public sealed partial class BackupEngine
             {
                 throw new InvalidDataException("Recovery sample metadata is invalid.");
             }
-            if (++cow.seen > MaintenanceSampleNodes)
+            if (++sample.seen > MaintenanceSampleNodes)
             {
                 capped = true;
                 listingBudget.Cancel();
@@ -39,14 +39,14 @@ public sealed partial class BackupEngine
             var text = kind.GetString();
             if (text == "dir")
             {
-                if (cow.pending.Count < MaintenanceSampleNodes && !cow.visited.Contains(value))
-                    cow.pending.Enqueue(value, cow.PathKey(value));
+                if (sample.pending.Count < MaintenanceSampleNodes && !sample.visited.Contains(value))
+                    sample.pending.Enqueue(value, sample.PathKey(value));
                 return;
             }
             if (text == "file" && root.TryGetProperty("size", out var size) && size.TryGetInt64(out var bytes)
                 && bytes > 0 && bytes <= MaintenanceSampleFileBytes)
             {
-                cow.candidates.TryAdd(value, new SnapshotFile(value, "file", bytes));
+                sample.candidates.TryAdd(value, new SnapshotFile(value, "file", bytes));
             }
         }
     }

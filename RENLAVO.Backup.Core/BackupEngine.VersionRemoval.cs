@@ -5,15 +5,15 @@ namespace RENLAVO.Backup.Core;
 
 public sealed partial class BackupEngine
 {
-    private sealed partial class bv
+    private sealed partial class FileVersionRemoval
     {
-        public BackupEngine cgw; public BackupJob job; public string repository; public AppSettings settings; public CancellationToken token;
+        public BackupEngine engine; public BackupJob job; public string repository; public AppSettings settings; public CancellationToken token;
         public bool fullyVerified; public long removed; public Snapshot newest; public List<SnapshotFiles> catalog; public List<FileVersionGroup> groups; public HashSet<string> protectedCopies;
 
         internal async Task RemoveVersionsAsync(IReadOnlyCollection<FileVersionGroup> selected)
         {
-            var versions = new cb();
-            versions.chy = this;
+            var versions = new VersionRemovalPlan();
+            versions.removal = this;
             if (selected.Count == 0)
             {
                 return;
@@ -21,10 +21,10 @@ public sealed partial class BackupEngine
 
             if (!fullyVerified)
             {
-                cgw.Status(job.Id, "Verifying", "Verifying all backup data before removing older file versions.");
-                await cgw.CheckRepositoryHealthAsync(job, repository, settings, true, token, true);
+                engine.Status(job.Id, "Verifying", "Verifying all backup data before removing older file versions.");
+                await engine.CheckRepositoryHealthAsync(job, repository, settings, true, token, true);
                 fullyVerified = true;
-                cgw.RecordFullDataVerification(job.Id);
+                engine.RecordFullDataVerification(job.Id);
             }
 
             versions.removing = selected.Select(VersionKey).ToHashSet(StringComparer.Ordinal);
@@ -33,13 +33,13 @@ public sealed partial class BackupEngine
                 throw new IOException("The final saved copy of a file is protected. Cleanup was stopped.");
             }
 
-            SnapshotFiles[] affected = catalog.Where(versions.cic).ToArray();
+            SnapshotFiles[] affected = catalog.Where(versions.ContainsRemovedVersion).ToArray();
             if (affected.Any(c => c.Snapshot.Id == newest.Id))
             {
                 throw new IOException("The newest full backup is protected. Cleanup was stopped.");
             }
 
-            versions.plans = affected.Select(versions.cie).ToArray();
+            versions.plans = affected.Select(versions.KeepPlan).ToArray();
             foreach (var plan in versions.plans)
             {
                 foreach (StoredFile file in plan.Keep.Values)
@@ -48,28 +48,28 @@ public sealed partial class BackupEngine
                 }
             }
 
-            List<Snapshot> snapshots = await cgw.Snapshots(job, repository, settings, token, false);
+            List<Snapshot> snapshots = await engine.Snapshots(job, repository, settings, token, false);
             versions.initial = snapshots.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
-            if (affected.Any(versions.cig))
+            if (affected.Any(versions.IsUnknownEntry))
             {
                 throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
             }
 
             var rewritten = new List<(SnapshotFiles Original, SnapshotFiles Replacement)>();
-            string workDir = Path.Combine(cgw.store.DirectoryPath, "version-work");
+            string workDir = Path.Combine(engine.store.DirectoryPath, "version-work");
             PathSafety.NoReparseAncestors(workDir);
             Directory.CreateDirectory(workDir);
 
-            var scope = new cc();
-            scope.cij = versions;
-            var cursor = new cd();
-            cursor.cil = scope;
-            for (cursor.planIndex = 0; cursor.planIndex < cursor.cil.cij.plans.Length; cursor.planIndex++)
+            var scope = new RewrittenOriginalFilter();
+            scope.plan = versions;
+            var cursor = new RewriteProgress();
+            cursor.originals = scope;
+            for (cursor.planIndex = 0; cursor.planIndex < cursor.originals.plan.plans.Length; cursor.planIndex++)
             {
                 var step = new PlanMatch();
-                step.plan = cursor.cil.cij.plans[cursor.planIndex];
+                step.plan = cursor.originals.plan.plans[cursor.planIndex];
                 token.ThrowIfCancellationRequested();
-                cgw.Status(job.Id, "Maintaining", $"Updating saved file history ({cursor.planIndex + 1} of {cursor.cil.cij.plans.Length}).");
+                engine.Status(job.Id, "Maintaining", $"Updating saved file history ({cursor.planIndex + 1} of {cursor.originals.plan.plans.Length}).");
                 if (step.plan.Keep.Count == 0)
                 {
                     rewritten.Add((step.plan.Snapshot, null));
@@ -80,7 +80,7 @@ public sealed partial class BackupEngine
                 try
                 {
                     await File.WriteAllLinesAsync(pathsFile, step.plan.Keep.Keys, new System.Text.UTF8Encoding(false, true), token);
-                    ResticClient.RequireSuccess(await cgw.restic.RunAsync(job, repository, settings, ["rewrite", "--dd-include-paths-file", pathsFile, step.plan.Snapshot.Snapshot.Id], token, cursor.ReadRewriteStatus));
+                    ResticClient.RequireSuccess(await engine.restic.RunAsync(job, repository, settings, ["rewrite", "--dd-include-paths-file", pathsFile, step.plan.Snapshot.Snapshot.Id], token, cursor.ReadRewriteStatus));
                 }
                 finally
                 {
@@ -90,17 +90,17 @@ public sealed partial class BackupEngine
                     }
                 }
 
-                List<Snapshot> after = await cgw.Snapshots(job, repository, settings, token, false);
+                List<Snapshot> after = await engine.Snapshots(job, repository, settings, token, false);
                 if (!after.Any(step.IsPlanSnapshot))
                 {
                     throw new IOException("A backup changed unexpectedly during version cleanup. Originals were not removed by RENLAVO Backup.");
                 }
 
-                Snapshot[] created = after.Where(cursor.cil.cij.cih).ToArray();
+                Snapshot[] created = after.Where(cursor.originals.plan.IsNewSnapshot).ToArray();
                 SnapshotFiles replacement = null;
                 if (created.Length == 1 && created[0].Time == step.plan.Snapshot.Snapshot.Time)
                 {
-                    List<SnapshotFiles> read = await cgw.ReadFileCatalog(job, repository, settings, [created[0]], token);
+                    List<SnapshotFiles> read = await engine.ReadFileCatalog(job, repository, settings, [created[0]], token);
                     replacement = read.Single();
                 }
                 else if (created.Length == 0)
@@ -110,7 +110,7 @@ public sealed partial class BackupEngine
                     lineage.lineage = lineage.planMatch.plan.Snapshot.Snapshot.Id;
                     foreach (Snapshot candidate in after.Where(lineage.IsRewrittenCopy))
                     {
-                        SnapshotFiles files = (await cgw.ReadFileCatalog(job, repository, settings, [candidate], token)).Single();
+                        SnapshotFiles files = (await engine.ReadFileCatalog(job, repository, settings, [candidate], token)).Single();
                         if (files.Files.Count == lineage.planMatch.plan.Keep.Count && files.Files.All(lineage.planMatch.IsUnchanged))
                         {
                             replacement = files;
@@ -129,22 +129,22 @@ public sealed partial class BackupEngine
                     throw new IOException("Replacement file verification failed. Original versions are kept.");
                 }
 
-                cursor.cil.cij.initial.Add(replacement.Snapshot.Id);
+                cursor.originals.plan.initial.Add(replacement.Snapshot.Id);
                 rewritten.Add((step.plan.Snapshot, replacement));
             }
 
-            cgw.Status(job.Id, "Maintaining", "Checking updated history before removing older versions.");
-            await cgw.CheckRepositoryHealthAsync(job, repository, settings, !fullyVerified, token, true);
+            engine.Status(job.Id, "Maintaining", "Checking updated history before removing older versions.");
+            await engine.CheckRepositoryHealthAsync(job, repository, settings, !fullyVerified, token, true);
             if (!fullyVerified)
             {
-                cgw.RecordFullDataVerification(job.Id);
+                engine.RecordFullDataVerification(job.Id);
             }
 
             fullyVerified = true;
 
             string[] originals = rewritten.Select(s => s.Original.Snapshot.Id).ToArray();
             scope.originalSet = originals.ToHashSet(StringComparer.Ordinal);
-            SnapshotFiles[] remaining = catalog.Where(scope.cik)
+            SnapshotFiles[] remaining = catalog.Where(scope.IsNotRewrittenOriginal)
                 .Concat(rewritten.Where(s => s.Replacement is not null).Select(s => s.Replacement))
                 .DistinctBy(c => c.Snapshot.Id)
                 .ToArray();
@@ -157,18 +157,18 @@ public sealed partial class BackupEngine
             foreach (string[] chunk in originals.Chunk(100))
             {
                 var check = new CurrentSnapshotFilter();
-                List<Snapshot> present = await cgw.Snapshots(job, repository, settings, token, false);
+                List<Snapshot> present = await engine.Snapshots(job, repository, settings, token, false);
                 check.current = present.Select(s => s.Id).ToHashSet(StringComparer.Ordinal);
                 if (!check.current.Contains(newest.Id) || remaining.Any(check.IsStaleSnapshot) || chunk.Any(check.IsStaleId))
                 {
                     throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
                 }
 
-                ResticClient.RequireSuccess(await cgw.restic.RunAsync(job, repository, settings, new[] { "forget" }.Concat(chunk).ToArray(), token, null));
+                ResticClient.RequireSuccess(await engine.restic.RunAsync(job, repository, settings, new[] { "forget" }.Concat(chunk).ToArray(), token, null));
             }
 
-            cgw.Status(job.Id, "Maintaining", "Reclaiming storage from expired file versions.");
-            ResticClient.RequireSuccess(await cgw.restic.RunAsync(job, repository, settings, ["prune", "--max-unused", "0"], token, null));
+            engine.Status(job.Id, "Maintaining", "Reclaiming storage from expired file versions.");
+            ResticClient.RequireSuccess(await engine.restic.RunAsync(job, repository, settings, ["prune", "--max-unused", "0"], token, null));
 
             foreach ((SnapshotFiles Original, SnapshotFiles Replacement) entry in rewritten)
             {
@@ -179,29 +179,29 @@ public sealed partial class BackupEngine
                 }
             }
 
-            groups.RemoveAll(scope.cij.cii);
-            removed += scope.cij.removing.Count;
+            groups.RemoveAll(scope.plan.IsRemovedGroup);
+            removed += scope.plan.removing.Count;
         }
     }
 
-    private sealed class bw
+    private sealed class SingleVersionResult
     {
         public long singleUsed;
 
-        public BackupEngine.bv cho;
+        public BackupEngine.FileVersionRemoval removal;
 
-        internal void chp(BackupJob j)
+        internal void Apply(BackupJob j)
         {
             j.StoredBytes = singleUsed;
             j.StorageWarning = "";
             j.Status = "Protected";
-            j.RetainedFileCount = cho.newest.Files;
-            j.RetainedVersionCount = cho.newest.Files;
-            j.Detail = $"Backup complete; {cho.newest.Files} files and {cho.newest.Files} saved file versions.";
+            j.RetainedFileCount = removal.newest.Files;
+            j.RetainedVersionCount = removal.newest.Files;
+            j.Detail = $"Backup complete; {removal.newest.Files} files and {removal.newest.Files} saved file versions.";
         }
     }
 
-    private sealed class bx
+    private sealed class RedundantSnapshotScan
     {
         public Dictionary<string, int> references;
 
@@ -211,45 +211,38 @@ public sealed partial class BackupEngine
 
         public HashSet<string> removedIds;
 
-        public Func<string, bool> chq;
-
-        internal bool chr(string k)
+        internal bool IsLastReference(string k)
         {
             return references[k] <= 1;
         }
 
-        internal bool chs(SnapshotFiles c)
+        internal bool IsNotOwned(SnapshotFiles c)
         {
             return !owned.Contains(c.Snapshot.Id);
         }
 
-        internal bool cht(SnapshotFiles c)
+        internal bool IsNotRedundant(SnapshotFiles c)
         {
             return !redundantIds.Contains(c.Snapshot.Id);
         }
 
-        internal bool chu(SnapshotFiles c)
+        internal bool IsRemoved(SnapshotFiles c)
         {
             return removedIds.Contains(c.Snapshot.Id);
         }
     }
 
-    private sealed class bz
+    private sealed class PresentSnapshotFilter
     {
         public HashSet<string> present;
 
-        internal bool chv(string id)
-        {
-            return !present.Contains(id);
-        }
-
-        internal bool chw(string id)
+        internal bool IsMissing(string id)
         {
             return !present.Contains(id);
         }
     }
 
-    private sealed class cb
+    private sealed class VersionRemovalPlan
     {
         public HashSet<string> removing;
 
@@ -257,66 +250,64 @@ public sealed partial class BackupEngine
 
         public (SnapshotFiles Snapshot, Dictionary<string, StoredFile> Keep)[] plans;
 
-        public BackupEngine.bv chy;
+        public BackupEngine.FileVersionRemoval removal;
 
-        public Func<StoredFile, bool> chz;
+        public Func<StoredFile, bool> removedFilter;
 
-        public Func<StoredFile, bool> cia;
+        public Func<StoredFile, bool> keptFilter;
 
-        public Func<Snapshot, bool> cib;
-
-        internal bool cic(SnapshotFiles c)
+        internal bool ContainsRemovedVersion(SnapshotFiles c)
         {
-            return c.Files.Values.Any(chz ?? (chz = cid));
+            return c.Files.Values.Any(removedFilter ?? (removedFilter = IsRemovedFile));
         }
 
-        internal bool cid(StoredFile f)
+        internal bool IsRemovedFile(StoredFile f)
         {
             return removing.Contains(VersionKey(f));
         }
 
-        internal (SnapshotFiles Snapshot, Dictionary<string, StoredFile> Keep) cie(SnapshotFiles c)
+        internal (SnapshotFiles Snapshot, Dictionary<string, StoredFile> Keep) KeepPlan(SnapshotFiles c)
         {
-            return (c, c.Files.Values.Where(cia ?? (cia = cif)).ToDictionary(f => f.Path, StringComparer.Ordinal));
+            return (c, c.Files.Values.Where(keptFilter ?? (keptFilter = IsKeptFile)).ToDictionary(f => f.Path, StringComparer.Ordinal));
         }
 
-        internal bool cif(StoredFile f)
+        internal bool IsKeptFile(StoredFile f)
         {
             return !removing.Contains(VersionKey(f));
         }
 
-        internal bool cig(SnapshotFiles c)
+        internal bool IsUnknownEntry(SnapshotFiles c)
         {
             return !initial.Contains(c.Snapshot.Id);
         }
 
-        internal bool cih(Snapshot s)
+        internal bool IsNewSnapshot(Snapshot s)
         {
             return !initial.Contains(s.Id);
         }
 
-        internal bool cii(FileVersionGroup g)
+        internal bool IsRemovedGroup(FileVersionGroup g)
         {
             return removing.Contains(VersionKey(g));
         }
     }
 
-    private sealed class cc
+    private sealed class RewrittenOriginalFilter
     {
         public HashSet<string> originalSet;
 
-        public cb cij;
+        public VersionRemovalPlan plan;
 
-        internal bool cik(SnapshotFiles c)
+        internal bool IsNotRewrittenOriginal(SnapshotFiles c)
         {
             return !originalSet.Contains(c.Snapshot.Id);
         }
     }
 
-    private sealed partial class cd
+    private sealed partial class RewriteProgress
     {
         public int planIndex;
 
-        public cc cil;
+        public RewrittenOriginalFilter originals;
     }
 }
