@@ -45,9 +45,9 @@ public sealed partial class BackupEngine
             var files = x.TryGetProperty("summary", out var s) ? ResticClient.Number(s, "total_files_processed") : 0;
             var bytes = x.TryGetProperty("summary", out s) ? ResticClient.Number(s, "total_bytes_processed") : 0;
             var paths = x.GetProperty("paths").EnumerateArray().Select(p => p.GetString()!).ToArray(); var tree = x.TryGetProperty("tree", out var tr) ? tr.GetString()! : "";
-            var rewrite = x.TryGetProperty("tags", out var tags1) && tags1.EnumerateArray().Any(t => t.GetString() == "rewrite");
+            var rewrite = x.TryGetProperty("tags", out var rewriteTags) && rewriteTags.EnumerateArray().Any(t => t.GetString() == "rewrite");
             var original = x.TryGetProperty("original", out var origin) ? origin.GetString() ?? "" : "";
-            var scope = x.TryGetProperty("tags", out var tags2) ? BackupSelection.SnapshotScope(tags2.EnumerateArray().Select(t => t.GetString() ?? "")) : "all";
+            var scope = x.TryGetProperty("tags", out var scopeTags) ? BackupSelection.SnapshotScope(scopeTags.EnumerateArray().Select(t => t.GetString() ?? "")) : "all";
             return new Snapshot(id, time, files, bytes, paths, tree, rewrite, original, scope) { Verified = id == job.LastVerifiedSnapshotId };
         }).OrderByDescending(x => x.Time).ToList();
     }

@@ -92,12 +92,12 @@ var adminSetup = LatestAdministratorSetup(state, version);
 var setupBlocked = adminSetup?.Outcome is "Unavailable" or "PreviouslyAttempted" or "Declined" or "Failed";
 if (setupBlocked) failures++;
 var pending = state.Maintenance.Requests.Count(r => r.State is MaintenanceRequestState.Queued);
-var own = state.Maintenance.Policy.AutomaticChecksEnabled;
+var automaticChecksEnabled = state.Maintenance.Policy.AutomaticChecksEnabled;
 var updateAvailable = Version.TryParse(version, out var installed) && Version.TryParse(availableUpdateVersion, out var available) && available > installed;
 var color = MaintenanceHealthColor.Green;
 string status;
 string detail;
-if (!own) { color = MaintenanceHealthColor.Amber; status = "Automatic upkeep paused"; detail = "Saved preferences pause RENLAVO Backup's own automatic maintenance."; }
+if (!automaticChecksEnabled) { color = MaintenanceHealthColor.Amber; status = "Automatic upkeep paused"; detail = "Saved preferences pause RENLAVO Backup's own automatic maintenance."; }
 else if (setupBlocked) { color = MaintenanceHealthColor.Amber; status = "Administrator setup needs attention"; detail = "The latest recorded administrator setup did not confirm readiness. Basic backup maintenance continues; update installation permissions are unchanged."; }
 else if (failures > 0) { color = MaintenanceHealthColor.Amber; status = "Application upkeep needs attention"; detail = "A recent RENLAVO Backup startup, cleanup or saved-status action failed. System suggestion and backup-job failures are counted separately."; }
 else if (updateAvailable) { color = MaintenanceHealthColor.Amber; status = "RENLAVO Backup update available"; detail = "The existing application updater reports a newer version. This projection performs no update request or download."; }
@@ -109,7 +109,7 @@ else if (startup.SuggestedAction == MaintenanceActionKind.RepairStartup || start
 	detail = "The saved startup assessment has an issue or requires a supported repair.";
 }
 else { status = "Application upkeep recorded"; detail = "Automatic upkeep is enabled and saved own-maintenance facts have no current recorded issue within this scope."; }
-return new MaintenanceAppHealth { Color = color, Status = status, Detail = detail, Version = version, AvailableUpdateVersion = updateAvailable ? availableUpdateVersion : null, LastAssessmentUtc = state.Maintenance.LastAssessmentUtc, LastDiagnosticsUtc = state.Maintenance.Diagnostics?.CollectedUtc, PendingWork = pending, FailureCount = failures, AutomaticUpkeepEnabled = own };
+return new MaintenanceAppHealth { Color = color, Status = status, Detail = detail, Version = version, AvailableUpdateVersion = updateAvailable ? availableUpdateVersion : null, LastAssessmentUtc = state.Maintenance.LastAssessmentUtc, LastDiagnosticsUtc = state.Maintenance.Diagnostics?.CollectedUtc, PendingWork = pending, FailureCount = failures, AutomaticUpkeepEnabled = automaticChecksEnabled };
 }
 
 private static MaintenanceJournalEntry? LatestAdministratorSetup(AppState state, string version)
