@@ -4,21 +4,21 @@ namespace RENLAVO.Backup.DeviceBroker;
 
 [ComVisible(true)]
 [ClassInterface(ClassInterfaceType.None)]
-public sealed class SearchCompleted : ISearchCompleted
+public sealed class SearchCompleted : ISearchCompletedCallback
 {
     public int Invoke(object job, object args) => 0;
 }
 
 [ComVisible(true)]
 [ClassInterface(ClassInterfaceType.None)]
-public sealed class DownloadCompleted : IDownloadCompleted
+public sealed class DownloadCompleted : IDownloadCompletedCallback
 {
     public int Invoke(object job, object args) => 0;
 }
 
 [ComVisible(true)]
 [ClassInterface(ClassInterfaceType.None)]
-public sealed class DownloadProgressChanged : IDownloadProgressChanged
+public sealed class DownloadProgressChanged : IDownloadProgressChangedCallback
 {
     public int Invoke(object job, object args) => 0;
 }

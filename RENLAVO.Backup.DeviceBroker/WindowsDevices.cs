@@ -21,7 +21,7 @@ internal static class WindowsDevices
         ArgumentNullException.ThrowIfNull(downloader);
         ArgumentNullException.ThrowIfNull(progress);
         ArgumentNullException.ThrowIfNull(completed);
-        return ((IDeviceUpdateDownloader)downloader).BeginDownload(progress, completed, null);
+        return ((IUpdateDownloader)downloader).BeginDownload(progress, completed, null);
     }
     public static (List<DeviceDriverInventory> Items, bool Complete) Inventory()
     {

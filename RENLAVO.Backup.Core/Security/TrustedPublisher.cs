@@ -9,7 +9,7 @@ namespace RENLAVO.Backup.Security
     public static class TrustedPublisher
     {
         [StructLayout(LayoutKind.Sequential)]
-        struct FileInfo
+        struct WintrustFileInfo
         {
             public uint Size;
             public nint Path;
@@ -46,12 +46,12 @@ namespace RENLAVO.Backup.Security
         public static void Verify(string path, string expectedPublisher)
         {
             nint filePath = Marshal.StringToCoTaskMemUni(Path.GetFullPath(path));
-            FileInfo info = new()
+            WintrustFileInfo info = new()
             {
-                Size = (uint)Marshal.SizeOf<FileInfo>(),
+                Size = (uint)Marshal.SizeOf<WintrustFileInfo>(),
                 Path = filePath
             };
-            nint unmanaged = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfo>());
+            nint unmanaged = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
             Marshal.StructureToPtr(info, unmanaged, false);
             TrustData data = new()
             {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using RENLAVO.Backup.Core;
-using Diagnostics = System.Diagnostics.Process;
 namespace RENLAVO.Backup.DeviceMaintenance;
 public enum DeviceBrokerOperation
 {
