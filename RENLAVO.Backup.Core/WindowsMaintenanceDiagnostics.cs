@@ -53,7 +53,7 @@ public sealed class WindowsMaintenanceDiagnostics(IMaintenanceDiagnosticRunner? 
     }
     private static MaintenanceDiagnosticReport Failure(string status, string message) => new() { Issues = [new MaintenanceDiagnosticIssue("Collection", status, message)] };
     public static MaintenanceDiagnosticReport Parse(string output) {
-        if (output.Length > 262144) return Failure("InvalidResponse", "The diagnostic response exceeded its safe size limit. Hardware health is unknown.");
+        if (output.Length > WindowsMaintenanceDiagnosticRunner.OutputLimit) return Failure("InvalidResponse", "The diagnostic response exceeded its safe size limit. Hardware health is unknown.");
         try {
             using var document = JsonDocument.Parse(output, new JsonDocumentOptions { MaxDepth = 16 });
             var root = document.RootElement;

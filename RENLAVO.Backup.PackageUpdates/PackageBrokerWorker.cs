@@ -32,7 +32,7 @@ internal static class PackageBrokerWorker
         {
             throw new UnauthorizedAccessException("Protected package operations require the administrator maintenance broker.");
         }
-        if (new FileInfo(path).Length > 65536)
+        if (new FileInfo(path).Length > DeviceBrokerProtocol.MaximumMessageBytes)
         {
             throw new IOException("The protected request is too large.");
         }
@@ -58,7 +58,7 @@ internal static class PackageBrokerWorker
     private static T Read<T>(string path)
     {
         ProtectedMaintenanceFiles.DemandProtected(path, false);
-        if (new FileInfo(path).Length > 65536)
+        if (new FileInfo(path).Length > DeviceBrokerProtocol.MaximumMessageBytes)
         {
             throw new IOException("Protected package evidence is too large.");
         }
@@ -614,7 +614,7 @@ internal static class PackageBrokerWorker
         token.ThrowIfCancellationRequested();
         plan = plan with { PreparedUtc = DateTimeOffset.UtcNow };
         ValidateNativePlan(request, plan);
-        if (JsonSerializer.SerializeToUtf8Bytes(plan, DeviceBrokerProtocol.Json).Length > 65536)
+        if (JsonSerializer.SerializeToUtf8Bytes(plan, DeviceBrokerProtocol.Json).Length > DeviceBrokerProtocol.MaximumMessageBytes)
         {
             throw new IOException("The native updater preparation exceeded its protected evidence bound.");
         }
@@ -791,7 +791,7 @@ internal static class PackageBrokerWorker
             ? VisualStudioServicing.OperationActive(plan.VisualStudio)
             : GitHubDesktopUpdater
                 .Processes(plan.GitHubDesktop!.TargetVersion)
-                .Item1;
+                .UpdaterActive;
     private static DeviceBrokerResponse NativeResponse(DeviceBrokerRequest request, string state, int code, NativeInstalledProof proof)
         => Response(request, state, state == "Failed"
             ? "The native updater did not complete successfully. It will retry according to the maintenance policy."

@@ -48,7 +48,7 @@ internal sealed class PackageCatalogSession
     internal async Task<FindPackagesResult> AllAsync(CancellationToken token)
     {
         FindPackagesOptions options = PackageBackend.Create<FindPackagesOptions>();
-        options.ResultLimit = 2048;
+        options.ResultLimit = PackageUpdateProtocol.MaximumPackages;
         return await Catalog.FindPackagesAsync(options).AsTask(token);
     }
 
@@ -154,10 +154,10 @@ internal sealed class PackageCatalogSession
         int uncorrelated = 0;
         bool catalogComplete = all.Status == FindPackagesResultStatus.Ok && !all.WasLimitExceeded;
         if (all.Status != FindPackagesResultStatus.Ok) throw new IOException("Installed-package catalogue enumeration did not complete.");
-        foreach (var match in all.Matches.Take(2048))
+        foreach (var match in all.Matches.Take(PackageUpdateProtocol.MaximumPackages))
         {
             token.ThrowIfCancellationRequested();
-            if (descriptors.Count >= 512) { catalogComplete = false; break; }
+            if (descriptors.Count >= PackageUpdateProtocol.MaximumUpdates) { catalogComplete = false; break; }
             try
             {
                 CatalogPackage package = match.CatalogPackage;
@@ -250,7 +250,7 @@ internal sealed class PackageCatalogSession
         var verifications = request.Known.Select(target => Proof(target, installed.GetValueOrDefault(target.PackageId), catalogComplete && !ambiguous.Contains(target.PackageId))).ToList();
         var report = new PackageInventoryReport {
             Completed = catalogComplete, Limited = true, CollectedUtc = DateTimeOffset.UtcNow,
-            InstalledCount = Math.Min(all.Matches.Count, 2048), CorrelatedCount = installed.Count, UncorrelatedCount = uncorrelated,
+            InstalledCount = Math.Min(all.Matches.Count, PackageUpdateProtocol.MaximumPackages), CorrelatedCount = installed.Count, UncorrelatedCount = uncorrelated,
             Scope = "Installed applications correlated to the official Microsoft pre-indexed WinGet source only. Portable software, unsupported registrations, custom sources and other user accounts remain outside coverage. Priority highlights security-sensitive application families, not unverified advisory severity.",
             Updates = descriptors.Values.OrderByDescending(u => ImportanceRank(u.Importance)).ThenBy(u => u.PackageId, StringComparer.OrdinalIgnoreCase).ToList(),
             Verifications = verifications, Issues = issues

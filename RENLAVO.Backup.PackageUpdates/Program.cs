@@ -33,12 +33,12 @@ async Task<int> Run(string[] args)
             int read = await Console.In.ReadAsync(buffer, deadline.Token).ConfigureAwait(false);
             if (read == 0)
                 break;
-            if (input.Length + read > 262_144)
+            if (input.Length + read > PackageUpdateProtocol.MaximumInputBytes)
                 throw new InvalidDataException("The package inventory request exceeded its bounded size.");
             input.Append(buffer, 0, read);
         }
         string requestJson = input.ToString();
-        if (Encoding.UTF8.GetByteCount(requestJson) > 262_144)
+        if (Encoding.UTF8.GetByteCount(requestJson) > PackageUpdateProtocol.MaximumInputBytes)
             throw new InvalidDataException("The package inventory request exceeded its bounded size.");
         PackageInventoryRequest request = requestJson.Trim().Length == 0
             ? new PackageInventoryRequest()
@@ -48,7 +48,7 @@ async Task<int> Run(string[] args)
         PackageCatalogSession catalog = await PackageCatalogSession.OpenAsync(deadline.Token).ConfigureAwait(false);
         PackageInventoryReport report = await catalog.DiscoverAsync(request, deadline.Token).ConfigureAwait(false);
         string reportJson = JsonSerializer.Serialize(report, PackageUpdateProtocol.Json);
-        if (Encoding.UTF8.GetByteCount(reportJson) > 2_097_152)
+        if (Encoding.UTF8.GetByteCount(reportJson) > PackageUpdateProtocol.MaximumOutputBytes)
             throw new InvalidDataException("Package inventory exceeded its bounded response size.");
         Console.WriteLine(reportJson);
         return 0;
