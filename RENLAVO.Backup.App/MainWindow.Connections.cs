@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             : connectionAction == connection.Id ? "Connecting…"
             : !connected ? "Not connected"
             : !connection.Enabled ? "Disabled"
-            : quotas.TryGetValue(connection.Id, out var quota) ? quota.Item2
+            : quotas.TryGetValue(connection.Id, out var quota) ? quota.error
             : connection.Status;
         string color = inUse ? "#9B790C"
             : !connected || !connection.Enabled ? "#727B89"

@@ -222,7 +222,7 @@ public partial class MainWindow
             var owners = state.Jobs.Where(job => job.Enabled && job.CloudConnectionId == connection.Id).ToArray();
             var usage = string.Join(" · ", owners.Select(job => $"{job.Name}: {Bytes(job.StoredBytes)}{(job.MaximumStorageBytes == 0 ? "" : " + reserve")}"));
             bool configured = connection.ProtectedConfigPassword.Length > 0;
-            items.Add(new StorageItem(connection.Name, "Cloud", CloudProviders.Get(connection.Provider).Name, !configured ? "Not connected" : connection.Enabled ? quota.Item2 ?? "Connected" : "Disabled", configured ? quota.Item1?.Free : null, configured ? quota.Item1?.Total : null, usage, false) { CloudProvider = connection.Provider, CanHide = !configured || !connection.Enabled, CloudActive = configured && connection.Enabled });
+            items.Add(new StorageItem(connection.Name, "Cloud", CloudProviders.Get(connection.Provider).Name, !configured ? "Not connected" : connection.Enabled ? quota.error ?? "Connected" : "Disabled", configured ? quota.quota?.Free : null, configured ? quota.quota?.Total : null, usage, false) { CloudProvider = connection.Provider, CanHide = !configured || !connection.Enabled, CloudActive = configured && connection.Enabled });
         }
         foreach (var provider in CloudProviders.All)
         {

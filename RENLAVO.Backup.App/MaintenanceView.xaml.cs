@@ -628,7 +628,7 @@ public partial class MaintenanceView : UserControl {
           if (!confirmApplicationClosed(candidate.Title)) { feedback.Remove(code); return; }
         }
         else {
-          string target = WindowsDeviceUpdateAdapter.FirmwareAction(candidate)?.Item2
+          string target = WindowsDeviceUpdateAdapter.FirmwareAction(candidate)?.Uri
             ?? (candidate.ResolutionUri.Length > 0 ? candidate.ResolutionUri : candidate.SourceUri);
           if (target != "ms-settings:windowsupdate" && !MaintenanceSuggestionSources.IsTrustedSource(target)) throw new InvalidOperationException("The update resolution source is unavailable.");
           await openOfficialSource(target);

@@ -105,7 +105,7 @@ static class Program
                 if (window.WindowState == System.Windows.WindowState.Minimized) window.WindowState = System.Windows.WindowState.Normal;
                 window.Activate();
             }
-            var ownerWakeup = ThreadPool.RegisterWaitForSingleObject(openRequest, (_, _) => app.Dispatcher.BeginInvoke((Action)ShowWindow), null, Timeout.Infinite, false);
+            var ownerWakeup = ThreadPool.RegisterWaitForSingleObject(openRequest, (_, _) => app.Dispatcher.BeginInvoke(ShowWindow), null, Timeout.Infinite, false);
             menu.Items.Add(L.T("Open RENLAVO Backup"), null, (_, _) => ShowWindow());
             menu.Items.Add(L.T("Pause / resume schedule"), null, (_, _) =>
             {

@@ -35,17 +35,17 @@ public sealed partial class BackupEngine
         public Func<KeyValuePair<string, StoredFile>, bool> unchangedFilter;
         internal bool IsPlanSnapshot(Snapshot s)
         {
-            return s.Id == plan.Item1.Snapshot.Id;
+            return s.Id == plan.Snapshot.Snapshot.Id;
         }
 
         internal bool IsUnchanged(KeyValuePair<string, StoredFile> pair)
         {
-            return plan.Item2.TryGetValue(pair.Key, out StoredFile? previous) && VersionKey(pair.Value) == VersionKey(previous);
+            return plan.Keep.TryGetValue(pair.Key, out StoredFile? previous) && VersionKey(pair.Value) == VersionKey(previous);
         }
 
         internal bool IsChanged(KeyValuePair<string, StoredFile> pair)
         {
-            return !plan.Item2.TryGetValue(pair.Key, out StoredFile? previous) || VersionKey(pair.Value) != VersionKey(previous);
+            return !plan.Keep.TryGetValue(pair.Key, out StoredFile? previous) || VersionKey(pair.Value) != VersionKey(previous);
         }
     }
 
@@ -56,7 +56,7 @@ public sealed partial class BackupEngine
         public Func<Snapshot, bool> rewrittenFilter;
         internal bool IsRewrittenCopy(Snapshot c)
         {
-            return c.Rewritten && c.Id != planMatch.plan.Item1.Snapshot.Id && c.Time == planMatch.plan.Item1.Snapshot.Time && c.OriginalId == lineage;
+            return c.Rewritten && c.Id != planMatch.plan.Snapshot.Snapshot.Id && c.Time == planMatch.plan.Snapshot.Snapshot.Time && c.OriginalId == lineage;
         }
     }
 

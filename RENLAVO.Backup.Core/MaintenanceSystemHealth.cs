@@ -114,7 +114,7 @@ public static class MaintenanceSystemHealth
             .ToArray();
         var observed = items.FirstOrDefault()?.ObservedUtc
             ?? products.FirstOrDefault()?.ObservedUtc
-            ?? (report?.Requested == true ? report.CollectedUtc : (DateTimeOffset?)null);
+            ?? (report?.Requested == true ? report.CollectedUtc : null);
         var scope = type == MaintenanceSuggestionType.ApplicationUpdate
             ? "Selected recognized applications and their official release sources only. Other software and Windows Update are excluded."
             : "Official vendor observations matched to recorded product models and firmware. Installation and any restart require vendor guidance and a maintenance window.";

@@ -362,7 +362,7 @@ public static class MaintenanceUpdates
             || candidate.Importance >= MaintenanceUpdateImportance.Cumulative && candidate.ImportanceEvidence.Length == 0 || !Text(candidate.BlockedReason, 2048)
             || !Text(candidate.Detail, 4096) || !SingleLine(candidate.ResolutionLabel, 256) || !SingleLine(candidate.ResolutionUri, 2048)
             || candidate.ResolutionUri.Length > 0 && !MaintenanceSuggestionSources.IsTrustedSource(candidate.ResolutionUri)
-            && (candidate.ResolutionUri != "ms-settings:windowsupdate" || WindowsDeviceUpdateAdapter.FirmwareAction(candidate)?.Item2 != candidate.ResolutionUri)
+            && (candidate.ResolutionUri != "ms-settings:windowsupdate" || WindowsDeviceUpdateAdapter.FirmwareAction(candidate)?.Uri != candidate.ResolutionUri)
             || candidate.Id != MaintenanceUpdateCandidate.Identity(candidate.Domain, candidate.ProductKey, candidate.TargetVersion)
             || !candidate.CanInstallSilently && (candidate.BlockedReason.Length == 0 || candidate.Resolution == MaintenanceUpdateResolution.Unavailable && candidate.SourceUri.Length == 0 && candidate.ResolutionUri.Length == 0))
             throw new InvalidDataException("Invalid maintenance update candidate.");
