@@ -105,7 +105,7 @@ public sealed partial class BackupEngine
     public Task<string> PreviewRetentionAsync(string id, CancellationToken token) => RepositoryOperation(id, async (job,path,settings,ct)=>
     { var result = await restic.RunAsync(job, path, settings, ResticClient.RetentionArguments(job, true), ct); ResticClient.RequireSuccess(result); return result.Output; }, token);
     public Task<bool> VerifyAsync(string id, bool full, CancellationToken token) => RepositoryOperation(id, async (job,path,settings,ct)=>
-    { var result = await restic.RunAsync(job, path, settings, ["--no-lock", "check", ..(full ? new[] { "--read-data" } : Array.Empty<string>())], ct); ResticClient.RequireSuccess(result); return true; }, token);
+    { ResticClient.RequireSuccess(await restic.RunAsync(job, path, settings, ["--no-lock", "check", ..(full ? new[] { "--read-data" } : Array.Empty<string>())], ct)); return true; }, token);
 
     static bool SnapshotContains(string parent, string child) =>
         child == parent || child.StartsWith(parent + "/", StringComparison.Ordinal);

@@ -32,13 +32,10 @@ public sealed partial class BackupEngine
                 var present = before.Select(c => c.Id).ToHashSet(StringComparer.Ordinal);
                 if (kept.Any(id => !present.Contains(id)) || ids.Any(id => !present.Contains(id)))
                     throw new IOException("Backup versions changed during cleanup. Cleanup was stopped.");
-                var result = await engine.restic.RunAsync(job, repository, settings, new[] { "forget" }.Concat(ids).ToArray(), token);
-                ResticClient.RequireSuccess(result);
+                ResticClient.RequireSuccess(await engine.restic.RunAsync(job, repository, settings, new[] { "forget" }.Concat(ids).ToArray(), token));
             }
-            var prune = await engine.restic.RunAsync(job, repository, settings, ["prune", "--max-unused", "0"], token);
-            ResticClient.RequireSuccess(prune);
-            var removedIds = redundant.Select(c => c.Snapshot.Id).ToHashSet(StringComparer.Ordinal);
-            catalog.RemoveAll(c => removedIds.Contains(c.Snapshot.Id));
+            ResticClient.RequireSuccess(await engine.restic.RunAsync(job, repository, settings, ["prune", "--max-unused", "0"], token));
+            catalog.RemoveAll(c => redundantIds.Contains(c.Snapshot.Id));
         }
     }
 }
